@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Runtime;
+using Autodesk.Civil.Groundfoce.OutputLayer;
+
+namespace Autodesk.Civil.Brirono.Data
+{
+    /// <summary>
+    /// Orders grading items by priority, ascending or descending per the constructor flag.
+    /// </summary>
+    public class PriorityComparer : IComparer<GradingObject>, IComparer<Element>, IComparer<GradingElementInfo>
+    {
+        readonly bool orderByIncrease = true;
+
+        public PriorityComparer(bool byIncrease)
+        {
+            orderByIncrease = byIncrease;
+        }
+
+        public int Compare(GradingObject x, GradingObject y)
+        {
+            if (object.ReferenceEquals(x, y))
+                return 0;
+            return Compare(x.ElementInfo, y.ElementInfo);
+        }
+
+        public int Compare(Element x, Element y)
+        {
+            if (object.ReferenceEquals(x, y))
+                return 0;
+
+            // Only two zones are ranked; any other pair of elements compares as equal, so their
+            // relative order is left to the sort.
+            if (x is Zone xZone && y is Zone yZone)
+            {
+                if (!orderByIncrease)
+                    return yZone.priority.CompareTo(xZone.priority);
+                return xZone.priority.CompareTo(yZone.priority);
+            }
+            return 0;
+        }
+
+        public int Compare(GradingElementInfo x, GradingElementInfo y)
+        {
+            if (object.ReferenceEquals(x, y))
+                return 0;
+
+            // The flags are true when the priority was found, despite their names; a missing
+            // priority counts as 0.
+            bool xFailed = x.properties.TryGetValue(PropNames.Priority, out var xValue);
+            bool yFailed = y.properties.TryGetValue(PropNames.Priority, out var yValue);
+
+            // The stored value must be a boxed int, or the cast throws.
+            int xPriority = xFailed ? (int)xValue : 0;
+            int yPriority = yFailed ? (int)yValue : 0;
+
+            if (!orderByIncrease)
+                return yPriority.CompareTo(xPriority);
+            return xPriority.CompareTo(yPriority);
+        }
+    }
+
+
+    /// <summary>
+    /// Puts limits first, then ascending priority, and records whether the stored priorities need
+    /// renumbering.
+    /// </summary>
+    public class PriorityComparerUpgrade : IComparer<GradingPriorityInfo>
+    {
+        public bool RequirePriorityReset { get; private set; }
+
+        public int Compare(GradingPriorityInfo x, GradingPriorityInfo y)
+        {
+            if (object.ReferenceEquals(x, y))
+                return 0;
+
+            // A limit always sorts before a non limit, e.g. (limit, 5) comes before (non limit,
+            // 1).
+            if (x.IsLimit != y.IsLimit)
+            {
+                // Once set, the flag stays true for the lifetime of this comparer; reuse a fresh
+                // instance for each sort.
+                RequirePriorityReset = true;
+                if (!x.IsLimit)
+                    return 1;
+                else
+                    return -1;
+            }
+
+            var comp = x.Priority.CompareTo(y.Priority);
+            if (comp == 0)
+            {
+                // Two equal priorities mean the order is ambiguous, so a reset is requested.
+                RequirePriorityReset = true;
+            }
+            return comp;
+        }
+    }
+
+}
