@@ -39,11 +39,8 @@ namespace Autodesk.Civil.Brirono
         public bool Visible { get; set; }
         [JsonProperty("active")]
         public bool Active { get; set; }
-        /// <summary>
-        /// Typed as ValueType, so any boxed struct can be assigned here.
-        /// </summary>
         [JsonProperty("color")]
-        public ValueType Color { get; set; }
+        public Color Color { get; set; }
     }
 
     /// <summary>
@@ -76,6 +73,6 @@ namespace Autodesk.Civil.Brirono
         [JsonProperty("active")]
         public bool Active { get; set; }
         [JsonProperty("color")]
-        public ValueType Color { get; set; }
+        public Color Color { get; set; }
     }
 }

@@ -54,7 +54,7 @@ namespace Autodesk.Civil.Brirono
         public double upperBound;
     }
 
-    public class Space : IDisposable
+    public partial class Space : IDisposable
     {
         string m_uri;
         unsafe private SpaceImpl* m_imp = default;

@@ -70,7 +70,7 @@ namespace Autodesk.Civil.Brirono
         /// <summary>
         /// DispId 100 is hidden from the grid by ShowProperty; subclasses must not reuse it.
         /// </summary>
-        [DispId(100)]
+        [@DispId(100)]
         public string Units
         {
             get { return m_units; }

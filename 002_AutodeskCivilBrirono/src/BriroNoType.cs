@@ -5,7 +5,6 @@ namespace Autodesk.Civil.Brirono
     using System;
     using System.ComponentModel.DataAnnotations;
     using System.Windows.Forms;
-    using AecUi = Autodesk.Aec.ApplicationServices;
 
     /// <summary>
     /// Bit flags that can be combined; for example 0x1 | 0x2 = 3 means both items.

@@ -1199,13 +1199,13 @@ namespace Autodesk.Civil.Brirono
                                 {
                                     // The relax-slopes edit arrives as exactly two changes, the
                                     // no-relax flag first and then the down-only flag; they map to
-                                    // ApplyToBoth, ApplyToDown or RelaxSlope, with no-relax taking
+                                    // NoSlope, Customize or UseGlobal, with no-relax taking
                                     // precedence.
                                     if (payload.propertyChanges.Length == 2 && payload.propertyChanges[0].propertyName == "relaxSlopes")
                                     {
                                         bool noRelax = payload.propertyChanges[0].propertyValue;
                                         bool downOnly = payload.propertyChanges[1].propertyValue;
-                                        var typeVal = noRelax? SlopeConstraintType.ApplyToBoth : (downOnly? SlopeConstraintType.ApplyToDown : SlopeConstraintType.RelaxSlope);
+                                        var typeVal = noRelax? SlopeConstraintType.NoSlope : (downOnly? SlopeConstraintType.Customize : SlopeConstraintType.UseGlobal);
                                         obj.ElementInfo.properties[PropNames.SlopeType] = typeVal;
                                         slopeTypeChanged = true; // No other possible changes in the current payload
                                     }

@@ -6,7 +6,7 @@ namespace Autodesk.Civil.Brirono
     public static class ElementCategoryTypeExtensions
     {
         // Get an element/ directive's element category type based on property values
-        public static ElementCategoryTypeUI GetCategoryType(GradingObject obj)
+        public static ElementCategoryTypeUI GetCategoryType(this GradingObject obj)
         {
             var toolType = obj.ToolType;
             // Zones are split by their grading limit flag; every other tool type maps directly.

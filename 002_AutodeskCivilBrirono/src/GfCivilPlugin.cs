@@ -122,7 +122,7 @@ namespace Autodesk.Civil.Brirono
             Autodesk.AutoCAD.ApplicationServices.Application.AddObjectContextMenuExtension(entityClass, removeObjectContextMenu);
             removeContextMenus.Add(entityClass, removeObjectContextMenu);
 
-            RibbonButtonState.State.Initialize();
+            GfRibbon.Initialize();
 
             // Cleanup runs on QuitWillStart rather than in Terminate, which is left empty.
             Autodesk.AutoCAD.ApplicationServices.Core.Application.QuitWillStart += new EventHandler(TerminatePlugin);
@@ -163,7 +163,7 @@ namespace Autodesk.Civil.Brirono
                 Autodesk.AutoCAD.ApplicationServices.Application.RemoveObjectContextMenuExtension(revealContextMenu.Key, revealContextMenu.Value);
             }
 
-            RibbonButtonState.State.Uninitialize();
+            GfRibbon.Uninitialize();
 
             PropertyPalette.Instance()?.Dispose();
             ObjectBrowser.Instance()?.Dispose();
@@ -197,11 +197,11 @@ namespace Autodesk.Civil.Brirono
 
         private static void UpgradeDocument(Document doc)
         {
-            // NotUpgraded and any unlisted status are silent. Incompatible or failed upgrades flag
+            // NoUpgradeNeede and any unlisted status are silent. Incompatible or failed upgrades flag
             // the document before the user is told.
             switch (GfElementPropertySetDef.UpgradeData(doc))
             {
-                case UpgradeStatus.NotUpgraded:
+                case UpgradeStatus.NoUpgradeNeede:
                 default:
                     break;
                 case UpgradeStatus.CompatibleNewVersion:

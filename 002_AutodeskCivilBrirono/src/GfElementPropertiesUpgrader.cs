@@ -1,6 +1,5 @@
 using Autodesk.Aec.PropertyData.DatabaseServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Utilities;
 
 using ObjId = Autodesk.AutoCAD.DatabaseServices.ObjectId;
 using PsDef = Autodesk.Aec.PropertyData.DatabaseServices.PropertySetDefinition;

@@ -1,5 +1,4 @@
 using System;
-using Autodesk.Civil.Brirono.Settings;
 using Autodesk.Civil.Internal;
 using Autodesk.Aec.PropertyData.DatabaseServices;
 
@@ -14,7 +13,7 @@ namespace Autodesk.Civil.Brirono
         public static void OnGfElementToBeChanged(PropertySet propertySet, bool fromCommonUI)
         {
             // Property sets with no recognized tool type record nothing.
-            if (Autodesk.Civil.Brirono.Settings.GfElementPropertySetDef.TryGetPropertySetToolType(propertySet, out ToolType toolType))
+            if (Autodesk.Civil.Brirono.GfElementPropertySetDef.TryGetPropertySetToolType(propertySet, out ToolType toolType))
             {
                 var element = ToolTypeExtension.GetGlobName(toolType);
                 var from = fromCommonUI ? "CommonUI" : "OPM";

@@ -342,7 +342,7 @@ namespace Autodesk.Civil.Brirono
                     featureLine.InsertElevationPoints(elPoints);
                 }
             }
-            catch (Exception e)
+            catch (System.Exception e)
             {
                 Logger.Error("Exception when creating feature line: " + e.ToString());
             }

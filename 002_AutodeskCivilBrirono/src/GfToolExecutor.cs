@@ -78,7 +78,7 @@ namespace Autodesk.Civil.Brirono
         {
             // Returns null when there is no tool type or no captured properties, before any prompt
             // is shown.
-            if(m_toolType == ToolType.None || m_toolProperties == null)
+            if(m_toolType == ToolType.Unclassified || m_toolProperties == null)
                 return null;
 
             ACAD.ApplicationServices.Document doc = ACAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;

@@ -10,12 +10,10 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using System.Drawing;
 using NLog;
-using Autodesk.Civil.Runtime;
 using Autodesk.Civil.Settings;
 using System.Linq;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.Brirono.Data;
-using Autodesk.Civil.Brirono.Utilities;
 
 namespace Autodesk.Civil.Brirono
 {
@@ -391,7 +389,7 @@ namespace Autodesk.Civil.Brirono
 
             var ms = SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);
 
-            using (var psetDefs = GfElementPropertySetDef.GfPropertySetDefinitions(doc.Database, forWrite: false))
+            using (var psetDefs = GfElementPropertySetDef.GfPropertySetDefinitions(doc.Database, createDictIfNotFound: false))
             {
                 if (psetDefs == null)
                     return res;

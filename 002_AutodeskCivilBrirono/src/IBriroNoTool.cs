@@ -8,7 +8,6 @@ namespace Autodesk.Civil.Brirono
   
   using Autodesk.AutoCAD.DatabaseServices;
   using Autodesk.AutoCAD.Geometry;
-  using Autodesk.AutoCAD.BoundaryRepresentation;
   using Autodesk.Aec.DatabaseServices;
   using Autodesk.Aec.PropertyData.DatabaseServices;
   using System.Runtime.InteropServices;
@@ -23,10 +22,12 @@ namespace Autodesk.Civil.Brirono
   internal interface IBriroNoTool
   {
     #region Property Definitions
+#if !NETFRAMEWORK
     /// <summary>
     /// Tool-specific ids start at 1 and must stay below 100 to avoid a clash with Units.
     /// </summary>
     public const int propid_units = 100;
+#endif
     [DispId(100)]
     string Units
     {

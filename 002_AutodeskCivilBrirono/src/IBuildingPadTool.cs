@@ -8,7 +8,6 @@ namespace Autodesk.Civil.Brirono
   
   using Autodesk.AutoCAD.DatabaseServices;
   using Autodesk.AutoCAD.Geometry;
-  using Autodesk.AutoCAD.BoundaryRepresentation;
   using Autodesk.Aec.DatabaseServices;
   using Autodesk.Aec.PropertyData.DatabaseServices;
   using System.Runtime.InteropServices;
@@ -23,6 +22,7 @@ namespace Autodesk.Civil.Brirono
   [Guid("06C02477-057D-418E-B15F-D880E8DE5F51")]
   internal interface IBuildingPadTool : IBriroNoTool
   {
+#if !NETFRAMEWORK
     /// <summary>
     /// Elevation is a bool flag despite its name; the numeric limits are MinElevation and
     /// MaxElevation.
@@ -37,6 +37,7 @@ namespace Autodesk.Civil.Brirono
     /// </summary>
     public const int propid_reveals = 6;
     public const int propid_drainaway = 7;
+#endif
     #region Property Definitions
     /// <summary>
     /// Matches propid_elevation (1).

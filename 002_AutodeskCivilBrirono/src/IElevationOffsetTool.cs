@@ -8,7 +8,6 @@ namespace Autodesk.Civil.Brirono
   
   using Autodesk.AutoCAD.DatabaseServices;
   using Autodesk.AutoCAD.Geometry;
-  using Autodesk.AutoCAD.BoundaryRepresentation;
   using Autodesk.Aec.DatabaseServices;
   using Autodesk.Aec.PropertyData.DatabaseServices;
   using System.Runtime.InteropServices;

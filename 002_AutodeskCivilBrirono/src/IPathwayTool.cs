@@ -8,7 +8,6 @@ namespace Autodesk.Civil.Brirono
   
   using Autodesk.AutoCAD.DatabaseServices;
   using Autodesk.AutoCAD.Geometry;
-  using Autodesk.AutoCAD.BoundaryRepresentation;
   using Autodesk.Aec.DatabaseServices;
   using Autodesk.Aec.PropertyData.DatabaseServices;
   using System.Runtime.InteropServices;
@@ -23,6 +22,7 @@ namespace Autodesk.Civil.Brirono
   [Guid("9959969B-B7BD-464F-8AF7-060320F2F5E5")]
   internal interface IPathwayTool : IBriroNoTool
   {
+#if !NETFRAMEWORK
     public const int propid_maxslope = 1;
     public const int propid_leftSide = 2;
     public const int propid_leftWidth = 3;
@@ -42,6 +42,7 @@ namespace Autodesk.Civil.Brirono
     public const int propid_kValueForSagCurves = 14;
     public const int propid_minPVIDistance = 15;
     public const int propid_pviFrequency = 16;
+#endif
     #region Property Definitions
 
     /// <summary>

@@ -8,7 +8,6 @@ namespace Autodesk.Civil.Brirono
   
   using Autodesk.AutoCAD.DatabaseServices;
   using Autodesk.AutoCAD.Geometry;
-  using Autodesk.AutoCAD.BoundaryRepresentation;
   using Autodesk.Aec.DatabaseServices;
   using Autodesk.Aec.PropertyData.DatabaseServices;
   using System.Runtime.InteropServices;
@@ -22,6 +21,7 @@ namespace Autodesk.Civil.Brirono
   [Guid("ACE51BD6-F4B0-44CC-8E8E-5DDAE3FBD0C5")]
   internal interface IPondTool : IBriroNoTool
   {
+#if !NETFRAMEWORK
     /// <summary>
     /// The PondType value follows the PondType enum, where Dry is 1 and Wet is 2, so 0 matches no
     /// member.
@@ -40,6 +40,7 @@ namespace Autodesk.Civil.Brirono
     public const int propid_permanentwater = 12;
     public const int propid_aquaticbenchwidth = 13;
     public const int propid_aquaticbenchslope = 14;
+#endif
     #region Property Definitions
 
     /// <summary>

@@ -8,7 +8,6 @@ namespace Autodesk.Civil.Brirono
   
   using Autodesk.AutoCAD.DatabaseServices;
   using Autodesk.AutoCAD.Geometry;
-  using Autodesk.AutoCAD.BoundaryRepresentation;
   using Autodesk.Aec.DatabaseServices;
   using Autodesk.Aec.PropertyData.DatabaseServices;
   using System.Runtime.InteropServices;
@@ -23,6 +22,7 @@ namespace Autodesk.Civil.Brirono
   [Guid("54EA1508-0356-4730-9F34-D70DC9F6E4C5")]
   internal interface IRevealTool : IBriroNoTool
   {
+#if !NETFRAMEWORK
     public const int propid_startelevationoffsetlow = 1;
     public const int propid_startelevationoffsethigh = 2;
     /// <summary>
@@ -32,6 +32,7 @@ namespace Autodesk.Civil.Brirono
     public const int propid_sameasstart = 3;
     public const int propid_endelevationoffsetlow = 4;
     public const int propid_endelevationoffsethigh = 5;
+#endif
     #region Property Definitions
     [DispId(1)]
     double StartElevationOffsetLow

@@ -8,7 +8,6 @@ namespace Autodesk.Civil.Brirono
   
   using Autodesk.AutoCAD.DatabaseServices;
   using Autodesk.AutoCAD.Geometry;
-  using Autodesk.AutoCAD.BoundaryRepresentation;
   using Autodesk.Aec.DatabaseServices;
   using Autodesk.Aec.PropertyData.DatabaseServices;
   using System.Runtime.InteropServices;
@@ -22,6 +21,7 @@ namespace Autodesk.Civil.Brirono
   [Guid("267F51DD-1F93-4166-A67F-F4F49AF25DFA")]
   internal interface IZoneTool : IBriroNoTool
   {
+#if !NETFRAMEWORK
     /// <summary>
     /// The SlopeType value follows SlopeConstraintType, which runs from 1 to 3.
     /// </summary>
@@ -42,6 +42,7 @@ namespace Autodesk.Civil.Brirono
     /// Id 15 is declared between ids 6 and 7 below; binding goes by id, not by position.
     /// </summary>
     public const int propid_hidedrainageelement = 15;
+#endif
     #region Property Definitions
     /// <summary>
     /// The int must hold a SlopeConstraintType value.

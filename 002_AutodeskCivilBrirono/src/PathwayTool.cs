@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 
 using Autodesk.AutoCAD.Windows.ToolPalette;
 
-using DispId = System.Runtime.InteropServices.DispIdAttribute;
 using ComVisibleAttribute = System.Runtime.InteropServices.ComVisibleAttribute;
 using ToolPropertyDisplay = System.ComponentModel.DataAnnotations.DisplayAttribute;
 

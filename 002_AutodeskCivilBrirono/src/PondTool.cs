@@ -5,7 +5,6 @@ using System.Reflection;
 
 using Autodesk.AutoCAD.Windows.ToolPalette;
 
-using DispId = System.Runtime.InteropServices.DispIdAttribute;
 using ComVisibleAttribute = System.Runtime.InteropServices.ComVisibleAttribute;
 using ListPropertyDataAttribute = Autodesk.Civil.Brirono.PropertyDataList;
 using ToolPropertyDisplay = System.ComponentModel.DataAnnotations.DisplayAttribute;

@@ -4,9 +4,10 @@ using System.Collections.Generic;
 using NLog;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.Aec.Runtime;
+using Autodesk.Aec.DatabaseServices;
 using Autodesk.Aec.PropertyData;
 using Autodesk.Aec.PropertyData.DatabaseServices;
+using AecPropertyDataFormat = Autodesk.Aec.PropertyData.DatabaseServices.PropertyDataFormat;
 
 namespace Autodesk.Civil.Brirono
 {
@@ -125,43 +126,43 @@ namespace Autodesk.Civil.Brirono
             if (dictionaryFormat.Has(name, t))
             {
                 ObjectId id = dictionaryFormat.GetAt(name);
-                PropertyDataFormat format = t.GetObject(id, OpenMode.ForWrite) as PropertyDataFormat;
+                AecPropertyDataFormat format = t.GetObject(id, OpenMode.ForWrite) as AecPropertyDataFormat;
                 setFormat(db, format);
             }
         }
 
-        private static void SetToggleFormat(Database db, PropertyDataFormat dataFormat)
+        private static void SetToggleFormat(Database db, AecPropertyDataFormat dataFormat)
         {
             dataFormat.TrueText = m_trueText;
             dataFormat.FalseText = m_falsefText;
         }
 
-        private static void SetPercentageFormat(Database db, PropertyDataFormat dataFormat)
+        private static void SetPercentageFormat(Database db, AecPropertyDataFormat dataFormat)
         {
             dataFormat.Suffix = m_percentageText;
             dataFormat.Precision = 2;
         }
 
-        private static void SetDegreeFormat(Database db, PropertyDataFormat dataFormat)
+        private static void SetDegreeFormat(Database db, AecPropertyDataFormat dataFormat)
         {
             dataFormat.Suffix= m_degreeText;
             dataFormat.Precision = 2;
         }
 
-        private static void SetRunOverRiseFormat(Database db, PropertyDataFormat dataFormat)
+        private static void SetRunOverRiseFormat(Database db, AecPropertyDataFormat dataFormat)
         {
             dataFormat.Suffix = m_runOverRiseText;
             dataFormat.Precision = 2;
         }
 
-        private static void SetLengthFormat(Database db, PropertyDataFormat dataFormat)
+        private static void SetLengthFormat(Database db, AecPropertyDataFormat dataFormat)
         {
             // The suffix is fixed when the format is written, so changing Insunits later leaves it
             // stale until UpgradeAll runs again.
             dataFormat.Suffix = IsImperial(db)? m_feetText:m_meterText;
             dataFormat.Precision = 2;
         }
-        private static void SetVolumeFormat(Database db, PropertyDataFormat dataFormat)
+        private static void SetVolumeFormat(Database db, AecPropertyDataFormat dataFormat)
         {
             dataFormat.Suffix = IsImperial(db)? m_cubicFeetText: m_cubicMeterText;
             dataFormat.Precision = 2;
@@ -183,7 +184,7 @@ namespace Autodesk.Civil.Brirono
                         // The record is named in the dictionary before its fields are set and
                         // before it is added to the transaction.
                         dictionaryFormat.AddNewRecord(formatDefName, recordFormat);
-                        PropertyDataFormat format = recordFormat as PropertyDataFormat;
+                        AecPropertyDataFormat format = recordFormat as AecPropertyDataFormat;
                         callback(db, format);
                         transaction.Trans.AddNewlyCreatedDBObject(recordFormat, true);
                         transaction.Commit();
@@ -196,6 +197,6 @@ namespace Autodesk.Civil.Brirono
         }
         #endregion private routines
 
-        delegate void SetFormat(Database db, PropertyDataFormat dataFormat);
+        delegate void SetFormat(Database db, AecPropertyDataFormat dataFormat);
     }
 }

@@ -1,8 +1,6 @@
 #region Namespaces Directives
 
 using Autodesk.AutoCAD.ApplicationServices.Core;
-using Autodesk.AutoCAD.DynamicLinkLibrary;
-using Autodesk.AutoCAD.PlottingServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Civil.Brirono.Data;
 using Autodesk.Civil.Brirono.UI;

@@ -204,7 +204,7 @@ namespace Autodesk.Civil.Brirono
                 return null;
             }
             var db = Application.DocumentManager.MdiActiveDocument.Database;
-            using (SafeTransaction tr = SafeTransaction.GetTransaction(db, allowWrite: true))
+            using (SafeTransaction tr = SafeTransaction.GetTransaction(db, useTransaction: true))
             {
                 _ = CivilApplication.ActiveDocument;
                 var settings = new FeatureOptions(db, tr.Trans);

@@ -168,9 +168,9 @@ namespace Autodesk.Civil.Brirono
     /// </summary>
     public override void ShowProperty(int dispatchId, out int show)
     {
-      // Minimum and maximum slope only apply to the BetweenMinMax constraint.
+      // Minimum and maximum slope only apply to the Customize constraint.
       if (dispatchId == Dispatch.MinSlope || dispatchId == Dispatch.MaxSlope)
-        show = SlopeType == (int)SlopeConstraintType.BetweenMinMax ? 1 : 0;
+        show = SlopeType == (int)SlopeConstraintType.Customize ? 1 : 0;
       else if (dispatchId == Dispatch.InclinationDirection)
         show = Convert.ToInt32(m_minimumZoneInclination);
       else if (dispatchId == Dispatch.Breakline)

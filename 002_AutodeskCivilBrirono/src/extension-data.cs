@@ -362,7 +362,7 @@ namespace Autodesk.Civil.Brirono
     public class PropertyValue
     {
         public string propertyName;
-        public object propertyValue;
+        public dynamic propertyValue;
     }
 
     public class SelectActionPayload

@@ -1,4 +1,3 @@
-using Autodesk.AecTtdSoftware.ComputationalGeometry;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.DatabaseServices;
 

@@ -8,7 +8,6 @@ using System;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 namespace Autodesk.Civil.Brirono.Command
 {
-    using CogoCurveUtil;
     using Autodesk.Civil.Brirono.Data;
 
     public static class RevealCommand
