@@ -143,11 +143,14 @@ namespace Autodesk.Civil.Brirono
         }
 
         /// <summary>
-        /// A view shows the active drawing, so it closes when the drawing goes.
+        /// A view shows the active drawing and follows it to the next one; it closes with the last drawing.
         /// </summary>
         protected virtual void OnDocumentToBeDestroyedOrDeactivated(object sender, DocumentCollectionEventArgs e)
         {
-            HideUi();
+            if (!Application.DocumentManager.Cast<Document>().Any(doc => doc != e.Document))
+            {
+                HideUi();
+            }
         }
 
         protected virtual void Dispose(bool disposing)

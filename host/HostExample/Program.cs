@@ -137,6 +137,9 @@ namespace HostExample
                         return false;
                     case "NEW": AcApp.DocumentManager.Add(rest); break;
                     case "OPEN": AcApp.DocumentManager.AppContextOpenDocument(rest); break;
+                    case "CLOSE": AcApp.DocumentManager.CloseAndDiscard(Doc); break;
+                    case "ERASE": Command(word, () => Erase(a.Select(Id).ToList(), true)); break;
+                    case "UNDO": Command(word, () => Erase(s_erased, false)); break;
                     case "SELECT": Doc.Editor.SetImpliedSelection(a.Select(Id).ToArray()); break;
                     case "JS": Out.WriteLine(s_js[a[0]].Invoke(Target(s_js[a[0]]), new object[] { tail }) ?? "nil"); break;
                     case "MENU": Menu(Id(a[0]), tail); break;
@@ -342,6 +345,19 @@ namespace HostExample
                 points.Add(new Point3d(origin.X + k % nx * step, origin.Y + k / nx * step, z.Length == 1 ? z[0] : z[k]));
             ((TinSurface)Doc.Database.TransactionManager.TopTransaction.GetObject(id, OpenMode.ForWrite)).AddVertices(points);
             return id;
+        }
+
+        private static List<ObjectId> s_erased = new List<ObjectId>();
+
+        /// <summary>ERASE h...: erases the entities; UNDO brings back those of the last ERASE (the stand-in's only undo).</summary>
+        private static void Erase(List<ObjectId> ids, bool erasing)
+        {
+            InTransaction(() =>
+            {
+                ids.ForEach(id => Doc.Database.TransactionManager.TopTransaction.GetObject(id, OpenMode.ForWrite, true).Erase(erasing));
+                return ObjectId.Null;
+            });
+            s_erased = erasing ? ids : new List<ObjectId>();
         }
 
         private static ObjectId Append(Entity entity) => InTransaction(() =>

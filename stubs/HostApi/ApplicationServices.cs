@@ -273,6 +273,18 @@ namespace Autodesk.AutoCAD.ApplicationServices
             return doc;
         }
 
+        // stand-in helper: closes the drawing without saving; the newest other one becomes the active one.
+        public void CloseAndDiscard(Document doc)
+        {
+            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(doc));
+            m_documents.Remove(doc);
+            if (doc == m_active)
+            {
+                m_active = null;
+                MdiActiveDocument = m_documents.LastOrDefault();
+            }
+        }
+
         internal void RaiseLockModeChanged(Document doc, DocumentLockMode currentMode)
         {
             DocumentLockModeChanged?.Invoke(this, new DocumentLockModeChangedEventArgs(doc, currentMode));

@@ -565,6 +565,22 @@ namespace Autodesk.AutoCAD.DatabaseServices
             AssertWriteEnabled();
         }
 
+        /// <summary>Erases the object, or brings an erased one back (an undone erase).</summary>
+        public void Erase(bool erasing)
+        {
+            if (erasing || !m_erased)
+            {
+                if (erasing)
+                {
+                    Erase();
+                }
+                return;
+            }
+            AssertWriteEnabled();
+            m_erased = false;
+            m_database.RaiseErased(this, false);
+        }
+
         public void Erase()
         {
             if (m_database == null)

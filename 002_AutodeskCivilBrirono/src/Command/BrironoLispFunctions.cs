@@ -552,7 +552,8 @@ public static class BrironoLispFunctions
                     ret.Add(new PropertyValue
                     {
                         propertyName = curProperty,
-                        propertyValue = arguments[i].Value,
+                        // T and nil carry no value: they are the booleans gf-get-property gives
+                        propertyValue = arguments[i].TypeCode == (short)LispDataType.T_atom ? true : arguments[i].TypeCode == (short)LispDataType.Nil ? false : arguments[i].Value,
                     });
                 }
 
