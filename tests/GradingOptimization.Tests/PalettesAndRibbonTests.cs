@@ -1,0 +1,36 @@
+using Autodesk.Civil.AeccUiMgd;
+using Autodesk.Civil.Brirono;
+using System.Linq;
+using Xunit;
+
+namespace GradingOptimization.Tests
+{
+    public class PalettesAndRibbonTests
+    {
+        private static GradingOptimizationRibbonStatus Ribbon => GradingOptimizationRibbonStatus.CurrentData;
+
+        [Fact]
+        public void PalettesShowAndHideWithTheRibbonButtonsFollowing()
+        {
+            string output = HostScript.Run("AeccGFShowPalettes", "(gf-ui-visible \"object_browser\")", "(gf-dock-ui \"object_browser\" T)",
+                "(gf-dock-ui \"property_panel\" nil)", "(gf-dock-ui \"help_center\" T)");
+            Assert.Equal("T T T nil", string.Join(" ", output.Replace("\r", "").Split('\n').Where(l => l == "T" || l == "nil")));
+            Assert.True(OptToolPalette.Visible);
+            Assert.True(Ribbon.IsGOObjectBrowserActive && Ribbon.IsGOToolPaletteActive && Ribbon.IsGOPalettesVisible);
+
+            HostScript.RunInDrawing("AeccGradingOptPaletteOff");
+            Assert.False(Ribbon.IsGOToolPaletteActive);
+            Assert.True(Ribbon.IsGOPalettesVisible);
+            HostScript.RunInDrawing("AeccGFHidePalettes");
+            Assert.False(ObjectBrowser.Instance().Visible);
+            Assert.False(Ribbon.IsGOObjectBrowserActive || Ribbon.IsGOPalettesVisible);
+
+            HostScript.RunInDrawing("AeccGradingOptPalette");
+            Assert.True(OptToolPalette.Visible && Ribbon.IsGOToolPaletteActive && Ribbon.IsGOPalettesVisible);
+            Ribbon.RequestStatusChange("IsGOObjectBrowserActive", true); // the ribbon button clicked
+            Assert.True(ObjectBrowser.Instance().Visible && Ribbon.IsGOObjectBrowserActive);
+            HostScript.RunInDrawing("AeccGFHidePalettes");
+            Assert.False(OptToolPalette.Visible || ObjectBrowser.Instance().Visible || Ribbon.IsGOPalettesVisible);
+        }
+    }
+}
