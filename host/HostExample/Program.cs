@@ -13,6 +13,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
+using Autodesk.AutoCAD.Windows.ToolPalette;
 using Autodesk.Civil.ApplicationServices;
 using TinSurface = Autodesk.Civil.DatabaseServices.TinSurface;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -25,6 +26,8 @@ namespace HostExample
         private static readonly Dictionary<string, MethodInfo> s_lisp = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, MethodInfo> s_js = new Dictionary<string, MethodInfo>();
         private static readonly Dictionary<(Document, Type), object> s_instances = new Dictionary<(Document, Type), object>();
+        private static readonly Dictionary<string, Type> s_toolTypes = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, Tool> s_tools = new Dictionary<string, Tool>(StringComparer.OrdinalIgnoreCase);
         private static IExtensionApplication s_app;
 
         private static Document Doc => AcApp.DocumentManager.MdiActiveDocument;
@@ -80,6 +83,8 @@ namespace HostExample
                     // a method whose signature names a WPF type: no command of the host's
                 }
             }
+            foreach (Type t in types.Where(t => typeof(Tool).IsAssignableFrom(t)))
+                s_toolTypes[t.GetCustomAttribute<ToolAttribute>(false)?.Name ?? t.Name] = t;
             Type appType = types.First(t => typeof(IExtensionApplication).IsAssignableFrom(t) && !t.IsAbstract);
             s_app = (IExtensionApplication)Activator.CreateInstance(appType);
             s_app.Initialize();
@@ -140,6 +145,7 @@ namespace HostExample
                     case "SELECT": Doc.Editor.SetImpliedSelection(a.Select(Id).ToArray()); break;
                     case "JS": Out.WriteLine(s_js[a[0]].Invoke(Target(s_js[a[0]]), new object[] { tail }) ?? "nil"); break;
                     case "MENU": Menu(Id(a[0]), tail); break;
+                    case "TOOL": ToolLine(a[0], tail); break;
                     case "SAVE": Command("QSAVE", () => Doc.Database.Save(Doc.Database.Filename)); break;
                     case "GRIP": Command("GRIP_STRETCH", () => Grip(Id(a[0]), a.Length > 1 ? int.Parse(a[1]) : -1, a.Length > 2 ? Point(a[2]) - Point3d.Origin : new Vector3d(0, 0, 0))); break;
                     case "PLINE": Command(word, () => Print(Append(Pline(a)))); break;
@@ -309,7 +315,7 @@ namespace HostExample
             });
             List<GripData> list = grips.Cast<GripData>().ToList();
             if (index < 0 || index >= list.Count)
-                new[] { list.Count + " grips" }.Concat(list.Select((g, i) => i + ": " + g.GetType().Name + " " + Atom(g.GripPoint))).ToList().ForEach(Out.WriteLine);
+                new[] { list.Count + " grips" }.Concat(list.SelectMany((g, i) => new[] { i + ": " + g.GetType().Name + " " + Atom(g.GripPoint) }.Concat(Drawn(id, g)))).ToList().ForEach(Out.WriteLine);
             else if (list[index].OnHotGrip(id, default(GripData.Context)) != GripData.ReturnValue.GripHotToWarm && !offset.IsZeroLength())
                 InTransaction(() =>
                 {
@@ -318,6 +324,48 @@ namespace HostExample
                     ((Entity)id.Database.TransactionManager.TopTransaction.GetObject(id, OpenMode.ForWrite)).MoveGripPointsAt(moved, offset, default(MoveGripPointsFlags));
                     return id;
                 });
+        }
+
+        /// <summary>TOOL name: the tool on the tool palette is clicked; TOOL name ?: its property grid is listed;
+        /// TOOL name Property=value: a value is entered in its grid. One tool object per name, as the palette keeps it.</summary>
+        private static void ToolLine(string name, string rest)
+        {
+            if (!s_tools.TryGetValue(name, out Tool tool))
+                s_tools[name] = tool = (Tool)Activator.CreateInstance(s_toolTypes[name]);
+            var grid = (CustomToolBase)tool;
+            if (rest == "?")
+            {
+                foreach (PropertyInfo p in tool.GetType().GetProperties().Where(p => p.GetCustomAttribute<System.Runtime.InteropServices.DispIdAttribute>() != null)
+                    .OrderBy(p => p.GetCustomAttribute<System.Runtime.InteropServices.DispIdAttribute>().Value))
+                {
+                    int dispId = p.GetCustomAttribute<System.Runtime.InteropServices.DispIdAttribute>().Value;
+                    grid.ShowProperty(dispId, out int show);
+                    if (show == 0)
+                        continue;
+                    grid.GetDisplayName(dispId, out string displayName);
+                    grid.GetDisplayString(dispId, out string text);
+                    grid.GetPredefinedStrings(dispId, out tagCALPOLESTR strings, out tagCADWORD cookies);
+                    string choices = strings.cElems == 0 ? "" : " [" + string.Join("/", strings.ToArray()) + "]";
+                    strings.Free();
+                    cookies.Free();
+                    Out.WriteLine(p.Name + " \"" + displayName + "\": " + text + choices);
+                }
+            }
+            else if (rest.Contains("="))
+            {
+                PropertyInfo p = tool.GetType().GetProperty(rest.Substring(0, rest.IndexOf('=')).Trim());
+                p.SetValue(tool, Convert.ChangeType(rest.Substring(rest.IndexOf('=') + 1).Trim(), p.PropertyType, CultureInfo.InvariantCulture));
+            }
+            else
+                tool.Execute(0, 0, 0, 0);
+        }
+
+        /// <summary>What the grip draws (as the host shows a warm grip): the bands it draws, with colour and transparency.</summary>
+        private static IEnumerable<string> Drawn(ObjectId id, GripData grip)
+        {
+            var draw = new Autodesk.AutoCAD.GraphicsInterface.ViewportDraw();
+            grip.ViewportDraw(draw, id, GripData.DrawType.WarmGrip, null, Convert.ToInt32(AcApp.GetSystemVariable("GRIPSIZE")));
+            return draw.Drawn.Where(d => d.Kind == "Polyline" && d.Points.Count > 0).Select(d => "   band " + Atom(d.Points.First()) + ".." + Atom(d.Points.Last()) + " color " + d.TrueColor + " " + d.Transparency);
         }
 
         private static Polyline Pline(string[] a)

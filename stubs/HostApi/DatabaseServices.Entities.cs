@@ -362,7 +362,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return new LineSegment3d(m_start, m_end);
         }
 
-        /// <summary>The line moved sideways in XY: a positive distance goes to the right of its
+        /// <summary>The line moved sideways in XY: a positive distance goes to the left of its
         /// direction (the opposite of Polyline).</summary>
         public override DBObjectCollection GetOffsetCurves(double offsetDist)
         {
@@ -371,7 +371,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 throw new RtException(ErrorStatus.DegenerateGeometry);
             }
-            Vector2d n = new Vector2d(d.Y, -d.X).GetNormal() * offsetDist;
+            Vector2d n = new Vector2d(-d.Y, d.X).GetNormal() * offsetDist;
             var shift = new Vector3d(n.X, n.Y, 0);
             var result = new DBObjectCollection();
             result.Add(new Line(m_start + shift, m_end + shift));
@@ -534,8 +534,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return new CompositeCurve3d(segments.Select(s => s.ToCurve3d(m_elevation)).ToArray());
         }
 
-        /// <summary>The polyline moved sideways: a positive distance goes to the left of its
-        /// direction (inside of a counter-clockwise outline). Straight segments are extended or cut
+        /// <summary>The polyline moved sideways: a positive distance goes to the right of its
+        /// direction (outside of a counter-clockwise outline). Straight segments are extended or cut
         /// to meet; arcs keep their centre.</summary>
         public override DBObjectCollection GetOffsetCurves(double offsetDist)
         {
@@ -544,7 +544,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 throw new RtException(ErrorStatus.DegenerateGeometry);
             }
-            List<CurveMath.Segment> offset = CurveMath.Offset(segments, offsetDist, m_closed);
+            List<CurveMath.Segment> offset = CurveMath.Offset(segments, -offsetDist, m_closed);
             var pl = new Polyline();
             pl.m_elevation = m_elevation;
             pl.m_closed = m_closed;
@@ -652,7 +652,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return new PolylineCurve3d(points);
         }
 
-        /// <summary>For a polyline flat in XY: moved sideways, a positive distance to the left.</summary>
+        /// <summary>For a polyline flat in XY: moved sideways, a positive distance to the right.</summary>
         public override DBObjectCollection GetOffsetCurves(double offsetDist)
         {
             if (m_points.Count < 2)
@@ -680,7 +680,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 throw new RtException(ErrorStatus.DegenerateGeometry);
             }
-            List<CurveMath.Segment> offset = CurveMath.Offset(segments, offsetDist, m_closed);
+            List<CurveMath.Segment> offset = CurveMath.Offset(segments, -offsetDist, m_closed);
             var points = offset.Select(s => CurveMath.To3d(s.Start, z)).ToList();
             if (!m_closed)
             {
