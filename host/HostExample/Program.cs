@@ -353,8 +353,18 @@ namespace HostExample
             }
             else if (rest.Contains("="))
             {
+                // A value offered in the grid's list is entered by its cookie; any other is typed in.
                 PropertyInfo p = tool.GetType().GetProperty(rest.Substring(0, rest.IndexOf('=')).Trim());
-                p.SetValue(tool, Convert.ChangeType(rest.Substring(rest.IndexOf('=') + 1).Trim(), p.PropertyType, CultureInfo.InvariantCulture));
+                string text = rest.Substring(rest.IndexOf('=') + 1).Trim();
+                int dispId = p.GetCustomAttribute<System.Runtime.InteropServices.DispIdAttribute>()?.Value ?? -1;
+                grid.GetPredefinedStrings(dispId, out tagCALPOLESTR strings, out tagCADWORD cookies);
+                int pick = Array.FindIndex(strings.ToArray(), t => string.Equals(t, text, StringComparison.OrdinalIgnoreCase));
+                object value = null;
+                if (pick >= 0)
+                    grid.GetPredefinedValue(dispId, cookies.ToArray()[pick], out value);
+                strings.Free();
+                cookies.Free();
+                p.SetValue(tool, pick >= 0 ? value : Convert.ChangeType(text, p.PropertyType, CultureInfo.InvariantCulture));
             }
             else
                 tool.Execute(0, 0, 0, 0);
