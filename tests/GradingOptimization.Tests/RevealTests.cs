@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Autodesk.Civil.Brirono;
 using Newtonsoft.Json.Linq;
@@ -40,6 +41,9 @@ namespace GradingOptimization.Tests
             Assert.Contains(Strings.CANNOT_ADD_OVERLAPING_REVEALS, output);
             Assert.Contains(Strings.REVEAL_IS_TOO_SHORT, output);
             Assert.Equal("Reveal 1:2>8 Reveal 2:15>19 Reveal 3:35<19", Stations("17"));
+            // The end jig highlights the pad's reveals where they lie: the first from (2,0) to (8,0).
+            var highlight = Autodesk.AutoCAD.GraphicsInterface.CommonDraw.Last.Drawn.First(d => d.Kind == "Polyline").Points;
+            Assert.Equal(new[] { 2.0, 0, 8, 0 }, new[] { highlight.First().X, highlight.First().Y, highlight.Last().X, highlight.Last().Y }.Select(v => Math.Round(v, 6)));
         }
 
         [Fact]

@@ -85,7 +85,7 @@ namespace Autodesk.Civil.Brirono.UI
             // Highlight existing reveals
             foreach (var reveal in RevealData.Reveals)
             {
-                DrawLine(draw, LineWidthInPixels, RevealData.GetSamplePoints(BaseCurve, reveal.StartStation, reveal.EndStation, reveal.StationIncrease));
+                DrawLine(draw, LineWidthInPixels, RevealData.GetRevealSamplePoints(BaseCurve, reveal));
             }
         }
 
