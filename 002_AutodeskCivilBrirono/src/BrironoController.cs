@@ -38,6 +38,7 @@ namespace Autodesk.Civil.Brirono
         private static bool exitRequested;
         private static bool startFailed;
         private static bool? graphicsTestPassed;
+        private static System.Windows.Forms.Timer resultTimer;
 
         public static void LaunchGroundfroce()
         {
@@ -133,12 +134,14 @@ namespace Autodesk.Civil.Brirono
                 process = optimizerProcess;
             }
             task?.Cancel();
+            resultTimer?.Dispose();
             try
             {
                 if (process != null && !process.HasExited)
                 {
                     Logger.Info("Ending the optimizer");
                     process.Kill();
+                    process.WaitForExit();
                 }
             }
             catch (System.Exception e)
@@ -379,7 +382,8 @@ namespace Autodesk.Civil.Brirono
         }
 
         /// <summary>
-        /// Waits for the space to be written and the optimizer to end, then offers its results.
+        /// Waits for the space to be written, then leaves the optimizer running and offers its
+        /// results from the host's message loop once it has ended.
         /// </summary>
         private static void WaitForResult(Document doc, OpenModelTask task)
         {
@@ -402,7 +406,21 @@ namespace Autodesk.Civil.Brirono
             }
 
             ed.WriteMessage(Strings.WAITING_FOR_OPTIMIZATION_RESULT);
-            process.WaitForExit();
+            var timer = resultTimer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (sender, e) =>
+            {
+                if (process.HasExited)
+                {
+                    timer.Dispose();
+                    EndOptimizer(doc, task, process);
+                }
+            };
+            timer.Start();
+        }
+
+        private static void EndOptimizer(Document doc, OpenModelTask task, Process process)
+        {
+            Editor ed = doc.Editor;
             int exitCode = process.ExitCode;
             EndTask(task);
             if (exitRequested)
@@ -464,8 +482,8 @@ namespace Autodesk.Civil.Brirono
         }
 
         /// <summary>
-        /// Writes the results the user chose: feature lines under a name prefix (no site), and COGO
-        /// points, in a point group or on their own.
+        /// Writes the results the user chose: feature lines in a site, or siteless under a name
+        /// prefix when no site is named, and COGO points, in a point group or on their own.
         /// </summary>
         private static void SaveResults(Document doc, ResultOptions options, FeatureLineDataSource featureLines, PointDataSource points)
         {
@@ -481,8 +499,10 @@ namespace Autodesk.Civil.Brirono
                 {
                     bool addNew = fl.saveTo == SaveTo.New;
                     string prefix = addNew ? fl.newNamePrefix : fl.namePrefixes?.SelectedItem ?? string.Empty;
-                    bool saved = updater.UpdateToFeaturelines(fl.featureLineStyles?.SelectedItem ?? string.Empty, prefix, addNew, new FeatureWeedData(fl.grade, fl.length));
-                    ed.WriteMessage(saved ? (addNew ? Strings.SITE_ADDED_FROM_BRIRONO : Strings.SITE_UPDATED_FROM_BRIRONO) : Strings.FAILED_TO_UPDATE_SITE + "\n", Strings.NONE_SITE_NAME);
+                    string site = fl.siteName ?? string.Empty, style = fl.featureLineStyles?.SelectedItem ?? string.Empty;
+                    bool saved = site.Length > 0 ? updater.UpdateToSite(site, style, addNew, new FeatureWeedData(fl.grade, fl.length))
+                        : updater.UpdateToFeaturelines(style, prefix, addNew, new FeatureWeedData(fl.grade, fl.length));
+                    ed.WriteMessage(saved ? (addNew ? Strings.SITE_ADDED_FROM_BRIRONO : Strings.SITE_UPDATED_FROM_BRIRONO) : Strings.FAILED_TO_UPDATE_SITE + "\n", site.Length > 0 ? site : Strings.NONE_SITE_NAME);
                 }
                 PointOptions pt = options.point;
                 if (pt != null && pt.save && points.PointCount > 0)

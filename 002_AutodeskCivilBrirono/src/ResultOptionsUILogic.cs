@@ -57,6 +57,7 @@ namespace Autodesk.Civil.Brirono
 
     public class FeatureLineOptions : BaseOptions
     {
+        public string siteName;
         public string newNamePrefix;
         public ComboBoxItems namePrefixes;
         public ComboBoxItems featureLineStyles;
@@ -223,6 +224,7 @@ namespace Autodesk.Civil.Brirono
                 ComboBoxItems flStyleOpts;
                 string[] allFlPrefixes;
                 settings.GetFeatureLineOptionsWithNamePrefix(out flSaveTo, out flOpts, out flStyleOpts, out allFlPrefixes);
+                settings.GetOptions(FeatureOptions.FeatureType.FeatureLine, out _, out ComboBoxItems sites, out _, out _);
 
                 var ro = new ResultOptions
                 {
@@ -241,6 +243,7 @@ namespace Autodesk.Civil.Brirono
                         count = FeatureLineCount,
                         save = FeatureLineCount > 0,
                         saveTo = flSaveTo,
+                        siteName = sites.SelectedItem,
                         newNamePrefix = GetDefaultName(allFlPrefixes, settings.getDefaultFeatureLineNamePrefix()),
                         namePrefixes = flOpts,
                         featureLineStyles = flStyleOpts,

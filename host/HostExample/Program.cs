@@ -26,6 +26,7 @@ namespace HostExample
         private static readonly Dictionary<string, MethodInfo> s_js = new Dictionary<string, MethodInfo>();
         private static readonly Dictionary<(Document, Type), object> s_instances = new Dictionary<(Document, Type), object>();
         private static IExtensionApplication s_app;
+        private static int s_modalLines;
 
         private static Document Doc => AcApp.DocumentManager.MdiActiveDocument;
 
@@ -90,6 +91,7 @@ namespace HostExample
                 string line = Editor.Input.ReadLine();
                 if (line == null)
                     return false;
+                s_modalLines++;
                 Out.WriteLine("Command: " + line);
                 Run(line);
                 return true;
@@ -137,6 +139,7 @@ namespace HostExample
                         return false;
                     case "NEW": AcApp.DocumentManager.Add(rest); break;
                     case "OPEN": AcApp.DocumentManager.AppContextOpenDocument(rest); break;
+                    case "WAIT": Wait(); break;
                     case "SELECT": Doc.Editor.SetImpliedSelection(a.Select(Id).ToArray()); break;
                     case "JS": Out.WriteLine(s_js[a[0]].Invoke(Target(s_js[a[0]]), new object[] { tail }) ?? "nil"); break;
                     case "MENU": Menu(Id(a[0]), tail); break;
@@ -162,6 +165,14 @@ namespace HostExample
                 Console.Error.WriteLine(inner);
             }
             return true;
+        }
+
+        /// <summary>The user waits (for a program the plug-in started): the host's message loop runs until a dialog has read lines, 60 s at most.</summary>
+        private static void Wait()
+        {
+            int lines = s_modalLines;
+            for (DateTime until = DateTime.Now.AddSeconds(60); s_modalLines == lines && DateTime.Now < until; System.Threading.Thread.Sleep(20))
+                System.Windows.Forms.Application.DoEvents();
         }
 
         /// <summary>As the host runs a command: events around it, the document locked while it runs.</summary>
