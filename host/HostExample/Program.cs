@@ -29,6 +29,7 @@ namespace HostExample
         private static readonly Dictionary<string, Type> s_toolTypes = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, Tool> s_tools = new Dictionary<string, Tool>(StringComparer.OrdinalIgnoreCase);
         private static IExtensionApplication s_app;
+        private static int s_modalLines;
 
         private static Document Doc => AcApp.DocumentManager.MdiActiveDocument;
 
@@ -95,6 +96,7 @@ namespace HostExample
                 string line = Editor.Input.ReadLine();
                 if (line == null)
                     return false;
+                s_modalLines++;
                 Out.WriteLine("Command: " + line);
                 Run(line);
                 return true;
@@ -145,6 +147,7 @@ namespace HostExample
                     case "CLOSE": AcApp.DocumentManager.CloseAndDiscard(Doc); break;
                     case "ERASE": Command(word, () => Erase(a.Select(Id).ToList(), true)); break;
                     case "UNDO": Command(word, () => Erase(s_erased, false)); break;
+                    case "WAIT": Wait(); break;
                     case "SELECT": Doc.Editor.SetImpliedSelection(a.Select(Id).ToArray()); break;
                     case "JS": Out.WriteLine(s_js[a[0]].Invoke(Target(s_js[a[0]]), new object[] { tail }) ?? "nil"); break;
                     case "MENU": Menu(Id(a[0]), tail); break;
@@ -171,6 +174,14 @@ namespace HostExample
                 Console.Error.WriteLine(inner);
             }
             return true;
+        }
+
+        /// <summary>The user waits (for a program the plug-in started): the host's message loop runs until a dialog has read lines, 60 s at most.</summary>
+        private static void Wait()
+        {
+            int lines = s_modalLines;
+            for (DateTime until = DateTime.Now.AddSeconds(60); s_modalLines == lines && DateTime.Now < until; System.Threading.Thread.Sleep(20))
+                System.Windows.Forms.Application.DoEvents();
         }
 
         /// <summary>As the host runs a command: events around it, the document locked while it runs.</summary>
