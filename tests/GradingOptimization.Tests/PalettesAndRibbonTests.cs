@@ -32,5 +32,20 @@ namespace GradingOptimization.Tests
             HostScript.RunInDrawing("AeccGFHidePalettes");
             Assert.False(OptToolPalette.Visible || ObjectBrowser.Instance().Visible || Ribbon.IsGOPalettesVisible);
         }
+    
+        [Fact]
+        public void RibbonPanelComesWithItsTabAndItsButtonRunsTheCommand()
+        {
+            HostScript.Run("AeccGFObjectBrowserOff");
+            var tabs = Autodesk.AutoCAD.Ribbon.RibbonServices.RibbonPaletteSet.RibbonControl.Tabs;
+            var analyze = tabs.First(t => t.Id == "ID_Civil3DAnalyze");
+            analyze.IsActive = true;
+            var buttons = analyze.FindPanel("ID_Addins_BrironoPanel").Source.Items.OfType<Autodesk.Windows.RibbonButton>().ToList();
+            Assert.Equal(5, buttons.Count);
+            buttons[2].CommandHandler.Execute(buttons[2]); // the Object Browser button
+            HostScript.RunInDrawing("");
+            Assert.True(ObjectBrowser.Instance().Visible);
+            tabs.First(t => t.Id == "ID_Civil3DManage").IsActive = true;
+        }
     }
 }
