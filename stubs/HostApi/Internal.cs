@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's API (Autodesk.AutoCAD.Internal, Autodesk.Internal, AcPpLib,
+// Stand-in for the CAD host's API (Autodesk.AutoCAD.Internal, AcPpLib,
 // AeccApplicationServices.ApplicationServices.Core, Autodesk.Civil.AeccUiMgd, Autodesk.Civil.Internal),
 // written from the plug-in's callers.
 using System;
@@ -11,17 +11,6 @@ namespace Autodesk.AutoCAD.Internal
     {
         Dark = 0,
         Light = 1,
-    }
-}
-
-namespace Autodesk.Internal
-{
-    /// <summary>
-    /// The plug-in imports this namespace (BrironoCommand.cs, RevealCommand.cs) but uses nothing of
-    /// it; this empty class only makes the namespace exist. stand-in helper
-    /// </summary>
-    public static partial class NamespaceAnchor
-    {
     }
 }
 

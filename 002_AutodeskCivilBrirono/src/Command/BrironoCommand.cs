@@ -4,7 +4,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Civil.Brirono.Data;
 using Autodesk.Civil.Brirono.UI;
-using Autodesk.Internal;
 using System;
 using System.Resources;
 

@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.Brirono.UI;
-using Autodesk.Internal;
 using System;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 namespace Autodesk.Civil.Brirono.Command
