@@ -180,11 +180,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             EndCommand(CommandEnded, globalCommandName);
         }
 
-        // stand-in helper
-        public void RaiseCommandCancelled(string globalCommandName)
-        {
-            EndCommand(CommandCancelled, globalCommandName);
-        }
 
         // stand-in helper
         public void RaiseCommandFailed(string globalCommandName)

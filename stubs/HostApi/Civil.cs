@@ -291,8 +291,7 @@ namespace Autodesk.Civil.DatabaseServices.Styles
 {
     public enum PointDisplayStyleType
     {
-        Symbol,
-        Label
+        Symbol
     }
 
     /// <summary>How one component of a style is drawn.</summary>
@@ -599,11 +598,6 @@ namespace Autodesk.Civil.DatabaseServices
             get { return m_siteId; }
         }
 
-        /// <summary>Every point of the line in order, PI and elevation points (stand-in helper).</summary>
-        public Point3dCollection GetPoints() // stand-in helper
-        {
-            return CivilStore.ToCollection(m_points);
-        }
 
         /// <summary>A siteless feature line from a curve of the drawing (the curve is left as is).</summary>
         public static ObjectId Create(string featureLineName, ObjectId entityId)
@@ -1162,11 +1156,6 @@ namespace Autodesk.Civil.DatabaseServices
             m_triangles = Triangulate(m_vertices);
         }
 
-        /// <summary>Number of vertices (stand-in helper).</summary>
-        public int VertexCount // stand-in helper
-        {
-            get { return m_vertices.Count; }
-        }
 
         /// <summary>Number of triangles (stand-in helper).</summary>
         public int TriangleCount // stand-in helper

@@ -15,15 +15,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         ForRead = 0,
         ForWrite = 1,
-        ForNotify = 2,
     }
 
     /// <summary>Drawing units (only the ones the code names, plus Undefined).</summary>
     public enum UnitsValue
     {
         Undefined = 0,
-        Inches = 1,
-        Feet = 2,
         Millimeters = 4,
         Centimeters = 5,
         Meters = 6,
@@ -397,10 +394,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             m_objects[ha] = b;
         }
 
-        internal void RaiseAppended(DBObject obj)
-        {
-            ObjectAppended?.Invoke(this, new ObjectEventArgs(obj));
-        }
 
         internal void RaiseUnappended(DBObject obj)
         {
@@ -510,28 +503,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsUndoing
         {
             get { return false; }
-        }
-
-        /// <summary>The object's extension dictionary (Null when none). stand-in helper, with CreateExtensionDictionary</summary>
-        public ObjectId ExtensionDictionary
-        {
-            get { return m_extensionDictionary; }
-        }
-
-        /// <summary>Creates the object's extension dictionary (owned by the object) if it has none.</summary>
-        public void CreateExtensionDictionary()
-        {
-            if (!IsPersistent)
-            {
-                throw new RtException(ErrorStatus.NotInDatabase);
-            }
-            if (!m_extensionDictionary.IsNull && !m_extensionDictionary.IsErased)
-            {
-                return;
-            }
-            AssertWriteEnabled();
-            var dict = new DBDictionary();
-            m_extensionDictionary = m_database.AddObject(dict, ObjectId);
         }
 
         /// <summary>

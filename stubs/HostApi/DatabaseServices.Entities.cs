@@ -22,7 +22,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Default = 0,
         External = 1,
         Polyline = 2,
-        Outermost = 4,
     }
 
     public enum BooleanOperationType
@@ -464,21 +463,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>Vertex accessors. stand-in helpers</summary>
-        public Point2d GetPoint2dAt(int index)
-        {
-            return m_vertices[index].Point;
-        }
-
         public Point3d GetPoint3dAt(int index)
         {
             Point2d p = m_vertices[index].Point;
             return new Point3d(p.X, p.Y, m_elevation);
         }
 
-        public double GetBulgeAt(int index)
-        {
-            return m_vertices[index].Bulge;
-        }
 
         public void SetPointAt(int index, Point2d point)
         {
@@ -958,16 +948,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return m_loops[index];
         }
 
-        /// <summary>Adds a boundary loop. stand-in helper</summary>
-        public void AppendLoop(HatchLoop loop)
-        {
-            if (loop == null)
-            {
-                throw new RtException(ErrorStatus.NullPtr);
-            }
-            AssertWriteEnabled();
-            m_loops.Add(loop);
-        }
 
         public override Extents3d GeometricExtents
         {
@@ -1058,11 +1038,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return region;
         }
 
-        /// <summary>Area inside the loops. stand-in helper</summary>
-        public double Area
-        {
-            get { return m_loops.Sum(l => RegionMath.SignedArea(l)); }
-        }
 
         /// <summary>Unites the other region into this one; the other is left empty.</summary>
         public void BooleanOperation(BooleanOperationType operation, Region otherRegion)

@@ -44,7 +44,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public enum ReturnValue
         {
             Ok = 0,
-            Failure = 1,
             GripHotToWarm = 2,
             GetNewGripPoints = 3,
         }

@@ -193,10 +193,6 @@ namespace Autodesk.AutoCAD.Geometry
             return m.Apply(this);
         }
 
-        public Point2d Convert2d()
-        {
-            return new Point2d(x, y);
-        }
 
         public double[] ToArray()
         {
@@ -264,7 +260,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
 
-        public static Vector3d YAxis => new Vector3d(0, 1, 0);
 
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
 
@@ -338,10 +333,6 @@ namespace Autodesk.AutoCAD.Geometry
             return m.Apply(this);
         }
 
-        public Vector3d RotateBy(double angle, Vector3d axis)
-        {
-            return TransformBy(Matrix3d.Rotation(angle, axis, Point3d.Origin));
-        }
 
         public bool IsParallelTo(Vector3d v)
         {
@@ -450,11 +441,6 @@ namespace Autodesk.AutoCAD.Geometry
             return this * right;
         }
 
-        /// <summary>left * this: this acts first.</summary>
-        public Matrix3d PreMultiplyBy(Matrix3d left)
-        {
-            return left * this;
-        }
 
         public static Matrix3d operator *(Matrix3d a, Matrix3d b)
         {
@@ -472,69 +458,6 @@ namespace Autodesk.AutoCAD.Geometry
                 }
             }
             return new Matrix3d(r);
-        }
-
-        public Matrix3d Inverse()
-        {
-            // Gauss-Jordan elimination with partial pivoting.
-            double[,] a = new double[4, 8];
-            for (int i = 0; i < 4; i++)
-            {
-                for (int j = 0; j < 4; j++)
-                {
-                    a[i, j] = this[i, j];
-                }
-                a[i, 4 + i] = 1;
-            }
-            for (int col = 0; col < 4; col++)
-            {
-                int pivot = col;
-                for (int r = col + 1; r < 4; r++)
-                {
-                    if (Math.Abs(a[r, col]) > Math.Abs(a[pivot, col]))
-                    {
-                        pivot = r;
-                    }
-                }
-                if (Math.Abs(a[pivot, col]) < 1e-300)
-                {
-                    throw new InvalidOperationException("Matrix is singular.");
-                }
-                if (pivot != col)
-                {
-                    for (int j = 0; j < 8; j++)
-                    {
-                        double tmp = a[col, j];
-                        a[col, j] = a[pivot, j];
-                        a[pivot, j] = tmp;
-                    }
-                }
-                double p = a[col, col];
-                for (int j = 0; j < 8; j++)
-                {
-                    a[col, j] /= p;
-                }
-                for (int r = 0; r < 4; r++)
-                {
-                    if (r != col && a[r, col] != 0)
-                    {
-                        double f = a[r, col];
-                        for (int j = 0; j < 8; j++)
-                        {
-                            a[r, j] -= f * a[col, j];
-                        }
-                    }
-                }
-            }
-            double[] result = new double[16];
-            for (int i = 0; i < 4; i++)
-            {
-                for (int j = 0; j < 4; j++)
-                {
-                    result[i * 4 + j] = a[i, 4 + j];
-                }
-            }
-            return new Matrix3d(result);
         }
 
         internal Point3d Apply(Point3d p)

@@ -10,9 +10,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 {
     public enum ArcType
     {
-        ArcSimple = 0,
-        ArcSector = 1,
-        ArcChord = 2
+        ArcSimple = 0
     }
 
     public enum FillType

@@ -115,11 +115,10 @@ namespace Autodesk.Civil.Internal
 {
     /// <summary>
     /// A usage-analytics event: a name with attributes, recorded when reached. The stand-in sends
-    /// nothing; it keeps the reached waypoints in Reached.
+    /// nothing.
     /// </summary>
     public partial class AdpWaypoint
     {
-        private static readonly List<AdpWaypoint> reachedWaypoints = new List<AdpWaypoint>();
 
         public AdpWaypoint(string name)
         {
@@ -133,26 +132,6 @@ namespace Autodesk.Civil.Internal
         /// <summary>The attributes by name, the last value given wins. stand-in helper</summary>
         public Dictionary<string, object> Attributes { get; }
 
-        /// <summary>The waypoints reached so far, oldest first (a copy). stand-in helper</summary>
-        public static List<AdpWaypoint> Reached
-        {
-            get
-            {
-                lock (reachedWaypoints)
-                {
-                    return new List<AdpWaypoint>(reachedWaypoints);
-                }
-            }
-        }
-
-        /// <summary>Forgets the reached waypoints. stand-in helper</summary>
-        public static void ClearReached()
-        {
-            lock (reachedWaypoints)
-            {
-                reachedWaypoints.Clear();
-            }
-        }
 
         public void addAttribute(string name, string value, bool flag)
         {
@@ -171,10 +150,6 @@ namespace Autodesk.Civil.Internal
 
         public void reached()
         {
-            lock (reachedWaypoints)
-            {
-                reachedWaypoints.Add(this);
-            }
         }
     }
 }

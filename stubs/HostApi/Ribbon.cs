@@ -139,20 +139,6 @@ namespace Autodesk.AutoCAD.Ribbon
         public event EventHandler WorkspaceUnloading;
 
         public RibbonControl RibbonControl { get; }
-
-        /// <summary>The host has loaded a workspace into the ribbon. stand-in helper</summary>
-        public void LoadWorkspace()
-        {
-            RibbonControl.IsLoaded = true;
-            WorkspaceLoaded?.Invoke(this, EventArgs.Empty);
-        }
-
-        /// <summary>The host unloads the ribbon's workspace. stand-in helper</summary>
-        public void UnloadWorkspace()
-        {
-            WorkspaceUnloading?.Invoke(this, EventArgs.Empty);
-            RibbonControl.IsLoaded = false;
-        }
     }
 
     public static partial class RibbonServices
@@ -170,16 +156,6 @@ namespace Autodesk.AutoCAD.Ribbon
             get { return current; }
         }
 
-        /// <summary>
-        /// The host creates a new, empty ribbon palette set (not loaded), makes it the current one
-        /// and raises RibbonPaletteSetCreated. stand-in helper
-        /// </summary>
-        public static RibbonPaletteSet CreateRibbonPaletteSet()
-        {
-            current = new RibbonPaletteSet();
-            RibbonPaletteSetCreated?.Invoke(current, EventArgs.Empty);
-            return current;
-        }
 
         private static RibbonPaletteSet CreateHostRibbon()
         {

@@ -256,11 +256,7 @@ namespace Autodesk.AutoCAD.Runtime
     public enum CommandFlags
     {
         Modal = 0,
-        Transparent = 1,
-        UsePickSet = 2,
         Redraw = 4,
-        NoHistory = 8,
-        Session = 16,
     }
 
     /// <summary>Marks a command; the host runs the method when the global name is entered.</summary>
@@ -471,14 +467,6 @@ namespace Autodesk.AutoCAD.Runtime
             }
         }
 
-        /// <summary>Removes a value if present. stand-in helper</summary>
-        public void DeleteValue(string name)
-        {
-            lock (Data.m_values)
-            {
-                Data.m_values.Remove(name ?? "");
-            }
-        }
 
         public void Dispose()
         {

@@ -272,10 +272,6 @@ public static unsafe class Module1
         return SetSection(handle, "settings", null, settingsJson);
     }
 
-    public static string getModelSettingsNative(long handle)
-    {
-        return Find(handle)?.data["settings"]?.ToString(Formatting.None);
-    }
 
     /// <summary>
     /// Replaces the grading elements of one type (a JSON array, outputs included).
