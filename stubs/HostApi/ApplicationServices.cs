@@ -180,7 +180,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             EndCommand(CommandEnded, globalCommandName);
         }
 
-
         // stand-in helper
         public void RaiseCommandFailed(string globalCommandName)
         {

@@ -598,7 +598,6 @@ namespace Autodesk.Civil.DatabaseServices
             get { return m_siteId; }
         }
 
-
         /// <summary>A siteless feature line from a curve of the drawing (the curve is left as is).</summary>
         public static ObjectId Create(string featureLineName, ObjectId entityId)
         {
@@ -1155,7 +1154,6 @@ namespace Autodesk.Civil.DatabaseServices
             }
             m_triangles = Triangulate(m_vertices);
         }
-
 
         /// <summary>Number of triangles (stand-in helper).</summary>
         public int TriangleCount // stand-in helper

@@ -394,7 +394,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             m_objects[ha] = b;
         }
 
-
         internal void RaiseUnappended(DBObject obj)
         {
             ObjectUnappended?.Invoke(this, new ObjectEventArgs(obj));

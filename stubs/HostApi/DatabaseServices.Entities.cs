@@ -469,7 +469,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return new Point3d(p.X, p.Y, m_elevation);
         }
 
-
         public void SetPointAt(int index, Point2d point)
         {
             AssertWriteEnabled();
@@ -948,7 +947,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return m_loops[index];
         }
 
-
         public override Extents3d GeometricExtents
         {
             get { return ExtentsOf(m_loops.SelectMany(l => l.SamplePoints())); }
@@ -1037,7 +1035,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             region.m_elevation = points[0].Z;
             return region;
         }
-
 
         /// <summary>Unites the other region into this one; the other is left empty.</summary>
         public void BooleanOperation(BooleanOperationType operation, Region otherRegion)

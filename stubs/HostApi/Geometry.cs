@@ -193,7 +193,6 @@ namespace Autodesk.AutoCAD.Geometry
             return m.Apply(this);
         }
 
-
         public double[] ToArray()
         {
             return new[] { x, y, z };
@@ -259,7 +258,6 @@ namespace Autodesk.AutoCAD.Geometry
         }
 
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
-
 
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
 
@@ -332,7 +330,6 @@ namespace Autodesk.AutoCAD.Geometry
         {
             return m.Apply(this);
         }
-
 
         public bool IsParallelTo(Vector3d v)
         {
@@ -440,7 +437,6 @@ namespace Autodesk.AutoCAD.Geometry
         {
             return this * right;
         }
-
 
         public static Matrix3d operator *(Matrix3d a, Matrix3d b)
         {

@@ -119,7 +119,6 @@ namespace Autodesk.Civil.Internal
     /// </summary>
     public partial class AdpWaypoint
     {
-
         public AdpWaypoint(string name)
         {
             Name = name;
@@ -131,7 +130,6 @@ namespace Autodesk.Civil.Internal
 
         /// <summary>The attributes by name, the last value given wins. stand-in helper</summary>
         public Dictionary<string, object> Attributes { get; }
-
 
         public void addAttribute(string name, string value, bool flag)
         {

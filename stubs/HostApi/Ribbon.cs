@@ -156,7 +156,6 @@ namespace Autodesk.AutoCAD.Ribbon
             get { return current; }
         }
 
-
         private static RibbonPaletteSet CreateHostRibbon()
         {
             RibbonPaletteSet ribbon = new RibbonPaletteSet();

@@ -467,7 +467,6 @@ namespace Autodesk.AutoCAD.Runtime
             }
         }
 
-
         public void Dispose()
         {
         }

@@ -272,7 +272,6 @@ public static unsafe class Module1
         return SetSection(handle, "settings", null, settingsJson);
     }
 
-
     /// <summary>
     /// Replaces the grading elements of one type (a JSON array, outputs included).
     /// </summary>
