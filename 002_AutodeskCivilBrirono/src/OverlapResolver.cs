@@ -147,7 +147,7 @@ namespace Autodesk.Civil.Brirono
         {
             from = to = 0.0;
             double length = Length2d(p, q);
-            if (length <= tolerance || Distance(p, q, a) > tolerance || Distance(p, q, b) > tolerance)
+            if (length <= tolerance || !GradingGeometry.IsPointOnLine(p, q, a, tolerance) || !GradingGeometry.IsPointOnLine(p, q, b, tolerance))
             {
                 return false;
             }
@@ -166,11 +166,6 @@ namespace Autodesk.Civil.Brirono
         private static double Length2d(Point3d p, Point3d q)
         {
             return Math.Sqrt((q.X - p.X) * (q.X - p.X) + (q.Y - p.Y) * (q.Y - p.Y));
-        }
-
-        private static double Distance(Point3d p, Point3d q, Point3d a)
-        {
-            return Math.Abs((q.X - p.X) * (a.Y - p.Y) - (q.Y - p.Y) * (a.X - p.X)) / Length2d(p, q);
         }
 
         private static double Parameter(Point3d p, Point3d q, Point3d a)
