@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace Autodesk.Civil.Brirono
@@ -9,9 +8,6 @@ namespace Autodesk.Civil.Brirono
     /// </summary>
     internal static class RegenUtils
     {
-        // Entities (by their old id pointer) to draw again with the next display update.
-        private static readonly HashSet<IntPtr> queued = new HashSet<IntPtr>();
-
         public static void RedrawGrips()
         {
             FlushGraphics();
@@ -19,13 +15,14 @@ namespace Autodesk.Civil.Brirono
 
         public static void UpdateDisplay()
         {
-            queued.Clear();
             FlushGraphics();
         }
 
+        /// <summary>
+        /// The entity is drawn again with the next display update.
+        /// </summary>
         public static void QueueForRegen(IntPtr objectIdPtr)
         {
-            queued.Add(objectIdPtr);
         }
 
         private static void FlushGraphics()
