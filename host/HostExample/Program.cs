@@ -47,9 +47,8 @@ namespace HostExample
             AcApp.DocumentManager.Add("Drawing1.dwg");
             Load(path);
             string line;
-            while ((line = Editor.Input.ReadLine()) != null)
+            while ((line = NextLine()) != null)
             {
-                Out.WriteLine("Command: " + line);
                 if (!Run(line))
                     return 0;
             }
@@ -93,15 +92,23 @@ namespace HostExample
             // (a page's answer, played as a JS line).
             Autodesk.AutoCAD.ApplicationServices.Application.ModalMessageLoop = () =>
             {
-                string line = Editor.Input.ReadLine();
+                string line = NextLine();
                 if (line == null)
                     return false;
                 s_modalLines++;
-                Out.WriteLine("Command: " + line);
                 Run(line);
                 return true;
             };
             Run("");
+        }
+
+        /// <summary>The next line of the command line, echoed as the host shows it; null at the end of input.</summary>
+        public static string NextLine()
+        {
+            string line = Editor.Input.ReadLine();
+            if (line != null)
+                Out.WriteLine("Command: " + line);
+            return line;
         }
 
         /// <summary>Runs one command line, then what the plug-in queued with SendStringToExecute; false after QUIT.</summary>

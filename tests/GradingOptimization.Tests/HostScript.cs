@@ -39,9 +39,8 @@ namespace GradingOptimization.Tests
                 Editor.Output = output;
                 Editor.Input = new StringReader(string.Join("\n", lines) + "\n");
                 string line;
-                while ((line = Editor.Input.ReadLine()) != null)
+                while ((line = HostExample.Program.NextLine()) != null)
                 {
-                    output.WriteLine("Command: " + line);
                     HostExample.Program.Run(line);
                 }
                 return output.ToString();
