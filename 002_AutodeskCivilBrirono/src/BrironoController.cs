@@ -164,21 +164,12 @@ namespace Autodesk.Civil.Brirono
             }
             var startInfo = new ProcessStartInfo
             {
+                FileName = optimizerPath,
+                Arguments = Quote(spaceUri),
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 WorkingDirectory = Path.GetDirectoryName(optimizerPath),
             };
-            // Under Mono a .NET program is started through the runtime running the host.
-            if (Type.GetType("Mono.Runtime") != null)
-            {
-                startInfo.FileName = Process.GetCurrentProcess().MainModule.FileName;
-                startInfo.Arguments = Quote(optimizerPath) + " " + Quote(spaceUri);
-            }
-            else
-            {
-                startInfo.FileName = optimizerPath;
-                startInfo.Arguments = Quote(spaceUri);
-            }
             lock (sync)
             {
                 if (exitRequested)
@@ -334,19 +325,45 @@ namespace Autodesk.Civil.Brirono
         }
 
         /// <summary>
-        /// Puts the surface's points, triangles, neighbours and flags into the task; false when it
-        /// has no triangles.
+        /// Puts the surface's points, its triangles with their visibility, and for each triangle's
+        /// edge k (vertex k to vertex k+1) the triangle across it (-1 on the boundary) and its lock
+        /// flag into the task; false when it has no triangles.
         /// </summary>
         private static bool FillSurface(OpenModelTask task, TinSurface surface)
         {
-            if (surface == null || surface.TriangleCount == 0)
+            TinSurfaceTriangle[] triangles = surface == null ? new TinSurfaceTriangle[0] : surface.GetTriangles(true).Cast<TinSurfaceTriangle>().ToArray();
+            if (triangles.Length == 0)
                 return false;
+            var triangleIndices = new Dictionary<TinSurfaceTriangle, int>();
+            for (int t = 0; t < triangles.Length; t++)
+                triangleIndices[triangles[t]] = t;
+            var vertexIndices = new Dictionary<TinSurfaceVertex, int>();
+            var points = new List<double>();
             task.surfaceName = surface.Name;
-            task.points = surface.GetVertexPoints().SelectMany(p => new[] { p.X, p.Y, p.Z }).ToArray();
-            task.indices = surface.GetTriangleVertexIndices();
-            task.nbrs = surface.GetTriangleNeighbors();
-            task.visibilities = Enumerable.Repeat(true, surface.TriangleCount).ToArray();
-            task.edgeLockFlags = new bool[task.indices.Length];
+            task.indices = new int[triangles.Length * 3];
+            task.nbrs = new int[triangles.Length * 3];
+            task.visibilities = new bool[triangles.Length];
+            task.edgeLockFlags = new bool[triangles.Length * 3];
+            for (int t = 0; t < triangles.Length; t++)
+            {
+                TinSurfaceTriangle triangle = triangles[t];
+                TinSurfaceVertex[] vertices = { triangle.Vertex1, triangle.Vertex2, triangle.Vertex3 };
+                TinSurfaceEdge[] edges = { triangle.Edge1, triangle.Edge2, triangle.Edge3 };
+                task.visibilities[t] = triangle.IsVisible;
+                for (int k = 0; k < 3; k++)
+                {
+                    if (!vertexIndices.TryGetValue(vertices[k], out int vertex))
+                    {
+                        vertexIndices[vertices[k]] = vertex = vertexIndices.Count;
+                        points.AddRange(new[] { vertices[k].Location.X, vertices[k].Location.Y, vertices[k].Location.Z });
+                    }
+                    task.indices[t * 3 + k] = vertex;
+                    TinSurfaceTriangle across = triangle.Equals(edges[k].Triangle1) ? edges[k].Triangle2 : edges[k].Triangle1;
+                    task.nbrs[t * 3 + k] = across != null && triangleIndices.TryGetValue(across, out int neighbour) ? neighbour : -1;
+                    task.edgeLockFlags[t * 3 + k] = edges[k].IsLocked;
+                }
+            }
+            task.points = points.ToArray();
             return true;
         }
 

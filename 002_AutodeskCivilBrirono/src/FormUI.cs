@@ -10,14 +10,16 @@ using System.Windows.Forms;
 namespace Autodesk.Civil.Brirono
 {
     /// <summary>
-    /// A modal dialog of the host showing the view's page. ShowUi returns when the page's channels
-    /// end the dialog (EndDialog or HideUi); DialogResult then tells how.
+    /// A modal dialog of the host showing the view's page in a window. ShowUi returns when the
+    /// page's channels end the dialog (EndDialog or HideUi); DialogResult then tells how.
     /// </summary>
     public class FormUI : CommonUI
     {
         #region Declarations
 
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+
+        private Form form;
 
         #endregion Declarations
 
@@ -38,7 +40,7 @@ namespace Autodesk.Civil.Brirono
 
         public IntPtr Owner { get; set; }
 
-        public IntPtr WindowHandle => GetBrowserWindowHandle();
+        public IntPtr WindowHandle => form != null ? form.Handle : IntPtr.Zero;
 
         public DialogResult DialogResult { get; private set; } = DialogResult.None;
 
@@ -54,26 +56,40 @@ namespace Autodesk.Civil.Brirono
             }
             DialogResult = DialogResult.None;
             PreShowUi();
-            Visible = true;
-            Logger.Debug("Showing dialog {0} ({1})", ViewName, Title);
-            Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(Owner, () => !Visible);
-            // The host closed the dialog itself.
-            HideUi();
+            using (form = new Form
+            {
+                Text = Title,
+                ClientSize = size,
+                FormBorderStyle = BorderLess ? FormBorderStyle.None : Resizable ? FormBorderStyle.Sizable : FormBorderStyle.FixedDialog,
+                MinimizeBox = false,
+                MaximizeBox = false,
+                ShowInTaskbar = false,
+                StartPosition = FormStartPosition.CenterParent,
+            })
+            {
+                form.Controls.Add(new WebBrowser { Dock = DockStyle.Fill, Url = PageUri() });
+                Visible = true;
+                Logger.Debug("Showing dialog {0} ({1})", ViewName, Title);
+                DialogResult = Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(Control.FromHandle(Owner), form, false);
+                Visible = false;
+            }
+            form = null;
         }
 
+        /// <summary>
+        /// Closes the dialog; without a result it ends as cancelled.
+        /// </summary>
         public override void HideUi()
         {
-            if (Visible && DialogResult == DialogResult.None)
-            {
-                DialogResult = DialogResult.Cancel;
-            }
-            Visible = false;
+            form?.Close();
         }
 
         public void EndDialog(DialogResult result)
         {
-            DialogResult = result;
-            HideUi();
+            if (form != null)
+            {
+                form.DialogResult = result;
+            }
         }
 
         #endregion Public Methods

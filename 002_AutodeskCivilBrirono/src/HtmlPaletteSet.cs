@@ -1,70 +1,51 @@
 #region Namespaces Directives
 
-using NLog;
+using Autodesk.AutoCAD.Windows;
 using System;
 using System.Drawing;
+using AcDockSides = Autodesk.AutoCAD.Windows.DockSides;
 
 #endregion Namespaces Directives
 
 namespace Autodesk.Civil.Brirono
 {
     /// <summary>
-    /// The sides of the host's window a palette set may dock to.
+    /// The sides of the host's window a palette set may dock to, as the host numbers them.
     /// </summary>
     [Flags]
     public enum DockSides
     {
-        None = 0,
-        Left = 1,
-        Right = 2
+        None = (int)AcDockSides.None,
+        Left = (int)AcDockSides.Left,
+        Right = (int)AcDockSides.Right
     }
 
     /// <summary>
-    /// A palette set of the host showing an HTML page. It keeps what the host shows: visibility,
-    /// size and the side it is docked to.
+    /// A palette set of the host with the view's page as its HTML palette. Showing, hiding, size
+    /// and docking are the host's.
     /// </summary>
-    public class HtmlPaletteSet : IDisposable
+    public class HtmlPaletteSet : PaletteSet
     {
-        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+        private readonly Palette palette;
 
-        private bool visible = false;
-
-        public HtmlPaletteSet(string name, Uri page, int width, int height)
+        public HtmlPaletteSet(string name, Uri page, int width, int height) : base(name)
         {
-            Name = name;
-            Page = page;
-            Size = new Size(width, height);
+            palette = Add(name, page);
+            SetSize(width, height);
+            StateChanged += OnStateChanged;
         }
-
-        public string Name { get; }
-
-        public Uri Page { get; }
-
-        public Size Size { get; private set; }
 
         public bool Editable { get; set; } = true;
 
-        public DockSides DockEnabled { get; set; } = DockSides.Left | DockSides.Right;
-
-        /// <summary>
-        /// The side the palette set is docked to, None when it floats.
-        /// </summary>
-        public DockSides DockSide { get; private set; } = DockSides.None;
-
-        public bool Visible
+        public new DockSides DockEnabled
         {
             get
             {
-                return visible;
+                return (DockSides)base.DockEnabled;
             }
             set
             {
-                if (visible != value)
-                {
-                    visible = value;
-                    Logger.Debug("Palette {0} ({1}) {2}", Name, Page, value ? "shown" : "hidden");
-                    VisibilityChanged?.Invoke(this, EventArgs.Empty);
-                }
+                base.DockEnabled = (AcDockSides)value;
             }
         }
 
@@ -76,24 +57,24 @@ namespace Autodesk.Civil.Brirono
         }
 
         /// <summary>
-        /// Docks to one side it may dock to; None lets it float.
+        /// Docks to a side; None lets it float.
         /// </summary>
-        public void Dock(DockSides side)
+        public new void Dock(DockSides side)
         {
-            if (side == DockSides.None || (DockEnabled & side) == side)
-            {
-                DockSide = side;
-            }
+            base.Dock = (AcDockSides)side;
         }
 
         public IntPtr GetBrowserWindow()
         {
-            return IntPtr.Zero;
+            return palette.PaletteSet.Handle;
         }
 
-        public void Dispose()
+        private void OnStateChanged(object sender, PaletteSetStateEventArgs e)
         {
-            Visible = false;
+            if (e.NewState == StateEventIndex.Show || e.NewState == StateEventIndex.Hide)
+            {
+                VisibilityChanged?.Invoke(this, EventArgs.Empty);
+            }
         }
     }
 }

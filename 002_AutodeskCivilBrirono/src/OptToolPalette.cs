@@ -1,13 +1,26 @@
 using System;
+using Autodesk.AutoCAD.ApplicationServices;
 
 namespace Autodesk.Civil.Brirono
 {
     /// <summary>
-    /// The host's tool palette holding the grading tools (the *Tool classes).
+    /// The host's tool palettes holding the grading tools (the *Tool classes): shown and hidden with
+    /// the host's commands, visible as the host's TPSTATE tells.
     /// </summary>
     public static class OptToolPalette
     {
-        private static bool visible = false;
+        private const string TPSTATE = "TPSTATE";
+
+        static OptToolPalette()
+        {
+            Application.SystemVariableChanged += (sender, e) =>
+            {
+                if (string.Equals(e.Name, TPSTATE, StringComparison.OrdinalIgnoreCase))
+                {
+                    VisibilityChanged?.Invoke(null, EventArgs.Empty);
+                }
+            };
+        }
 
         public static event EventHandler VisibilityChanged;
 
@@ -15,26 +28,23 @@ namespace Autodesk.Civil.Brirono
         {
             get
             {
-                return visible;
-            }
-            private set
-            {
-                if (visible != value)
-                {
-                    visible = value;
-                    VisibilityChanged?.Invoke(null, EventArgs.Empty);
-                }
+                return Convert.ToInt32(Application.GetSystemVariable(TPSTATE)) == 1;
             }
         }
 
         public static void Show()
         {
-            Visible = true;
+            Execute("_.TOOLPALETTES ");
         }
 
         public static void Hide()
         {
-            Visible = false;
+            Execute("_.TOOLPALETTESCLOSE ");
+        }
+
+        private static void Execute(string command)
+        {
+            Application.DocumentManager.MdiActiveDocument?.SendStringToExecute(command, true, false, false);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using Autodesk.AutoCAD.DatabaseServices;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace Autodesk.Civil.Brirono
@@ -19,10 +20,17 @@ namespace Autodesk.Civil.Brirono
         }
 
         /// <summary>
-        /// The entity is drawn again with the next display update.
+        /// The entity behind the id is drawn again with the next display update.
         /// </summary>
         public static void QueueForRegen(IntPtr objectIdPtr)
         {
+            ObjectId id = new ObjectId(objectIdPtr);
+            using (Transaction t = id.Database.TransactionManager.StartOpenCloseTransaction())
+            {
+                ((Entity)t.GetObject(id, OpenMode.ForWrite)).RecordGraphicsModified(true);
+                t.Commit();
+            }
+            FlushGraphics();
         }
 
         private static void FlushGraphics()

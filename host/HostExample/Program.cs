@@ -155,6 +155,7 @@ namespace HostExample
                     case "ERASE": Command(word, () => Erase(a.Select(Id).ToList(), true)); break;
                     case "UNDO": Command(word, () => Erase(s_erased, false)); break;
                     case "WAIT": Wait(); break;
+                    case "TOOLPALETTES": case "TOOLPALETTESCLOSE": Command(word, () => AcApp.SetSystemVariable("TPSTATE", (short)(word == "TOOLPALETTES" ? 1 : 0))); break;
                     case "SELECT": Doc.Editor.SetImpliedSelection(a.Select(Id).ToArray()); break;
                     case "JS": Out.WriteLine(s_js[a[0]].Invoke(Target(s_js[a[0]]), new object[] { tail }) ?? "nil"); break;
                     case "MENU": Menu(Id(a[0]), tail); break;

@@ -339,6 +339,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
                 { "GRIPSIZE", (short)5 },
                 { "WSCURRENT", "Drafting" },
                 { "LIGHTGLYPHDISPLAY", (short)1 },
+                { "TPSTATE", (short)0 },
             };
 
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();

@@ -1155,55 +1155,38 @@ namespace Autodesk.Civil.DatabaseServices
             m_triangles = Triangulate(m_vertices);
         }
 
-        /// <summary>Number of triangles (stand-in helper).</summary>
-        public int TriangleCount // stand-in helper
+        /// <summary>The surface's triangles; the stand-in hides none, so all are visible.</summary>
+        public TinSurfaceTriangleCollection GetTriangles(bool includeInvisibleTriangles)
         {
-            get { return m_triangles.Count / 3; }
+            return new TinSurfaceTriangleCollection(Enumerable.Range(0, m_triangles.Count / 3).Select(t => new TinSurfaceTriangle(this, t)).ToList());
         }
 
-        /// <summary>The vertices, in the order the triangle indices refer to (stand-in helper).</summary>
-        public Point3d[] GetVertexPoints() // stand-in helper
+        /// <summary>The vertex index at corner k of triangle t.</summary>
+        internal int Corner(int t, int k)
         {
-            return m_vertices.ToArray();
+            return m_triangles[t * 3 + k % 3];
         }
 
-        /// <summary>Three vertex indices per triangle, counter-clockwise in plan (stand-in helper).</summary>
-        public int[] GetTriangleVertexIndices() // stand-in helper
+        internal Point3d VertexAt(int index)
         {
-            return m_triangles.ToArray();
+            return m_vertices[index];
         }
 
-        /// <summary>Three per triangle: the triangle across edge k (vertex k to vertex k+1), -1 on
-        /// the boundary (stand-in helper).</summary>
-        public int[] GetTriangleNeighbors() // stand-in helper
+        /// <summary>The triangle across edge k of triangle t (corner k to corner k+1), -1 on the boundary.</summary>
+        internal int Across(int t, int k)
         {
-            int count = m_triangles.Count / 3;
-            var result = new int[count * 3];
-            var edges = new Dictionary<long, int>();
-            for (int t = 0; t < count; t++)
+            int a = Corner(t, k), b = Corner(t, k + 1);
+            for (int other = 0; other < m_triangles.Count / 3; other++)
             {
-                for (int k = 0; k < 3; k++)
+                for (int j = 0; j < 3; j++)
                 {
-                    result[t * 3 + k] = -1;
-                    int a = m_triangles[t * 3 + k];
-                    int b = m_triangles[t * 3 + (k + 1) % 3];
-                    edges[EdgeKey(a, b)] = t;
-                }
-            }
-            for (int t = 0; t < count; t++)
-            {
-                for (int k = 0; k < 3; k++)
-                {
-                    int a = m_triangles[t * 3 + k];
-                    int b = m_triangles[t * 3 + (k + 1) % 3];
-                    int other;
-                    if (edges.TryGetValue(EdgeKey(b, a), out other))
+                    if (Corner(other, j) == b && Corner(other, j + 1) == a)
                     {
-                        result[t * 3 + k] = other;
+                        return other;
                     }
                 }
             }
-            return result;
+            return -1;
         }
 
         /// <summary>The surface's elevation at the plan position, interpolated on its triangle.</summary>
@@ -1389,6 +1372,136 @@ namespace Autodesk.Civil.DatabaseServices
             double bd = bdx * bdx + bdy * bdy;
             double cd = cdx * cdx + cdy * cdy;
             return adx * (bdy * cd - bd * cdy) - ady * (bdx * cd - bd * cdx) + ad * (bdx * cdy - bdy * cdx);
+        }
+    }
+
+    /// <summary>A vertex, triangle or edge of a TIN surface, known by its surface and its number there.</summary>
+    public abstract partial class TinSurfaceObject
+    {
+        internal readonly TinSurface m_surface;
+        internal readonly int m_index;
+
+        internal TinSurfaceObject(TinSurface surface, int index)
+        {
+            m_surface = surface;
+            m_index = index;
+        }
+
+        public override bool Equals(object obj)
+        {
+            var other = obj as TinSurfaceObject;
+            return other != null && other.GetType() == GetType() && other.m_surface == m_surface && other.m_index == m_index;
+        }
+
+        public override int GetHashCode()
+        {
+            return m_index;
+        }
+    }
+
+    public sealed partial class TinSurfaceVertex : TinSurfaceObject
+    {
+        internal TinSurfaceVertex(TinSurface surface, int index)
+            : base(surface, index)
+        {
+        }
+
+        public Point3d Location
+        {
+            get { return m_surface.VertexAt(m_index); }
+        }
+    }
+
+    /// <summary>A triangle; its edge k joins its vertex k to vertex k+1 (Edge3: Vertex3 to Vertex1).</summary>
+    public sealed partial class TinSurfaceTriangle : TinSurfaceObject
+    {
+        internal TinSurfaceTriangle(TinSurface surface, int index)
+            : base(surface, index)
+        {
+        }
+
+        public TinSurfaceVertex Vertex1
+        {
+            get { return new TinSurfaceVertex(m_surface, m_surface.Corner(m_index, 0)); }
+        }
+
+        public TinSurfaceVertex Vertex2
+        {
+            get { return new TinSurfaceVertex(m_surface, m_surface.Corner(m_index, 1)); }
+        }
+
+        public TinSurfaceVertex Vertex3
+        {
+            get { return new TinSurfaceVertex(m_surface, m_surface.Corner(m_index, 2)); }
+        }
+
+        public TinSurfaceEdge Edge1
+        {
+            get { return new TinSurfaceEdge(m_surface, m_index * 3); }
+        }
+
+        public TinSurfaceEdge Edge2
+        {
+            get { return new TinSurfaceEdge(m_surface, m_index * 3 + 1); }
+        }
+
+        public TinSurfaceEdge Edge3
+        {
+            get { return new TinSurfaceEdge(m_surface, m_index * 3 + 2); }
+        }
+
+        public bool IsVisible
+        {
+            get { return true; }
+        }
+    }
+
+    /// <summary>An edge, reached from the triangle it is Triangle1 of; the stand-in locks none.</summary>
+    public sealed partial class TinSurfaceEdge : TinSurfaceObject
+    {
+        internal TinSurfaceEdge(TinSurface surface, int index)
+            : base(surface, index)
+        {
+        }
+
+        public TinSurfaceTriangle Triangle1
+        {
+            get { return new TinSurfaceTriangle(m_surface, m_index / 3); }
+        }
+
+        /// <summary>The triangle on the other side, null on the boundary.</summary>
+        public TinSurfaceTriangle Triangle2
+        {
+            get
+            {
+                int other = m_surface.Across(m_index / 3, m_index % 3);
+                return other < 0 ? null : new TinSurfaceTriangle(m_surface, other);
+            }
+        }
+
+        public bool IsLocked
+        {
+            get { return false; }
+        }
+    }
+
+    public sealed partial class TinSurfaceTriangleCollection : IEnumerable<TinSurfaceTriangle>
+    {
+        private readonly List<TinSurfaceTriangle> m_triangles;
+
+        internal TinSurfaceTriangleCollection(List<TinSurfaceTriangle> triangles)
+        {
+            m_triangles = triangles;
+        }
+
+        public IEnumerator<TinSurfaceTriangle> GetEnumerator()
+        {
+            return m_triangles.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
     }
 }

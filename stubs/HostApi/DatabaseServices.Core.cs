@@ -78,6 +78,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>Identifies one object of one database: (database, handle).</summary>
     public partial struct ObjectId : IEquatable<ObjectId>
     {
+        private static readonly List<ObjectId> s_oldIds = new List<ObjectId>();
+
         private readonly Database m_database;
         private readonly long m_handle;
 
@@ -150,10 +152,31 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        /// <summary>A number standing for the id in native calls: its handle.</summary>
+        /// <summary>The id of a number that OldIdPtr gave.</summary>
+        public ObjectId(IntPtr oldId)
+        {
+            lock (s_oldIds)
+            {
+                this = s_oldIds[(int)oldId - 1];
+            }
+        }
+
+        /// <summary>A number standing for the id in native calls, one per id in the session.</summary>
         public IntPtr OldIdPtr
         {
-            get { return new IntPtr(m_handle); }
+            get
+            {
+                lock (s_oldIds)
+                {
+                    int index = s_oldIds.IndexOf(this);
+                    if (index < 0)
+                    {
+                        s_oldIds.Add(this);
+                        index = s_oldIds.Count - 1;
+                    }
+                    return new IntPtr(index + 1);
+                }
+            }
         }
 
         internal DBObject Target

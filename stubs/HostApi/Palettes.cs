@@ -2,6 +2,7 @@
 // items), written from the plug-in's callers.
 using System;
 using System.Collections.ObjectModel;
+using System.Windows.Forms;
 using System.Windows.Input;
 
 namespace Autodesk.AutoCAD.ApplicationServices
@@ -10,19 +11,34 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         /// <summary>
         /// One turn of the host's message loop while a modal dialog is up: the host example sets it to
-        /// read and dispatch its next input line (a page's answer); it returns false when there is no
+        /// read and run its next input line (a page's answer); it returns false when there is no
         /// more input. stand-in helper
         /// </summary>
         public static Func<bool> ModalMessageLoop { get; set; }
 
         /// <summary>
-        /// Shows a modal dialog: runs the host's message loop until the dialog has closed
-        /// (isClosed returns true) or the host has no more input.
+        /// Shows the form as a modal dialog of the host and returns its result. While it is up, a
+        /// timer on it runs the host's message loop one line at a time (stopped while a line runs,
+        /// so that the line may show a dialog of its own); at the end of input the dialog is closed.
         /// </summary>
-        public static void ShowModalDialog(IntPtr owner, Func<bool> isClosed)
+        public static DialogResult ShowModalDialog(IWin32Window owner, Form formToShowModal, bool persistSizeAndPosition)
         {
-            while (!isClosed() && ModalMessageLoop != null && ModalMessageLoop())
+            using (var timer = new Timer { Interval = 1 })
             {
+                timer.Tick += (sender, e) =>
+                {
+                    timer.Stop();
+                    if (ModalMessageLoop == null || !ModalMessageLoop())
+                    {
+                        formToShowModal.Close();
+                    }
+                    else if (formToShowModal.Visible && formToShowModal.DialogResult == DialogResult.None)
+                    {
+                        timer.Start();
+                    }
+                };
+                formToShowModal.Shown += (sender, e) => timer.Start();
+                return formToShowModal.ShowDialog(owner);
             }
         }
     }

@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Drawing;
 
 namespace Autodesk.AutoCAD.Windows
 {
@@ -87,5 +88,87 @@ namespace Autodesk.AutoCAD.Windows
         }
 
         public IntPtr Handle { get; }
+    }
+
+    [Flags]
+    public enum DockSides
+    {
+        None = 0,
+        Left = 0x1000,
+        Right = 0x2000
+    }
+
+    public enum StateEventIndex
+    {
+        Hide = 0,
+        Show = 1
+    }
+
+    public delegate void PaletteSetStateEventHandler(object sender, PaletteSetStateEventArgs e);
+
+    public partial class PaletteSetStateEventArgs : EventArgs
+    {
+        public PaletteSetStateEventArgs(StateEventIndex newState)
+        {
+            NewState = newState;
+        }
+
+        public StateEventIndex NewState { get; }
+    }
+
+    /// <summary>
+    /// A palette set of the host: a window of palettes that floats or docks to a side. It keeps
+    /// what it is given; showing and hiding it raise StateChanged.
+    /// </summary>
+    public partial class PaletteSet : Window, IDisposable
+    {
+        private bool m_visible;
+
+        public PaletteSet(string name)
+        {
+        }
+
+        public bool Visible
+        {
+            get { return m_visible; }
+            set
+            {
+                if (m_visible != value)
+                {
+                    m_visible = value;
+                    StateChanged?.Invoke(this, new PaletteSetStateEventArgs(value ? StateEventIndex.Show : StateEventIndex.Hide));
+                }
+            }
+        }
+
+        public Size Size { get; set; }
+
+        public DockSides Dock { get; set; }
+
+        public DockSides DockEnabled { get; set; }
+
+        public event PaletteSetStateEventHandler StateChanged;
+
+        /// <summary>Adds a palette showing the HTML page (a page the stand-in doesn't show).</summary>
+        public Palette Add(string name, Uri htmlPage)
+        {
+            return new Palette(this);
+        }
+
+        public void Dispose()
+        {
+            Visible = false;
+        }
+    }
+
+    /// <summary>One palette (a tab) of a palette set.</summary>
+    public sealed partial class Palette
+    {
+        internal Palette(PaletteSet paletteSet)
+        {
+            PaletteSet = paletteSet;
+        }
+
+        public PaletteSet PaletteSet { get; }
     }
 }

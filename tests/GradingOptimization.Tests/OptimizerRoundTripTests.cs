@@ -76,6 +76,11 @@ namespace GradingOptimization.Tests
         public void Job17_ResultsSavedIntoASiteThenUpdated_SitelessWithPrefix_ChoicesRemembered()
         {
             string surface = Drawing();
+            var windows = new System.Collections.Generic.List<string>(); // the modal windows up while the lines run, each with its owner
+            var timer = new System.Windows.Forms.Timer { Interval = 1 };
+            timer.Tick += (s, e) => windows.AddRange(System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>()
+                .Where(f => f.Modal).Select(f => f.Text + " < " + f.Owner?.Text));
+            timer.Start();
             string output = HostScript.RunInDrawing(Optimize(surface).Concat(new[] { "WAIT",
                 Js("result_options", "getResultOptions", "null"),
                 Js("result_options", "getFeatureOverlap", "{\"siteName\":\"\"}"),
@@ -88,6 +93,9 @@ namespace GradingOptimization.Tests
             Assert.Contains("{\"retCode\":0,\"retValue\":{\"type\":\"featureline\",\"items\":[\"Standard\",\"Hidden\"],\"selectedIndex\":0}}", output);
             Assert.Contains("Site Site A added from the optimization results.", output);
             Assert.Contains("Point group Optimized Points added from the optimization results.", output);
+            timer.Dispose();
+            Assert.Contains("Save Optimization Result < ", windows);
+            Assert.Contains("Feature Line Styles < Save Optimization Result", windows);
             string[] Lines() => InDrawing((t, c) => c.GetSiteIds().Cast<ObjectId>().SelectMany(s => ((Site)t.GetObject(s, OpenMode.ForRead)).GetFeatureLineIds().Cast<ObjectId>())
                 .Select(id => ((FeatureLine)t.GetObject(id, OpenMode.ForRead)).Name).OrderBy(n => n).ToArray());
             string[] first = Lines();
