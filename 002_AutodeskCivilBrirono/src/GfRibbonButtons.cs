@@ -55,7 +55,7 @@ namespace Autodesk.Civil.Brirono
                 Strings.RIBBON_TITLE_BUTTON_HELP_CENTER, Strings.RIBBON_TOOLTIP_TITLE_HELP_CENTER,
                 Strings.RIBBON_TOOLTIP_CONTENT_HELP_CENTER, null,
                 () => RibbonButtonState.State.HelpCenterUIVisible ? "AeccGFHelpLearningOff" : "AeccGFHelpLearning"));
-            return new RibbonPanel { Id = BrironoPanelID, Source = source };
+            return new RibbonPanel { Source = source };
         }
 
         private static RibbonButton CreateButton(string id, string imageName, RibbonItemSize size, string text,

@@ -94,12 +94,12 @@ namespace Autodesk.Windows
 
         internal RibbonControl Owner { get; set; }
 
-        /// <summary>The tab's panel with this id, null if none.</summary>
+        /// <summary>The tab's panel whose source has this id, null if none.</summary>
         public RibbonPanel FindPanel(string id)
         {
             foreach (RibbonPanel panel in Panels)
             {
-                if (panel != null && panel.Id == id)
+                if (panel != null && panel.Source != null && panel.Source.Id == id)
                 {
                     return panel;
                 }
@@ -114,10 +114,7 @@ namespace Autodesk.Windows
 
     public partial class RibbonPanel
     {
-        // stand-in helper
-        public string Id { get; set; }
-
-        /// <summary>Whether the workspace shows the panel. stand-in helper</summary>
+        /// <summary>Whether the workspace shows the panel.</summary>
         public bool IsVisible { get; set; } = true;
     }
 }
