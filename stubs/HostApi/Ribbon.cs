@@ -278,7 +278,7 @@ namespace Autodesk.AutoCAD.Internal.Windows
                         continue;
                     }
                     XmlElement panelElement = document.CreateElement("Panel");
-                    panelElement.SetAttribute("PanelId", panel.Id ?? string.Empty);
+                    panelElement.SetAttribute("PanelId", panel.Source?.Id ?? string.Empty);
                     panelElement.SetAttribute("Show", XmlConvert.ToString(panel.IsVisible));
                     tabElement.AppendChild(panelElement);
                 }
