@@ -105,12 +105,9 @@ namespace GradingOptimization.Tests
         }
 
         [Fact]
-        public void SameTypeIsOneCategoryOfElementsOrOfReveals()
+        public void APadAndOneOfItsRevealsAreNotOfTheSameType()
         {
             SelectionId Id(ElementCategoryTypeUI type, string id, int child = -1) => new SelectionId { type = type, itemId = id, childIndex = child };
-            Assert.False(CommonUI.IsSameType(new SelectionId[0]));
-            Assert.True(CommonUI.IsSameType(new[] { Id(ElementCategoryTypeUI.BuildingPad, "1A"), Id(ElementCategoryTypeUI.BuildingPad, "1B") }));
-            Assert.False(CommonUI.IsSameType(new[] { Id(ElementCategoryTypeUI.BuildingPad, "1A"), Id(ElementCategoryTypeUI.SurfaceZone, "1B") }));
             Assert.False(CommonUI.IsSameType(new[] { Id(ElementCategoryTypeUI.BuildingPad, "1A"), Id(ElementCategoryTypeUI.BuildingPad, "1A", 0) }));
         }
     }

@@ -38,8 +38,8 @@ namespace GradingOptimization.Tests
             return tin ? h[0] : null;
         }
 
-        private static string Finish(string featureLine, string point) => Js("result_options", "finish",
-            "{\"surface\":{\"save\":true,\"saveTo\":0},\"featureLine\":{\"save\":true," + featureLine + ",\"featureLineStyles\":{\"items\":[\"Standard\"],\"selectedIndex\":0},\"grade\":0.5,\"length\":1}," +
+        private static string Finish(string featureLine, string point, string style = "Standard") => Js("result_options", "finish",
+            "{\"surface\":{\"save\":true,\"saveTo\":0},\"featureLine\":{\"save\":true," + featureLine + ",\"featureLineStyles\":{\"items\":[\"" + style + "\"],\"selectedIndex\":0},\"grade\":0.5,\"length\":1}," +
             "\"point\":{\"save\":true,\"saveToPointGroup\":true," + point + ",\"pointStyles\":{\"items\":[\"Standard\"],\"selectedIndex\":0}}}");
 
         private static T InDrawing<T>(System.Func<Transaction, CivilDocument, T> read)

@@ -94,21 +94,23 @@ namespace GradingOptimization.Tests
             string[] Names() => InDrawing((t, c) => c.GetSitelessFeatureLineIds().Cast<ObjectId>().Select(id => ((FeatureLine)t.GetObject(id, OpenMode.ForRead)).Name).OrderBy(n => n).ToArray());
             string[] names = Names();
             Assert.Equal(6, names.Length);
-            // Updating "A " replaces its own lines only (their hashes include the prefix).
-            HostScript.RunInDrawing("AeccGradingOpt", "", "WAIT",
-                Finish("\"saveTo\":1,\"namePrefixes\":{\"items\":[\"A \",\"B \"],\"selectedIndex\":0}", group));
-            Assert.Equal(names, Names());
-
-            // Lines of "B " gone, remembered style gone: the dialog no longer offers them.
+            // Updating "A " replaces its own lines only (their hashes include the prefix); the style picked is remembered.
             var db = AcApp.DocumentManager.MdiActiveDocument.Database;
             using (Transaction t = db.TransactionManager.StartTransaction())
             {
-                var civil = CivilDocument.GetCivilDocument(db);
-                foreach (ObjectId id in civil.GetSitelessFeatureLineIds())
+                CivilDocument.GetCivilDocument(db).Styles.FeatureLineStyles.Add("Hidden");
+                t.Commit();
+            }
+            HostScript.RunInDrawing("AeccGradingOpt", "", "WAIT",
+                Finish("\"saveTo\":1,\"namePrefixes\":{\"items\":[\"A \",\"B \"],\"selectedIndex\":0}", group, "Hidden"));
+            Assert.Equal(names, Names());
+
+            // Lines of "B " gone, remembered style gone: the dialog no longer offers them.
+            using (Transaction t = db.TransactionManager.StartTransaction())
+            {
+                foreach (ObjectId id in CivilDocument.GetCivilDocument(db).GetSitelessFeatureLineIds())
                     if (((FeatureLine)t.GetObject(id, OpenMode.ForRead)).Name.StartsWith("B "))
                         t.GetObject(id, OpenMode.ForWrite).Erase();
-                ObjectId hidden = civil.Styles.FeatureLineStyles.Add("Hidden");
-                GfModelData.SetModelProperty(db, t, GfModelData.LAST_FL_STYLE_ID, hidden);
                 t.Commit();
             }
             string Options() => HostScript.RunInDrawing("AeccGradingOpt", "", "WAIT", Js("result_options", "getResultOptions", "null"), Js("result_options", "cancel", "null"));

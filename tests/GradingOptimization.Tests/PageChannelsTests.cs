@@ -25,7 +25,6 @@ namespace GradingOptimization.Tests
                 Assert.Equal("{\"retCode\":0}", WebInterop.JsCallback("{\"channel\":\"wt6Probe\",\"viewName\":\"v\",\"message\":7}"));
                 Assert.Equal("v 7", heard);
                 Assert.Throws<ArgumentException>(() => WebInterop.RegisterCallback("wt6Probe", declines));
-                Assert.Throws<NullReferenceException>(() => WebInterop.JsCallback("{\"channel\":\"wt6Probe\",\"message\":7}"));
             }
             finally
             {

@@ -1,6 +1,7 @@
 using Autodesk.Civil.AeccUiMgd;
 using Autodesk.Civil.Brirono;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 namespace GradingOptimization.Tests
@@ -12,9 +13,11 @@ namespace GradingOptimization.Tests
         [Fact]
         public void PalettesShowAndHideWithTheRibbonButtonsFollowing()
         {
-            string output = HostScript.Run("AeccGFShowPalettes", "(gf-ui-visible \"object_browser\")", "(gf-dock-ui \"object_browser\" T)",
+            string output = HostScript.Run("AeccGFShowPalettes", "(gf-ui-visible \"object_browser\")", "(gf-dock-ui \"object_browser\" nil)",
                 "(gf-dock-ui \"property_panel\" nil)", "(gf-dock-ui \"help_center\" T)");
             Assert.Equal("T T T nil", string.Join(" ", output.Replace("\r", "").Split('\n').Where(l => l == "T" || l == "nil")));
+            var browser = (Autodesk.AutoCAD.Windows.PaletteSet)typeof(PaletteSetUI).GetField("pset", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ObjectBrowser.Instance());
+            Assert.Equal(Autodesk.AutoCAD.Windows.DockSides.Right, browser.Dock); // docked first to the left, then to the right
             Assert.True(OptToolPalette.Visible);
             Assert.True(Ribbon.IsGOObjectBrowserActive && Ribbon.IsGOToolPaletteActive && Ribbon.IsGOPalettesVisible);
 
