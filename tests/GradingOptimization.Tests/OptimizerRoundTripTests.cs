@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.Brirono;
 using Autodesk.Civil.DatabaseServices;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -60,12 +61,19 @@ namespace GradingOptimization.Tests
             Assert.Contains("Existing ground surface: EG", output);
             Assert.Contains("Launching the optimizer...", output);
             Assert.Contains("Waiting for the optimization result...", output);
-            using (Space space = Space.CreateSpace(BrironoController.GetGfSpaceUri(AcApp.DocumentManager.MdiActiveDocument)))
+            string uri = BrironoController.GetGfSpaceUri(AcApp.DocumentManager.MdiActiveDocument), ground;
+            using (Space space = Space.CreateSpace(uri))
             {
-                Assert.NotNull(space.existingGround().guid);
+                ground = space.existingGround().guid;
                 foreach (ToolType type in new[] { ToolType.BuildingPad, ToolType.Zone, ToolType.DrainLine, ToolType.LowPoint })
                     Assert.NotNull(Assert.Single(space.getGradingElements(type.GetGlobName())).outputs); // written by the optimizer
             }
+            // The 6 x 3 grid's 20 triangles went with their neighbours: the one across edge k holds that edge reversed, none on the 14 boundary edges.
+            var eg = JObject.Parse(System.IO.File.ReadAllText(new System.Uri(uri).LocalPath))["surfaces"].First(s => (string)s["guid"] == ground);
+            int[] corners = eg["indices"].ToObject<int[]>(), across = eg["nbrs"].ToObject<int[]>();
+            Assert.Equal(new[] { 60, 14 }, new[] { across.Length, across.Count(n => n < 0) });
+            for (int e = 0; e < across.Length; e++)
+                Assert.True(across[e] < 0 || corners.Skip(across[e] * 3).Take(3).Contains(corners[e]) && corners.Skip(across[e] * 3).Take(3).Contains(corners[e / 3 * 3 + (e + 1) % 3]));
             // The surface is remembered: Enter takes it.
             output = HostScript.RunInDrawing("AeccGradingOpt", "", "WAIT", Js("result_options", "cancel", "null"));
             Assert.Contains("press Enter for EG", output);
