@@ -299,12 +299,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             return Core.Application.GetSystemVariable(name);
         }
 
-        // stand-in helper
-        public static void SetSystemVariable(string name, object value)
-        {
-            Core.Application.SetSystemVariable(name, value);
-        }
-
         internal static void RaiseSystemVariableChanged(string name)
         {
             SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name));

@@ -22,11 +22,6 @@ namespace Autodesk.Civil
             : base("The point is not on the entity.")
         {
         }
-
-        public PointNotOnEntityException(string message)
-            : base(message)
-        {
-        }
     }
 
     /// <summary>Shared plumbing of the civil stand-ins: opening, appending and finding objects.</summary>
@@ -655,12 +650,6 @@ namespace Autodesk.Civil.DatabaseServices
             var line = new FeatureLine();
             line.LayerId = source.LayerId;
             return Add(db, line, name, points, closed, siteId);
-        }
-
-        /// <summary>A feature line through the points (stand-in helper: a feature line drawn by the user).</summary>
-        public static ObjectId Create(Database db, string featureLineName, Point3dCollection points, bool closed, ObjectId siteId) // stand-in helper
-        {
-            return Add(db, new FeatureLine(), featureLineName, points.Cast<Point3d>().ToList(), closed, siteId);
         }
 
         private static ObjectId Add(Database db, FeatureLine line, string name, List<Point3d> points, bool closed, ObjectId siteId)

@@ -12,8 +12,7 @@ namespace Autodesk.AutoCAD.Colors
         ByPen = 196,
         Foreground = 197,
         LayerOff = 198,
-        LayerFrozen = 199,
-        None = 200
+        LayerFrozen = 199
     }
 
     /// <summary>
@@ -134,15 +133,6 @@ namespace Autodesk.AutoCAD.Colors
             this.blue = blue;
         }
 
-        // stand-in helper
-        public byte Red => red;
-
-        // stand-in helper
-        public byte Green => green;
-
-        // stand-in helper
-        public byte Blue => blue;
-
         public override string ToString()
         {
             return string.Format("{0},{1},{2}", red, green, blue);
@@ -158,9 +148,6 @@ namespace Autodesk.AutoCAD.Colors
         {
             this.alpha = alpha;
         }
-
-        // stand-in helper
-        public byte Alpha => alpha;
 
         public override string ToString()
         {

@@ -63,16 +63,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             return m_value.GetHashCode();
         }
-
-        public static bool operator ==(Handle a, Handle b)
-        {
-            return a.m_value == b.m_value;
-        }
-
-        public static bool operator !=(Handle a, Handle b)
-        {
-            return a.m_value != b.m_value;
-        }
     }
 
     /// <summary>Identifies one object of one database: (database, handle).</summary>
@@ -842,12 +832,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             m_isOpenClose = isOpenClose;
         }
 
-        /// <summary>Whether Commit or Abort has ended it. stand-in helper</summary>
-        public bool IsEnded
-        {
-            get { return m_ended; }
-        }
-
         public virtual DBObject GetObject(ObjectId id, OpenMode mode)
         {
             return GetObject(id, mode, false);
@@ -1095,12 +1079,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
         }
 
-        /// <summary>A collection of the ids. stand-in helper</summary>
-        public ObjectIdCollection(IEnumerable<ObjectId> ids)
-        {
-            m_ids.AddRange(ids);
-        }
-
         public int Count
         {
             get { return m_ids.Count; }
@@ -1121,18 +1099,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int IndexOf(ObjectId id)
         {
             return m_ids.IndexOf(id);
-        }
-
-        /// <summary>stand-in helper</summary>
-        public bool Contains(ObjectId id)
-        {
-            return m_ids.Contains(id);
-        }
-
-        /// <summary>stand-in helper</summary>
-        public void Remove(ObjectId id)
-        {
-            m_ids.Remove(id);
         }
 
         public IEnumerator<ObjectId> GetEnumerator()

@@ -19,7 +19,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     [Flags]
     public enum HatchLoopTypes
     {
-        Default = 0,
         External = 1,
         Polyline = 2,
     }
@@ -324,10 +323,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private Point3d m_start;
         private Point3d m_end;
 
-        public Line()
-        {
-        }
-
         /// <summary>A line between the points. stand-in helper</summary>
         public Line(Point3d pointer1, Point3d pointer2)
         {
@@ -577,10 +572,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private List<Point3d> m_points = new List<Point3d>();
         private bool m_closed;
 
-        internal PolylineBase3d()
-        {
-        }
-
         internal PolylineBase3d(IEnumerable<Point3d> vertices, bool closed)
         {
             if (vertices != null)
@@ -604,12 +595,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d[] GetVertices()
         {
             return m_points.ToArray();
-        }
-
-        /// <summary>Number of vertices. stand-in helper</summary>
-        public int NumberOfVertices
-        {
-            get { return m_points.Count; }
         }
 
         /// <summary>Moves a vertex. stand-in helper</summary>
@@ -705,10 +690,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>A 3D polyline through its vertices.</summary>
     public partial class Polyline3d : PolylineBase3d
     {
-        public Polyline3d()
-        {
-        }
-
         public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed)
             : base(vertices, closed)
         {
@@ -723,10 +704,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>A 2D polyline (straight segments) through its vertices.</summary>
     public partial class Polyline2d : PolylineBase3d
     {
-        public Polyline2d()
-        {
-        }
-
         /// <summary>A polyline through the vertices. stand-in helper</summary>
         public Polyline2d(Point3dCollection vertices, bool closed)
             : base(vertices, closed)
@@ -743,16 +720,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class DBPoint : Entity
     {
         private Point3d m_position;
-
-        public DBPoint()
-        {
-        }
-
-        /// <summary>A point at the position. stand-in helper</summary>
-        public DBPoint(Point3d position)
-        {
-            m_position = position;
-        }
 
         public Point3d Position
         {
@@ -786,13 +753,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>A polyline vertex of a hatch loop.</summary>
     public partial class BulgeVertex
     {
-        /// <summary>A vertex with the bulge of the segment that starts there. stand-in helper</summary>
-        public BulgeVertex(Point2d vertex, double bulge)
-        {
-            Vertex = vertex;
-            Bulge = bulge;
-        }
-
         public Point2d Vertex { get; }
 
         public double Bulge { get; }
@@ -802,10 +762,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<BulgeVertex> m_items = new List<BulgeVertex>();
 
-        public BulgeVertexCollection()
-        {
-        }
-
         public int Count
         {
             get { return m_items.Count; }
@@ -814,12 +770,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public BulgeVertex this[int i]
         {
             get { return m_items[i]; }
-        }
-
-        public int Add(BulgeVertex value)
-        {
-            m_items.Add(value);
-            return m_items.Count - 1;
         }
 
         public IEnumerator<BulgeVertex> GetEnumerator()
@@ -837,10 +787,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<Curve2d> m_items = new List<Curve2d>();
 
-        public Curve2dCollection()
-        {
-        }
-
         public int Count
         {
             get { return m_items.Count; }
@@ -849,12 +795,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Curve2d this[int i]
         {
             get { return m_items[i]; }
-        }
-
-        public int Add(Curve2d value)
-        {
-            m_items.Add(value);
-            return m_items.Count - 1;
         }
 
         public IEnumerator<Curve2d> GetEnumerator()
@@ -871,22 +811,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>One boundary loop of a hatch: either polyline vertices or 2D curves.</summary>
     public partial class HatchLoop
     {
-        /// <summary>A polyline loop. stand-in helper</summary>
-        public HatchLoop(HatchLoopTypes loopType, BulgeVertexCollection polyline)
-        {
-            LoopType = loopType | HatchLoopTypes.Polyline;
-            Polyline = polyline ?? new BulgeVertexCollection();
-            Curves = new Curve2dCollection();
-        }
-
-        /// <summary>A loop of 2D curves. stand-in helper</summary>
-        public HatchLoop(HatchLoopTypes loopType, Curve2dCollection curves)
-        {
-            LoopType = loopType & ~HatchLoopTypes.Polyline;
-            Polyline = new BulgeVertexCollection();
-            Curves = curves ?? new Curve2dCollection();
-        }
-
         public HatchLoopTypes LoopType { get; }
 
         public bool IsPolyline

@@ -13,13 +13,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     [Flags]
     public enum GetGripPointsFlags
     {
-        None = 0,
     }
 
     [Flags]
     public enum MoveGripPointsFlags
     {
-        None = 0,
     }
 
     /// <summary>A grip shown on a selected entity; the state it is given is kept.</summary>
@@ -28,7 +26,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         [Flags]
         public enum Context
         {
-            None = 0,
             SharedGrip = 1,
             MultiHotGrip = 2,
         }
@@ -95,18 +92,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public GripDataCollection()
         {
-        }
-
-        /// <summary>Number of grips. stand-in helper</summary>
-        public int Count
-        {
-            get { return m_items.Count; }
-        }
-
-        /// <summary>The grip at the index. stand-in helper</summary>
-        public GripData this[int index]
-        {
-            get { return m_items[index]; }
         }
 
         public int Add(GripData g)

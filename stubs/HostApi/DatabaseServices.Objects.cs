@@ -220,12 +220,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return obj != null && !obj.IsErased;
         }
 
-        /// <summary>Number of live entries. stand-in helper</summary>
-        public int Count
-        {
-            get { return m_entries.Count(IsLive); }
-        }
-
         public bool Contains(string entryName)
         {
             int i = IndexOf(entryName);
@@ -504,22 +498,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private Point3d m_min;
         private Point3d m_max;
 
-        /// <summary>The box of two corners. stand-in helper (as MinPoint, MaxPoint, AddPoint)</summary>
+        /// <summary>The box of two corners. stand-in helper (as AddPoint)</summary>
         public Extents3d(Point3d min, Point3d max)
         {
             m_valid = true;
             m_min = new Point3d(Math.Min(min.X, max.X), Math.Min(min.Y, max.Y), Math.Min(min.Z, max.Z));
             m_max = new Point3d(Math.Max(min.X, max.X), Math.Max(min.Y, max.Y), Math.Max(min.Z, max.Z));
-        }
-
-        public Point3d MinPoint
-        {
-            get { return m_min; }
-        }
-
-        public Point3d MaxPoint
-        {
-            get { return m_max; }
         }
 
         /// <summary>Whether the box holds any point. stand-in helper</summary>

@@ -253,12 +253,6 @@ namespace Autodesk.AutoCAD.Geometry
             EndAngle = endAngle;
         }
 
-        /// <summary>A full circle.</summary>
-        public CircularArc3d(Point3d center, Vector3d normal, double radius)
-            : this(center, normal, DefaultReference(normal.GetNormal()), radius, 0, 2 * Math.PI)
-        {
-        }
-
         /// <summary>The arc from startPoint through pointOnArc to endPoint.</summary>
         public CircularArc3d(Point3d startPoint, Point3d pointOnArc, Point3d endPoint)
         {
@@ -728,28 +722,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public abstract Point2d EvaluatePoint(double param);
 
-        public virtual Point2d StartPoint
-        {
-            get
-            {
-                using (Interval i = GetInterval())
-                {
-                    return EvaluatePoint(i.LowerBound);
-                }
-            }
-        }
-
-        public virtual Point2d EndPoint
-        {
-            get
-            {
-                using (Interval i = GetInterval())
-                {
-                    return EvaluatePoint(i.UpperBound);
-                }
-            }
-        }
-
         /// <summary>Points from fromParameter to toParameter with chords within approxEps of the curve.</summary>
         public PointOnCurve2d[] GetSamplePoints(double fromParameter, double toParameter, double approxEps)
         {
@@ -775,88 +747,5 @@ namespace Autodesk.AutoCAD.Geometry
         public double Parameter { get; }
 
         public Point2d Point { get; }
-    }
-
-    public partial class LineSegment2d : Curve2d
-    {
-        private readonly Point2d start;
-        private readonly Point2d end;
-
-        public LineSegment2d(Point2d startPoint, Point2d endPoint)
-        {
-            start = startPoint;
-            end = endPoint;
-        }
-
-        public override Point2d StartPoint => start;
-
-        public override Point2d EndPoint => end;
-
-        public override Interval GetInterval()
-        {
-            return new Interval(0, 1, Tolerance.Global.EqualPoint);
-        }
-
-        public override Point2d EvaluatePoint(double param)
-        {
-            return start + (end - start) * param;
-        }
-
-        internal override Curve3d To3d()
-        {
-            return new LineSegment3d(new Point3d(start.X, start.Y, 0), new Point3d(end.X, end.Y, 0));
-        }
-    }
-
-    /// <summary>Arc of a circle in the plane; the parameter is the angle from the reference vector, clockwise when isClockWise.</summary>
-    public partial class CircularArc2d : Curve2d
-    {
-        public CircularArc2d(Point2d center, double radius, double startAngle, double endAngle, Vector2d referenceVector, bool isClockWise)
-        {
-            Center = center;
-            Radius = radius;
-            if (endAngle < startAngle)
-            {
-                endAngle += 2 * Math.PI * Math.Ceiling((startAngle - endAngle) / (2 * Math.PI));
-            }
-            StartAngle = startAngle;
-            EndAngle = endAngle;
-            ReferenceVector = referenceVector.Length == 0 ? new Vector2d(1, 0) : referenceVector.GetNormal();
-            IsClockWise = isClockWise;
-        }
-
-        public CircularArc2d(Point2d center, double radius)
-            : this(center, radius, 0, 2 * Math.PI, new Vector2d(1, 0), false)
-        {
-        }
-
-        public Point2d Center { get; }
-
-        public double Radius { get; }
-
-        public double StartAngle { get; }
-
-        public double EndAngle { get; }
-
-        public Vector2d ReferenceVector { get; }
-
-        public bool IsClockWise { get; }
-
-        public override Interval GetInterval()
-        {
-            return new Interval(StartAngle, EndAngle, Tolerance.Global.EqualPoint);
-        }
-
-        public override Point2d EvaluatePoint(double param)
-        {
-            Vector2d y = ReferenceVector.GetPerpendicularVector() * (IsClockWise ? -1 : 1);
-            return Center + ReferenceVector * (Radius * Math.Cos(param)) + y * (Radius * Math.Sin(param));
-        }
-
-        internal override Curve3d To3d()
-        {
-            return new CircularArc3d(new Point3d(Center.X, Center.Y, 0), IsClockWise ? -Vector3d.ZAxis : Vector3d.ZAxis,
-                new Vector3d(ReferenceVector.X, ReferenceVector.Y, 0), Radius, StartAngle, EndAngle);
-        }
     }
 }

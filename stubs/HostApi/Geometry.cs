@@ -34,8 +34,6 @@ namespace Autodesk.AutoCAD.Geometry
             this.y = y;
         }
 
-        public static Point2d Origin => new Point2d(0, 0);
-
         public double X => x;
 
         public double Y => y;
@@ -53,11 +51,6 @@ namespace Autodesk.AutoCAD.Geometry
         public static Point2d operator +(Point2d p, Vector2d v)
         {
             return new Point2d(p.x + v.X, p.y + v.Y);
-        }
-
-        public static Point2d operator -(Point2d p, Vector2d v)
-        {
-            return new Point2d(p.x - v.X, p.y - v.Y);
         }
 
         public static bool operator ==(Point2d a, Point2d b)
@@ -125,26 +118,6 @@ namespace Autodesk.AutoCAD.Geometry
             return new Vector2d(v.x * d, v.y * d);
         }
 
-        public static Vector2d operator *(double d, Vector2d v)
-        {
-            return v * d;
-        }
-
-        public static Vector2d operator +(Vector2d a, Vector2d b)
-        {
-            return new Vector2d(a.x + b.x, a.y + b.y);
-        }
-
-        public static Vector2d operator -(Vector2d a, Vector2d b)
-        {
-            return new Vector2d(a.x - b.x, a.y - b.y);
-        }
-
-        public static Vector2d operator -(Vector2d v)
-        {
-            return new Vector2d(-v.x, -v.y);
-        }
-
         public override string ToString()
         {
             return string.Format(CultureInfo.InvariantCulture, "({0},{1})", x, y);
@@ -191,11 +164,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d TransformBy(Matrix3d m)
         {
             return m.Apply(this);
-        }
-
-        public double[] ToArray()
-        {
-            return new[] { x, y, z };
         }
 
         public bool IsEqualTo(Point3d p)
@@ -519,16 +487,6 @@ namespace Autodesk.AutoCAD.Geometry
             return items.Count - 1;
         }
 
-        public void Insert(int index, Point3d p)
-        {
-            items.Insert(index, p);
-        }
-
-        public void RemoveAt(int index)
-        {
-            items.RemoveAt(index);
-        }
-
         public void Clear()
         {
             items.Clear();
@@ -559,8 +517,6 @@ namespace Autodesk.AutoCAD.Geometry
             items = new List<int>(Math.Max(0, capacity));
         }
 
-        public int Count => items.Count;
-
         public int this[int i]
         {
             get { return items[i]; }
@@ -586,13 +542,6 @@ namespace Autodesk.AutoCAD.Geometry
 
     public partial class Interval : IDisposable
     {
-        public Interval()
-        {
-            IsBounded = false;
-            LowerBound = double.NegativeInfinity;
-            UpperBound = double.PositiveInfinity;
-        }
-
         public Interval(double lowerBound, double upperBound, double tolerance)
         {
             LowerBound = Math.Min(lowerBound, upperBound);

@@ -94,12 +94,10 @@ namespace Autodesk.Windows
         public RibbonToolTip ToolTip { get; set; }
     }
 
-    /// <summary>A button: a click runs its CommandHandler with its CommandParameter.</summary>
+    /// <summary>A button: a click runs its CommandHandler.</summary>
     public partial class RibbonButton : RibbonItem
     {
         public ICommand CommandHandler { get; set; }
-
-        public object CommandParameter { get; set; }
     }
 
     public partial class RibbonToolTip

@@ -80,11 +80,6 @@ namespace Autodesk.AutoCAD.Runtime
         /// <summary>The .NET type this class stands for. stand-in helper</summary>
         public Type ManagedType { get; }
 
-        public string Name
-        {
-            get { return ManagedType.Name; }
-        }
-
         /// <summary>The class's DXF name: the drawing-format name for the plain entities, else the
         /// type name in capitals. Selection filters compare it with the objects' class.</summary>
         public string DxfName
@@ -196,26 +191,21 @@ namespace Autodesk.AutoCAD.Runtime
     /// <summary>The host's error codes carried by <see cref="Exception"/>.</summary>
     public enum ErrorStatus
     {
-        OK = 0,
-        NotImplementedYet,
         InvalidInput,
         NullObjectId,
         NullPtr,
         UnknownHandle,
         WasErased,
-        NotOpenForWrite,
         NotInDatabase,
         AlreadyInDb,
         KeyNotFound,
         DuplicateKey,
         InvalidKey,
         NoActiveTransactions,
-        NotTopTransaction,
         WrongDatabase,
         WrongObjectType,
         NotApplicable,
         InvalidIndex,
-        NotChangeable,
         DegenerateGeometry,
         NonCoplanarGeometry,
         InvalidOffset,
@@ -224,11 +214,6 @@ namespace Autodesk.AutoCAD.Runtime
     /// <summary>The host's exception, with its error status.</summary>
     public partial class Exception : System.Exception
     {
-        public Exception()
-            : this(ErrorStatus.NotApplicable)
-        {
-        }
-
         public Exception(ErrorStatus errorStatus)
             : base(errorStatus.ToString())
         {
@@ -307,13 +292,10 @@ namespace Autodesk.AutoCAD.Runtime
     /// <summary>Type codes of Lisp values in a ResultBuffer.</summary>
     public enum LispDataType
     {
-        None = 5000,
         Double = 5001,
-        Point2d = 5002,
         Int16 = 5003,
         Int32 = 5004,
         Text = 5005,
-        ObjectId = 5006,
         Point3d = 5007,
         ListBegin = 5010,
         ListEnd = 5011,
@@ -435,11 +417,6 @@ namespace Autodesk.AutoCAD.Runtime
         public RegistryKey CreateSubKey(string name)
         {
             return new RegistryKey(Find(name, true), true);
-        }
-
-        public object GetValue(string name)
-        {
-            return GetValue(name, null);
         }
 
         public object GetValue(string name, object defaultValue)
