@@ -122,7 +122,7 @@ namespace Autodesk.Civil.Brirono
                 String[] texts = { Strings.TOGGLE_ON, Strings.TOGGLE_OFF };
                 for (int i = 0; i < 2; ++i)
                 {
-                    IntPtr text = Marshal.StringToBSTR(texts[i]);
+                    IntPtr text = Marshal.StringToCoTaskMemUni(texts[i]);
                     Marshal.WriteIntPtr(values, i * sizeOfTextPtr.ToInt32(), text);
                     // Cookie 1 marks "on" and cookie 0 marks "off"; GetPredefinedValue maps any
                     // cookie above zero back to true.

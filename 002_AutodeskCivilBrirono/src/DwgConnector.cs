@@ -303,10 +303,9 @@ namespace Autodesk.Civil.Brirono
                 {
                     // A zone may have moved between the surface zones and the grading limits.
                     ElementCategoryTypeUI oppositeType = categoryType == ElementCategoryTypeUI.GradingLimit ? ElementCategoryTypeUI.SurfaceZone : ElementCategoryTypeUI.GradingLimit;
-                    // Assumes the opposite zone category exists; if it does not, Find returns null
-                    // and the next line throws.
+                    // An opposite zone category that the drawing does not have holds no element.
                     var opposite = Array.Find(categories, cat => cat.type == oppositeType);
-                    element = Array.Find(opposite.items, item => item.id == id);
+                    element = opposite == null ? null : Array.Find(opposite.items, item => item.id == id);
                     if (element != null)
                     {
                         element.CopyFrom(gradingObject);
@@ -538,11 +537,9 @@ namespace Autodesk.Civil.Brirono
                         ElementCategoryTypeUI[] types = { ElementCategoryTypeUI.SurfaceZone, ElementCategoryTypeUI.GradingLimit };
                         foreach (var typeUI in types)
                         {
-                            // First throws if either zone category is missing from the state; the
-                            // catch below then logs it and the refresh events after this point are
-                            // not raised.
-                            var cat = State.categories.First(cat => cat.type == typeUI);
-                            if (cat.items.Length > 1)
+                            // A zone category that the drawing does not have is skipped.
+                            var cat = State.categories.FirstOrDefault(cat => cat.type == typeUI);
+                            if (cat != null && cat.items.Length > 1)
                             {
                                 var list = cat.items.ToList();
                                 // Sorted by PriorityComparer with false as its argument; the panel
@@ -1285,16 +1282,23 @@ namespace Autodesk.Civil.Brirono
 
                             // Need to record in CommonUI to avoid PSUpdate event alerted again.
                             commonUIUpdating = true;
-                            obj.UpdateDrawingObject(scope.Trans);
-                            commonUIUpdating = false;
+                            try
+                            {
+                                obj.UpdateDrawingObject(scope.Trans);
+                            }
+                            finally
+                            {
+                                commonUIUpdating = false;
+                            }
 
                             scope.Commit();
                         }
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Logger.Error(e);
             }
             catch (System.Exception e)
             {

@@ -1042,7 +1042,7 @@ namespace Autodesk.Civil.Brirono
                 {
                     // Add missing entries
                     var displayName = oldDef.Definitions.IndexOf(pdef.Name);
-                    if (displayName > 0)
+                    if (displayName >= 0)
                     {
                         // Append "-1" if there's another property with same display name.
                         oldDef.Definitions[displayName].Name =
@@ -1201,14 +1201,14 @@ namespace Autodesk.Civil.Brirono
                 PropertyDataList list = property.GetCustomAttribute<PropertyDataList>();
                 ObjectId listId = ObjectId.Null;
                 // A PropertyDataList attribute only makes the property a List when that list
-                // exists in the drawing. Its default then becomes the enum name of the list type.
+                // exists in the drawing. Its default then becomes the enum name of the default value.
                 if (list != null && lists.TryGetValue(list.Type, out listId))
                 {
                     valueType = DataType.List;
                     System.Type listType = PropertyLists.GetType(list.Type);
                     if (listType != null)
                     {
-                        defaultData = Enum.GetName(listType, list.Type);
+                        defaultData = Enum.GetName(listType, defaultData);
                     }
                 }
 

@@ -60,7 +60,7 @@ namespace Autodesk.Civil.Brirono
         public static int GetUserIntValue(string varName, int defaultValue)
         {
             var value = GetRegistryValue(AutoCAD.Runtime.Registry.CurrentUser, GetApplicationKey(), varName, defaultValue);
-            // A missing application key yields null, so the default is applied here as well.
+            // A value read as null also falls back to the default.
             if (value == null)
                 return defaultValue;
             // Convert.ToInt32 also accepts values stored as strings and throws on ones that do not
@@ -75,21 +75,20 @@ namespace Autodesk.Civil.Brirono
 
         private static object GetRegistryValue(AutoCAD.Runtime.RegistryKey parentKey, String section, String varName, object defaultValue)
         {
-            // The key is opened read-only; a missing key gives null rather than the default.
+            // The key is opened read-only; a missing key gives the default.
             using (AutoCAD.Runtime.RegistryKey key = parentKey.OpenSubKey(section))
             {
                 if (key != null)
                     return key.GetValue(varName, defaultValue);
             }
 
-            return null;
+            return defaultValue;
         }
 
         private static void SetRegistryValue(AutoCAD.Runtime.RegistryKey parentKey, String section, String varName, object value)
         {
-            // The key is opened writable but never created, so writes are silently lost when the
-            // application key does not exist.
-            using (AutoCAD.Runtime.RegistryKey key = parentKey.OpenSubKey(section, true))
+            // The application key is created when it does not exist yet.
+            using (AutoCAD.Runtime.RegistryKey key = parentKey.CreateSubKey(section))
             {
                 if (key != null)
                 {

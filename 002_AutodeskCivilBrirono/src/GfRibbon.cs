@@ -36,7 +36,10 @@ namespace Autodesk.Civil.Brirono
                 using (System.IO.Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(
                     "Autodesk.Civil.Brirono.Resources." + resourceName))
                 {
-                    return ToImageSource(System.Drawing.Bitmap.FromStream(stream) as System.Drawing.Bitmap);
+                    using (System.Drawing.Bitmap bitmap = System.Drawing.Bitmap.FromStream(stream) as System.Drawing.Bitmap)
+                    {
+                        return ToImageSource(bitmap);
+                    }
                 }
             }
             catch
@@ -115,6 +118,7 @@ namespace Autodesk.Civil.Brirono
             {
                 ribbon.WorkspaceLoaded -= RibbonPaletteSet_Loaded;
                 ribbon.WorkspaceUnloading -= RibbonPaletteSet_Unloading;
+                RibbonPaletteSet_Unloading(ribbon, System.EventArgs.Empty);
             }
         }
 

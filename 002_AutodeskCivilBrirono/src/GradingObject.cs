@@ -80,8 +80,8 @@ namespace Autodesk.Civil.Brirono
         private static object ConvertType(object value, DataType dataType)
         {
             // Convert.ChangeType throws when the value cannot be converted, such as non-numeric
-            // text for a Real property.
-            return Convert.ChangeType(value, GetDataType(dataType));
+            // text for a Real property; a null value stays null.
+            return value == null ? null : Convert.ChangeType(value, GetDataType(dataType));
         }
 
         /// <summary>
@@ -437,7 +437,8 @@ namespace Autodesk.Civil.Brirono
             {
                 if (TryResetZonePriority(zoneObjects, out GradingObject[] newZoneObjects))
                 {
-                    dict[ToolType.Zone] = newZoneObjects;
+                    // Zones without a GradingLimit value are not renumbered, but stay in the list.
+                    dict[ToolType.Zone] = newZoneObjects.Concat(zoneObjects.Except(newZoneObjects)).ToArray();
                 }
             }
             return dict;

@@ -187,7 +187,7 @@ namespace Autodesk.Civil.Brirono
                 IntPtr counters = Marshal.AllocCoTaskMem(sizeOfCookiePtr.ToInt32() * types.Length);
                 for (int i = 0; i < types.Length; ++i)
                 {
-                    IntPtr text = Marshal.StringToBSTR(texts[i]);
+                    IntPtr text = Marshal.StringToCoTaskMemUni(texts[i]);
                     Marshal.WriteIntPtr(strings, i * sizeOfTextPtr.ToInt32(), text);
                     Marshal.WriteInt32(counters, i * sizeOfCookiePtr.ToInt32(), (int)types[i]);
                 }

@@ -183,7 +183,6 @@ namespace Autodesk.Civil.Brirono
 
             this._disposed = true;
             base.Dispose(disposing); //Calls Dispose method of FormUI class
-            Destroy();
         }
 
         private static string GetDefaultName(string[] allNames, string defaultNameReference)

@@ -203,7 +203,7 @@ namespace Autodesk.Civil.Brirono
         {
           // Index i in both arrays refers to the same enum value, so names and cookies stay
           // aligned.
-          var ptr = Marshal.StringToBSTR(strs[i]);
+          var ptr = Marshal.StringToCoTaskMemUni(strs[i]);
           Marshal.WriteIntPtr(vStr, i * vStrSize, ptr);
           // The cookie is the enum's integer value, which GetPredefinedValue returns unchanged.
           Marshal.WriteInt32(vCookie, i * vCkeSize, (int)vals[i]);

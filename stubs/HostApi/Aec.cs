@@ -640,9 +640,8 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
             return ids;
         }
 
-        /// <summary>Erases the object's set of that definition (if any). Unless the set is open for
-        /// write in a transaction, the erase is not part of any transaction (it stays when the
-        /// caller's transaction is not committed), as when the host opens and closes it itself.</summary>
+        /// <summary>Erases the object's set of that definition (if any), as part of the active
+        /// transaction: it is undone when that transaction is not committed.</summary>
         public static void RemovePropertySet(DBObject dbObj, ObjectId propertySetDefinitionId)
         {
             Database db = CheckObject(dbObj);
@@ -652,16 +651,7 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
             {
                 return;
             }
-            if (db.IsOpenForWrite(ps))
-            {
-                ps.Erase();
-            }
-            else
-            {
-                db.RaiseOpenedForModify(ps);
-                ps.m_erased = true;
-                db.RaiseErased(ps, true);
-            }
+            ps.Erase();
         }
 
         public static ObjectIdCollection GetAllPropertySetsUsingDefinition(ObjectId propertySetDefinitionId, bool includeStyleBasedSets)

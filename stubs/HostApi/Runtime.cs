@@ -413,7 +413,7 @@ namespace Autodesk.AutoCAD.Runtime
             return key == null ? null : new RegistryKey(key, writable);
         }
 
-        /// <summary>Opens the key, creating the missing parts of the path. stand-in helper</summary>
+        /// <summary>Opens the key for writing, creating the missing parts of the path.</summary>
         public RegistryKey CreateSubKey(string name)
         {
             return new RegistryKey(Find(name, true), true);

@@ -116,7 +116,7 @@ namespace Autodesk.AutoCAD.Windows.ToolPalette
         }
     }
 
-    /// <summary>A counted array of native string pointers (BSTRs), allocated by the tool.</summary>
+    /// <summary>A counted array of native string pointers, allocated by the tool with the task allocator.</summary>
     [StructLayout(LayoutKind.Sequential)]
     public unsafe partial struct tagCALPOLESTR
     {
@@ -135,14 +135,14 @@ namespace Autodesk.AutoCAD.Windows.ToolPalette
             return result;
         }
 
-        /// <summary>Frees the strings and the array (BSTRs, task memory). stand-in helper</summary>
+        /// <summary>Frees the strings and the array (task memory), as the property grid does. stand-in helper</summary>
         public void Free()
         {
             if (pElems != null)
             {
                 for (int i = 0; i < cElems; i++)
                 {
-                    Marshal.FreeBSTR(Marshal.ReadIntPtr((IntPtr)pElems, i * IntPtr.Size));
+                    Marshal.FreeCoTaskMem(Marshal.ReadIntPtr((IntPtr)pElems, i * IntPtr.Size));
                 }
                 Marshal.FreeCoTaskMem((IntPtr)pElems);
             }

@@ -32,7 +32,7 @@ namespace GradingOptimization.Tests
             string output = HostScript.Run("PLINE 0,0 10,0 10,10 0,10 C",
                 "TOOL BuildingPadTool ?", "TOOL BuildingPadTool Elevation=On", "TOOL BuildingPadTool DepthOfMaterial=0.75", "TOOL BuildingPadTool ?",
                 "TOOL BuildingPadTool", "17", "TOOL BuildingPadTool Elevation=Off", "TOOL BuildingPadTool DepthOfMaterial=0.5",
-                "TOOL PathwayTool ?", "TOOL RevealTool SameAsStart=True", "TOOL RevealTool ?", "TOOL RevealTool SameAsStart=False");
+                "TOOL PathwayTool ?", "TOOL RevealTool SameAsStart=True", "TOOL RevealTool ?", "TOOL RevealTool SameAsStart=False", "TOOL PondTool ?");
 
             string[] grids = output.Split(new[] { "Command: " }, System.StringSplitOptions.None);
             Assert.DoesNotContain("MinElevation", grids[2]);
@@ -43,6 +43,7 @@ namespace GradingOptimization.Tests
             Assert.Equal(0.75, Drawing.Prop("17", ToolType.BuildingPad, "DepthOfMaterial"));
             Assert.Contains("MaxSlope \"Maximum slope\": 5.00%", output);
             Assert.DoesNotContain("EndElevationOffsetLow", grids[12]);
+            Assert.Contains("PondType \"Type\": 1 [Type dry/Type wet]", grids[14]);
         }
 
         /// <summary>Priorities count down per grading-limit kind and stay on re-classification;

@@ -1,4 +1,6 @@
 using System;
+using Autodesk.Aec.PropertyData.DatabaseServices;
+using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil.Brirono;
 using Xunit;
 
@@ -29,7 +31,8 @@ namespace GradingOptimization.Tests
             string output = HostScript.Run("LINE 0,20 10,20", "LINE 0,30 10,30", "PLINE 0,40 10,40 10,50",
                 "TOOL PathwayTool", "17", "TOOL CurbTool", "18", "TOOL RetainingWallTool", "19", "GRIP 17", "GRIP 18", "GRIP 19");
 
-            // Pathway: the left band (left colour) left of the line, the right band right of it, each beside the shade.
+            // Pathway: the shade's grip at its centre, the left band (left colour) left of the line, the right band right of it, each beside the shade.
+            Assert.Contains("0: ShadeGripData (5.0 20.0 0.0)", output);
             Assert.Contains("   band (0.0 21.6 0.0)..(10.0 21.6 0.0) color 153,0,255 Alpha 255" + Environment.NewLine
                 + "   band (0.0 18.4 0.0)..(10.0 18.4 0.0) color 0,255,204 Alpha 255", output);
             // Curb and retaining wall: one half-transparent band on one side, in the object's colour.
@@ -57,12 +60,16 @@ namespace GradingOptimization.Tests
             HostScript.Run("PLINE 0,0 10,0 10,10 0,10 C", "PLINE 20,0 30,0 30,10 20,10 C", "PLINE 40,0 50,0 50,10 40,10 C", "PLINE 60,0 70,0 70,10 60,10 C",
                 "TOOL ZoneTool", "17 18 19 1A");
             string zone19 = Drawing.PsetHandle("19", ToolType.Zone), zone1A = Drawing.PsetHandle("1A", ToolType.Zone);
+            // A second grading set attached by hand: the menu still offers to remove one.
+            Drawing.Write((db, t) => PropertyDataServices.AddPropertySet(t.GetObject(Drawing.Id("18"), OpenMode.ForWrite),
+                GfElementPropertySetDef.GetOrCreatePropertySetDefinition(db, t, ToolType.BuildingPad)));
 
-            string output = HostScript.RunInDrawing("MENU 17 Remove Zone", "MENU 18 Remove Zone",
+            string output = HostScript.RunInDrawing("MENU 18 ?", "MENU 17 Remove Zone", "MENU 18 Remove Building Pad", "MENU 18 Remove Zone",
                 $"(gf-remove-item '((5 \"{zone19}\" -1) (5 \"{zone1A}\" -1)))", "MENU 17 ?");
 
             foreach (string h in new[] { "17", "18", "19", "1A" })
                 Assert.Null(Drawing.Prop(h, ToolType.Zone, "Name"));
+            Assert.Contains("Command: MENU 18 ?" + Environment.NewLine + "Menu: Reveal | Remove Building Pad" + Environment.NewLine, output);
             Assert.Contains("Command: MENU 17 ?" + Environment.NewLine + "Menu: " + Environment.NewLine, output);
         }
     }

@@ -378,7 +378,7 @@ public static class BrironoLispFunctions
 
     private static void AddPropValueToResultBuffer(ResultBuffer ret, string prop, object value)
     {
-        var type = value.GetType();
+        var type = value?.GetType();
         if (prop == "color")
         {
             var color = (Color)value;
@@ -395,7 +395,7 @@ public static class BrironoLispFunctions
             var b = (bool)value;
             ret.Add(new TypedValue(b ? (int)LispDataType.T_atom : (int)LispDataType.Nil));
         }
-        else if (LispDataTypeMap.ContainsKey(type))
+        else if (type != null && LispDataTypeMap.ContainsKey(type))
         {
             ret.Add(new TypedValue((int)LispDataTypeMap[type], value));
         }
@@ -447,7 +447,7 @@ public static class BrironoLispFunctions
     private static MultiChangePropertyActionPayload GetPayloadFromResultBuffer(ResultBuffer args)
     {
         var arguments = args.AsArray();
-        if (arguments.Length < 9)
+        if (arguments.Length < 7)
         {
             return null;
         }

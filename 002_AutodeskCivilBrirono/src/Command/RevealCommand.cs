@@ -18,8 +18,8 @@ namespace Autodesk.Civil.Brirono.Command
 
         /// <summary>
         /// Picks one building pad, then prompts for start and end stations on its closed outline
-        /// and stores the new reveal. Whatever the outcome, it reselects the pad and focuses the UI
-        /// on it.
+        /// and stores the new reveal. Whatever the outcome, it reselects the pad, and focuses the UI
+        /// on it when its reveal data could be read.
         /// </summary>
         public static void CmdDrawReveal()
         {
@@ -121,18 +121,19 @@ namespace Autodesk.Civil.Brirono.Command
                                     }
                                 }
                             }
-                            // Disposed only when the outline is closed; an open curve is never
-                            // disposed here.
-                            curve.Dispose();
                         }
+                        curve?.Dispose();
 
                         doc.Editor.SetImpliedSelection(ids);
-                        CommonUI.SelectInUI(new SelectionId()
+                        if (data != null)
                         {
-                            type = ElementCategoryTypeUI.BuildingPad,
-                            itemId = data.ParentItemId,
-                            childIndex = revealIndex
-                        });
+                            CommonUI.SelectInUI(new SelectionId()
+                            {
+                                type = ElementCategoryTypeUI.BuildingPad,
+                                itemId = data.ParentItemId,
+                                childIndex = revealIndex
+                            });
+                        }
                         RegenUtils.RedrawGrips();
                     }
                 }

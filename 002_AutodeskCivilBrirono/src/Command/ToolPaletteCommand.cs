@@ -70,7 +70,7 @@ public static class ToolPaletteCommand
         var commandNames = (string)Application.GetSystemVariable("CMDNAMES");
         if (commandNames.Length > 0) 
         {
-            var numCommandLevels = commandNames.Split('\\').Length;
+            var numCommandLevels = commandNames.Split('\'').Length;
             var cancelInput = string.Empty;
             for (var i = 0; i < numCommandLevels; i++)
             {

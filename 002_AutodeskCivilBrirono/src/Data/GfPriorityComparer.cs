@@ -31,15 +31,15 @@ namespace Autodesk.Civil.Brirono.Data
             if (object.ReferenceEquals(x, y))
                 return 0;
 
-            // Only two zones are ranked; any other pair of elements compares as equal, so their
-            // relative order is left to the sort.
+            // Only two zones are ranked by priority; other elements come before zones and compare
+            // as equal among themselves, so the order stays consistent in a mixed list.
             if (x is Zone xZone && y is Zone yZone)
             {
                 if (!orderByIncrease)
                     return yZone.priority.CompareTo(xZone.priority);
                 return xZone.priority.CompareTo(yZone.priority);
             }
-            return 0;
+            return (x is Zone).CompareTo(y is Zone);
         }
 
         public int Compare(GradingElementInfo x, GradingElementInfo y)

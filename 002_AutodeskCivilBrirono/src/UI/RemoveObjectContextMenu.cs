@@ -66,7 +66,7 @@ namespace Autodesk.Civil.Brirono.UI
                             ElementCategoryTypeUI workingTool = ElementCategoryTypeExtensions.GetCategoryType(trans, propSetId, checkObject);
                             if (workingTool != ElementCategoryTypeUI.Unclassified)
                             {
-                                workingHandles.Add(checkObject.Handle, workingTool);
+                                workingHandles[checkObject.Handle] = workingTool;
                                 // With one classified object, this is the category named in the
                                 // single-object label. With more, the plural label is used
                                 // instead.

@@ -42,8 +42,6 @@ namespace Autodesk.Civil.Brirono.UI
                         // handler outside a command.
                         using ( SafeDocLock.LockDocument( doc ) )
                         {
-                            // This transaction is never committed, so whether removals persist
-                            // depends on RemovePropertySet.
                             using ( OpenCloseTransaction ocTr = doc.Database.TransactionManager.StartOpenCloseTransaction( ) )
                             {
                                 for ( int i = 0; i < ids.Length; i++ )
@@ -57,6 +55,7 @@ namespace Autodesk.Civil.Brirono.UI
                                         PropertyDataServices.RemovePropertySet( obj, psetDefId );
                                     }
                                 }
+                                ocTr.Commit( );
                             }
                         }
 

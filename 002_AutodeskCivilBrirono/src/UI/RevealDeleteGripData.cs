@@ -174,8 +174,8 @@ namespace Autodesk.Civil.Brirono.UI
             Point2d pixels = draw.Viewport.GetNumPixelsInUnitSquare(GripPoint);
             double gripSize = (gripSizeInPixels) / Math.Min(pixels.X, pixels.Y);
 
-            // GetAngleTo returns an unsigned angle from 0 to pi.
-            double angle = Direction.GetAngleTo(Vector3d.XAxis);
+            // The signed angle from the X axis to the direction, about the Z axis.
+            double angle = Vector3d.XAxis.GetAngleTo(Direction, Vector3d.ZAxis);
 
             // Hovered or hot grips use the current trait color. Idle grips are drawn in red.
             if (type == DrawType.HoverGrip || type == DrawType.HotGrip)

@@ -128,11 +128,16 @@ namespace Autodesk.Civil.Brirono.UI
                 PointOnCurve3d[] points = RevealData.GetSamplePoints(Curve, start, end, true);
 
                 DrawingState state = DocumentDrawingStateExtention.GetDrawingState(Application.DocumentManager.MdiActiveDocument);
+                string padId;
+                using (OpenCloseTransaction trans = entityId.Database.TransactionManager.StartOpenCloseTransaction())
+                {
+                    padId = trans.GetObject(entityId, OpenMode.ForRead).GetElementPropertySetId(trans, ToolType.BuildingPad).Handle.ToString();
+                }
 
                 int lineWidth = gripSizeInPixels;
                 // The selected reveal is drawn 1.5 times the grip width. Others are drawn at half
                 // width, rounded up. Example: 7 px gives 10 px selected and 4 px otherwise.
-                if (state.gfState.selectedItems.Any(item => item.childIndex == Reveal.Index))
+                if (state.gfState.selectedItems.Any(item => item.childIndex == Reveal.Index && item.itemId == padId))
                 {
                     lineWidth = lineWidth * 3 / 2;
                 }

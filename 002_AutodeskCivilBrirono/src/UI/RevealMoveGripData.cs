@@ -129,6 +129,7 @@ namespace Autodesk.Civil.Brirono.UI
         public override bool ViewportDraw(ViewportDraw draw, ObjectId entityId, DrawType type, Point3d? imageGripPoint, int gripSizeInPixels)
         {
             EntityColor traitsColor = draw.SubEntityTraits.TrueColor;
+            draw.SubEntityTraits.TrueColor = this.Color;
 
             if (type == DrawType.DragImageGrip)
             {

@@ -26,9 +26,9 @@ namespace Autodesk.Civil.Brirono.UI
 
             using(var curveInterval = Curve.GetInterval())
             {
-                // The grip point sits 5 units along both edge directions from the base of the
-                // curve's bounding block.
-                GripPoint = Curve.OrthoBoundBlock.BasePoint + 5 * Curve.OrthoBoundBlock.Direction1 + 5 * Curve.OrthoBoundBlock.Direction2;
+                // The grip point sits halfway along both edges from the base of the curve's
+                // bounding block: the centre of the shade.
+                GripPoint = Curve.OrthoBoundBlock.BasePoint + 0.5 * Curve.OrthoBoundBlock.Direction1 + 0.5 * Curve.OrthoBoundBlock.Direction2;
             }
 
             GizmosEnabled = false;
@@ -145,6 +145,7 @@ namespace Autodesk.Civil.Brirono.UI
                         tmpPl.AddVertexAt(tmpPl.NumberOfVertices, point, 0, 0, 0);
                     }
                     ret = GetOffset(tmpPl, dist);
+                    tmpPl.Dispose();
                 }
             }
             return ret.ToArray();
@@ -163,6 +164,7 @@ namespace Autodesk.Civil.Brirono.UI
                     for (int i = 0; i < tmpOffset.Count; ++i)
                     {
                         Curve3d curveInPlane = GradingGeometry.GetProjectedCurve(tmpOffset[i]);
+                        tmpOffset[i].Dispose();
                         if (curveInPlane != null)
                         {
                             ret.Add(curveInPlane);
