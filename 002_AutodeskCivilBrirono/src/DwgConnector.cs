@@ -1296,10 +1296,6 @@ namespace Autodesk.Civil.Brirono
                     }
                 }
             }
-            catch (Exception e)
-            {
-                Logger.Error(e);
-            }
             catch (System.Exception e)
             {
                 Logger.Error(e);
