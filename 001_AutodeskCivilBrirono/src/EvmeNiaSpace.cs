@@ -107,7 +107,7 @@ namespace Autodesk.Civil.Brirono
                 // destroyAllObjectsNative runs only when destroyObjectNative on the handle
                 // succeeds. It is called with the same handle, which is reread through m_imp
                 // before m_imp is cleared.
-                if ((ulong)handle != 0 && Module1.destroyObjectNative(handle))
+                if (handle != 0 && Module1.destroyObjectNative(handle))
                     Module1.destroyAllObjectsNative(*(long*)m_imp);
                 // deleteSpaceImpl must come after every read through m_imp above, since it frees
                 // that memory.
