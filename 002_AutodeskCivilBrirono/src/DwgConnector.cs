@@ -1424,8 +1424,8 @@ namespace Autodesk.Civil.Brirono
         public static string GetThemeName()
         {
             var themeName = "Dark-Blue";
-            // Any COLORTHEME value other than 1 gives the dark theme.
-            if (Convert.ToInt32(Application.GetSystemVariable("COLORTHEME")) == 1)
+            // Any COLORTHEME value other than the light theme's gives the dark theme.
+            if (Convert.ToInt32(Application.GetSystemVariable("COLORTHEME")) == (int)Autodesk.AutoCAD.Internal.ColorThemeEnum.Light)
             {
                 themeName = "Light-Gray";
             }

@@ -23,7 +23,7 @@ namespace Autodesk.Civil.Brirono
     /// </summary>
     public class GfToolExecutor
     {
-        ToolType m_toolType = 0;
+        ToolType m_toolType = ToolType.Unclassified;
         bool m_isImperial = false;
         string m_toolName = null;
         Dictionary<string, object> m_toolProperties = null;

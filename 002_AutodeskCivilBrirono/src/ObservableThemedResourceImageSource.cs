@@ -31,6 +31,6 @@ namespace Autodesk.Civil.Brirono
         public event PropertyChangedEventHandler PropertyChanged;
 
         public ColorThemeEnum CurrentTheme =>
-            Convert.ToInt32(Application.GetSystemVariable("COLORTHEME")) == 1 ? ColorThemeEnum.Light : ColorThemeEnum.Dark;
+            Convert.ToInt32(Application.GetSystemVariable("COLORTHEME")) == (int)ColorThemeEnum.Light ? ColorThemeEnum.Light : ColorThemeEnum.Dark;
     }
 }

@@ -12,7 +12,7 @@ using ToolPropertyDisplay = System.ComponentModel.DataAnnotations.DisplayAttribu
 namespace Autodesk.Civil.Brirono
 {
     /// <summary>
-    /// Pond settings. Permanent-water fields show only when PondType is not 1, and safety-bench
+    /// Pond settings. Permanent-water fields show only when the pond is not dry, and safety-bench
     /// fields show only when the bench toggle is on.
     /// </summary>
     [ToolAttribute("PondTool", "IDB_TOOL1")]
@@ -25,9 +25,9 @@ namespace Autodesk.Civil.Brirono
         {
             m_toolType = ToolType.Pond;
 
-            // 1 is the pond type that hides the permanent-water and aquatic-bench fields, so a new
-            // tool starts with them hidden.
-            PondType = 1;
+            // A dry pond hides the permanent-water and aquatic-bench fields, so a new tool starts
+            // with them hidden.
+            PondType = (int)Autodesk.Civil.Brirono.PondType.Dry;
             MinStorageVolume = 1000;
             MaxStorageDepth = 2;
             AllowBoundaryChange = true;
@@ -148,7 +148,7 @@ namespace Autodesk.Civil.Brirono
         {
             if (dispatchId == 12 || dispatchId == 13 || dispatchId == 14)
             {
-                if (PondType == 1)
+                if (PondType == (int)Autodesk.Civil.Brirono.PondType.Dry)
                 {
                     show = 0;
                 }

@@ -27,7 +27,7 @@ namespace Autodesk.Civil.Brirono
     public ZoneTool() : base()
     {
       m_toolType = ToolType.Zone;
-      SlopeType = 2;
+      SlopeType = (int)SlopeConstraintType.UseGlobal;
       MinSlope = 0.50;
       MaxSlope = 2;
       AlignedSurface = true;
