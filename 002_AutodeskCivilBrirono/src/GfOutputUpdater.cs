@@ -83,7 +83,7 @@ namespace Autodesk.Civil.Brirono
                 }
                 GfModelData.SetModelProperty(doc.Database, t, GfModelData.GO_NAME_PREFIX_COUNTER, prefixCounter);
             }
-            GfModelData.SetModelProperty(doc.Database, t, GfModelData.LAST_GO_NAME_PREFIX, (string)featureLineNamePrefx);
+            GfModelData.SetModelProperty(doc.Database, t, GfModelData.LAST_GO_NAME_PREFIX, featureLineNamePrefx);
             GfModelData.SetModelProperty(doc.Database, t, GfModelData.LAST_FL_STYLE_ID, FeatureOptions.GetIdByName(t, styleName, CivilApp.CivilApplication.ActiveDocument.Styles.FeatureLineStyles));
             return UpdateToSite(ObjectId.Null, styleName, featureLineNamePrefx, weedData);
         }

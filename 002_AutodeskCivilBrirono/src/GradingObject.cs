@@ -383,8 +383,7 @@ namespace Autodesk.Civil.Brirono
             {
                 var psetDefName = GfElementPropertySetDef.PropertySetDefinitionName(type);
                 tmpTypeMap.Add(psetDefName, type);
-                var empty = new List<GradingObject>();
-                res[type] = empty.ToArray();
+                res[type] = new GradingObject[0];
             }
 
             var ms = SymbolUtilityServices.GetBlockModelSpaceId(doc.Database);

@@ -103,10 +103,9 @@ namespace Autodesk.Civil.Brirono.UI
 
             if (m_eventHandlers.TryGetValue(channel, out JsEventHandler eventHandler))
             {
-                JsEventHandler handlerInstance = eventHandler;
-                if (handlerInstance != null)
+                if (eventHandler != null)
                 {
-                    handlerInstance(viewName, message);
+                    eventHandler(viewName, message);
                 }
                 // retCode 0 means handled, 1 means no handler took the channel.
                 return ("{\"retCode\":0}");
