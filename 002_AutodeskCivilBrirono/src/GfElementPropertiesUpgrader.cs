@@ -42,7 +42,7 @@ namespace Autodesk.Civil.Brirono
                 // anything else are never upgraded.
                 if (attachedObj.OwnerId != blockId)
                 {
-                    continue; //скип
+                    continue;
                 }
 
                 Dictionary<string, object> propData = new();

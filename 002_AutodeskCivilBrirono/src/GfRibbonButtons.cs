@@ -77,7 +77,7 @@ namespace Autodesk.Civil.Brirono
             }
             catch (Exception e)
             {
-                // No WPF imaging here (Mono): the button shows its text only.
+                // Without its image the button shows its text only.
                 Logger.Debug("No image for ribbon button {0}: {1}", id, e.Message);
             }
             return button;
