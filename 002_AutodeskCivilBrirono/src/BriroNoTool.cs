@@ -11,7 +11,6 @@ using Autodesk.AutoCAD.Runtime;
 
 using Autodesk.Civil.Internal;
 
-using DispId = System.Runtime.InteropServices.DispIdAttribute;
 
 namespace Autodesk.Civil.Brirono
 {
@@ -45,7 +44,7 @@ namespace Autodesk.Civil.Brirono
             foreach (PropertyInfo info in GetType().GetTypeInfo().DeclaredProperties)
             {
                 // Properties without a DispId never appear in the lookup tables.
-                DispId attribute = info.GetCustomAttribute<DispId>();
+                DispIdAttribute attribute = info.GetCustomAttribute<DispIdAttribute>();
 
                 if (attribute != null)
                 {
@@ -70,7 +69,7 @@ namespace Autodesk.Civil.Brirono
         /// <summary>
         /// DispId 100 is hidden from the grid by ShowProperty; subclasses must not reuse it.
         /// </summary>
-        [@DispId(100)]
+        [DispId(100)]
         public string Units
         {
             get { return m_units; }

@@ -12,7 +12,7 @@ using Autodesk.Civil.DatabaseServices;
 using PDDB = Autodesk.Aec.PropertyData.DatabaseServices;
 using Autodesk.Aec.PropertyData.DatabaseServices;
 using SysSerializationInfo = System.Runtime.Serialization.SerializationInfo;
-using SysSerCSMethod = System.Runtime.Serialization.SerializationException;
+using SysSerializationException = System.Runtime.Serialization.SerializationException;
 using Autodesk.AutoCAD.Windows.ToolPalette;
 using System.ComponentModel.DataAnnotations;
 

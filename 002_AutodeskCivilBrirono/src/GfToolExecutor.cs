@@ -8,7 +8,6 @@ using System.Reflection;
 using Autodesk.Aec.PropertyData.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using ACAD = Autodesk.AutoCAD;
-using Class = Autodesk.AutoCAD.Runtime.RXClass;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using AcWin = Autodesk.AutoCAD.Windows;
@@ -103,8 +102,8 @@ namespace Autodesk.Civil.Brirono
 
                     // Create/setup selection filter
                     filterDxf.Add(new ADB.TypedValue((int)DxfCode.Operator, "<OR"));
-                    foreach (Class clazz in GradingElementTool.GetAppliedClasses(m_toolType))
-                        filterDxf.Add(new ADB.TypedValue((int)DxfCode.Start, clazz.DxfName));
+                    foreach (RXClass rxClass in GradingElementTool.GetAppliedClasses(m_toolType))
+                        filterDxf.Add(new ADB.TypedValue((int)DxfCode.Start, rxClass.DxfName));
                     filterDxf.Add(new ADB.TypedValue((int)DxfCode.Operator, "OR>"));
 
                     // Commits before prompting, so the document lock is not held while the user is

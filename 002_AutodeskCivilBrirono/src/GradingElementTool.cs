@@ -14,7 +14,6 @@ using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.Internal;
 using Autodesk.Civil.Brirono.Command;
 
-using GetText = Autodesk.Civil.Brirono.Strings;
 
 namespace Autodesk.Civil.Brirono
 {

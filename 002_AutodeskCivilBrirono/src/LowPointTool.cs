@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 
 using DispId = System.Runtime.InteropServices.DispIdAttribute;
 using ComVisibleAttribute = System.Runtime.InteropServices.ComVisibleAttribute;
-using ToolPropertyDisplay = System.ComponentModel.DataAnnotations.DisplayAttribute;
+using System.ComponentModel.DataAnnotations;
 
 namespace Autodesk.Civil.Brirono
 {
@@ -26,11 +26,11 @@ namespace Autodesk.Civil.Brirono
         }
 
         [DispId(1)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "LOW_POINT_DIAMOND_SHAPED")]
+        [Display(ResourceType = typeof(Strings), Name = "LOW_POINT_DIAMOND_SHAPED")]
         public bool DiamondShaped { get; set; }
 
         [DispId(2)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "LOW_POINT_ORIENTATION_ANGLE")]
+        [Display(ResourceType = typeof(Strings), Name = "LOW_POINT_ORIENTATION_ANGLE")]
         public double OrientationAngle { get; set; }
     }
 }

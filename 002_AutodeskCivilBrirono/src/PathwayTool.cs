@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using Autodesk.AutoCAD.Windows.ToolPalette;
 
 using ComVisibleAttribute = System.Runtime.InteropServices.ComVisibleAttribute;
-using ToolPropertyDisplay = System.ComponentModel.DataAnnotations.DisplayAttribute;
+using System.ComponentModel.DataAnnotations;
 
 namespace Autodesk.Civil.Brirono
 {
@@ -42,60 +42,60 @@ namespace Autodesk.Civil.Brirono
         /// </summary>
         [DispId(1)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "PATHWAY_MAX_SLOPE")]
+        [Display(ResourceType = typeof(Strings), Name = "PATHWAY_MAX_SLOPE")]
         [PropertyDataFormat(Type = PropertyFormatType.Percentage)]
         public double MaxSlope { get; set; }
 
         [DispId(2)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "PATHWAY_LEFT_SIDE")]
+        [Display(ResourceType = typeof(Strings), Name = "PATHWAY_LEFT_SIDE")]
         [PropertyDataFormat(Type = PropertyFormatType.Toggle)]
         public bool LeftSide { get; set; }
 
         [DispId(3)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "PATHWAY_LEFT_WIDTH")]
+        [Display(ResourceType = typeof(Strings), Name = "PATHWAY_LEFT_WIDTH")]
         [PropertyDataFormat(Type = PropertyFormatType.Length)]
         public double LeftWidth { get; set; }
 
         [DispId(4)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "PATHWAY_LEFT_CROSS_SLOPE")]
+        [Display(ResourceType = typeof(Strings), Name = "PATHWAY_LEFT_CROSS_SLOPE")]
         [PropertyDataFormat(Type = PropertyFormatType.Percentage)]
         public double LeftCrossSlope { get; set; }
 
         [DispId(5)]
         [ComVisible(false)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "PATHWAY_LEFT_COLOR")]
+        [Display(ResourceType = typeof(Strings), Name = "PATHWAY_LEFT_COLOR")]
         public int LeftColor { get; set; }
 
         [DispId(6)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "PATHWAY_RIGHT_SIDE")]
+        [Display(ResourceType = typeof(Strings), Name = "PATHWAY_RIGHT_SIDE")]
         [PropertyDataFormat(Type = PropertyFormatType.Toggle)]
         public bool RightSide { get; set; }
 
         [DispId(7)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "PATHWAY_RIGHT_WIDTH")]
+        [Display(ResourceType = typeof(Strings), Name = "PATHWAY_RIGHT_WIDTH")]
         [PropertyDataFormat(Type = PropertyFormatType.Length)]
         public double RightWidth { get; set; }
 
         [DispId(8)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "PATHWAY_RIGHT_CROSS_SLOPE")]
+        [Display(ResourceType = typeof(Strings), Name = "PATHWAY_RIGHT_CROSS_SLOPE")]
         [PropertyDataFormat(Type = PropertyFormatType.Percentage)]
         public double RightCrossSlope { get; set; }
 
         [DispId(9)]
         [ComVisible(false)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "PATHWAY_RIGHT_COLOR")]
+        [Display(ResourceType = typeof(Strings), Name = "PATHWAY_RIGHT_COLOR")]
         public int RightColor { get; set; }
 
         // This property is not assigned
         [DispId(10)]
         [ComVisible(false)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "PATHWAY_SYMMETRIC_CHANGE")]
+        [Display(ResourceType = typeof(Strings), Name = "PATHWAY_SYMMETRIC_CHANGE")]
         [PropertyDataFormat(Type = PropertyFormatType.Toggle)]
         public bool SymmetricChange
         {
@@ -148,7 +148,7 @@ namespace Autodesk.Civil.Brirono
 
         [DispId(11)]
         [ComVisible(false)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "PATHWAY_CURBS")]
+        [Display(ResourceType = typeof(Strings), Name = "PATHWAY_CURBS")]
         public string Curbs { get; private set; }
 
         /// <summary>

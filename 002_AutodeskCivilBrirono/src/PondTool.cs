@@ -6,8 +6,7 @@ using System.Reflection;
 using Autodesk.AutoCAD.Windows.ToolPalette;
 
 using ComVisibleAttribute = System.Runtime.InteropServices.ComVisibleAttribute;
-using ListPropertyDataAttribute = Autodesk.Civil.Brirono.PropertyDataList;
-using ToolPropertyDisplay = System.ComponentModel.DataAnnotations.DisplayAttribute;
+using System.ComponentModel.DataAnnotations;
 
 namespace Autodesk.Civil.Brirono
 {
@@ -46,85 +45,85 @@ namespace Autodesk.Civil.Brirono
 
         [DispId(1)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "POND_TYPE")]
-        [ListPropertyDataAttribute(Type = PropertyListType.PondType)]
+        [Display(ResourceType = typeof(Strings), Name = "POND_TYPE")]
+        [PropertyDataList(Type = PropertyListType.PondType)]
         public int PondType { get; set; }
 
         [DispId(2)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "POND_MIN_STORAGE_VOLUME")]
+        [Display(ResourceType = typeof(Strings), Name = "POND_MIN_STORAGE_VOLUME")]
         [PropertyDataFormat(Type = PropertyFormatType.Volume)]
         public double MinStorageVolume { get; set; }
 
         [DispId(3)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "POND_MAX_STORAGE_DEPTH")]
+        [Display(ResourceType = typeof(Strings), Name = "POND_MAX_STORAGE_DEPTH")]
         [PropertyDataFormat(Type = PropertyFormatType.Length)]
         public double MaxStorageDepth { get; set; }
 
         [DispId(4)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "POND_ALLOW_BOUNDARY_CHANGE")]
+        [Display(ResourceType = typeof(Strings), Name = "POND_ALLOW_BOUNDARY_CHANGE")]
         [PropertyDataFormat(Type = PropertyFormatType.Toggle)]
         public bool AllowBoundaryChange { get; set; }
 
         [DispId(5)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "POND_BERM_WIDTH")]
+        [Display(ResourceType = typeof(Strings), Name = "POND_BERM_WIDTH")]
         [PropertyDataFormat(Type = PropertyFormatType.Length)]
         public double BermWidth { get; set; }
 
         [DispId(6)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "POND_FREEBOARD")]
+        [Display(ResourceType = typeof(Strings), Name = "POND_FREEBOARD")]
         [PropertyDataFormat(Type = PropertyFormatType.Length)]
         public double Freeboard { get; set; }
 
         [DispId(7)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "POND_INSIDE_SLOPE")]
+        [Display(ResourceType = typeof(Strings), Name = "POND_INSIDE_SLOPE")]
         [PropertyDataFormat(Type = PropertyFormatType.RunOverRise)]
         public double InsideSlope { get; set; }
 
         [DispId(8)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "POND_SAFETY_BENCH")]
+        [Display(ResourceType = typeof(Strings), Name = "POND_SAFETY_BENCH")]
         [PropertyDataFormat(Type = PropertyFormatType.Toggle)]
         public bool SafetyBenchToggle { get; set; }
 
         [DispId(9)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "POND_SAFETY_BENCH_DEPTH")]
+        [Display(ResourceType = typeof(Strings), Name = "POND_SAFETY_BENCH_DEPTH")]
         [PropertyDataFormat(Type = PropertyFormatType.Length)]
         public double SafetyBenchDepth { get; set; }
 
         [DispId(10)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "POND_SAFETY_BENCH_WIDTH")]
+        [Display(ResourceType = typeof(Strings), Name = "POND_SAFETY_BENCH_WIDTH")]
         [PropertyDataFormat(Type = PropertyFormatType.Length)]
         public double SafetyBenchWidth { get; set; }
 
         [DispId(11)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "POND_SAFETY_BENCH_SLOPE")]
+        [Display(ResourceType = typeof(Strings), Name = "POND_SAFETY_BENCH_SLOPE")]
         [PropertyDataFormat(Type = PropertyFormatType.Percentage)]
         public double SafetyBenchSlope { get; set; }
 
         [DispId(12)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "POND_PERMANENT_WATER")]
+        [Display(ResourceType = typeof(Strings), Name = "POND_PERMANENT_WATER")]
         [PropertyDataFormat(Type = PropertyFormatType.Length)]
         public double PermanentWater { get; set; }
 
         [DispId(13)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "POND_AQUATIC_BENCH_WIDTH")]
+        [Display(ResourceType = typeof(Strings), Name = "POND_AQUATIC_BENCH_WIDTH")]
         [PropertyDataFormat(Type = PropertyFormatType.Length)]
         public double AquaticBenchWidth { get; set; }
 
         [DispId(14)]
         [ComVisible(true)]
-        [ToolPropertyDisplay(ResourceType = typeof(Strings), Name = "POND_AQUATIC_BENCH_SLOPE")]
+        [Display(ResourceType = typeof(Strings), Name = "POND_AQUATIC_BENCH_SLOPE")]
         [PropertyDataFormat(Type = PropertyFormatType.RunOverRise)]
         public double AquaticBenchSlope { get; set; }
 
@@ -159,7 +158,7 @@ namespace Autodesk.Civil.Brirono
             }
             else if (dispatchId == 9 || dispatchId == 10 || dispatchId == 11)
             {
-                show = (bool)(SafetyBenchToggle) ? 1 : 0;
+                show = SafetyBenchToggle ? 1 : 0;
             }
             else
             {
@@ -184,16 +183,16 @@ namespace Autodesk.Civil.Brirono
                 }
 
                 IntPtr strings = Marshal.AllocCoTaskMem(sizeOfTextPtr.ToInt32() * types.Length);
-                IntPtr counters = Marshal.AllocCoTaskMem(sizeOfCookiePtr.ToInt32() * types.Length);
+                IntPtr cookies = Marshal.AllocCoTaskMem(sizeOfCookiePtr.ToInt32() * types.Length);
                 for (int i = 0; i < types.Length; ++i)
                 {
                     IntPtr text = Marshal.StringToCoTaskMemUni(texts[i]);
                     Marshal.WriteIntPtr(strings, i * sizeOfTextPtr.ToInt32(), text);
-                    Marshal.WriteInt32(counters, i * sizeOfCookiePtr.ToInt32(), (int)types[i]);
+                    Marshal.WriteInt32(cookies, i * sizeOfCookiePtr.ToInt32(), (int)types[i]);
                 }
 
                 value.pElems = (char**)strings.ToPointer();
-                cookie.pElems = (uint*)counters.ToPointer();
+                cookie.pElems = (uint*)cookies.ToPointer();
                 value.cElems = Convert.ToUInt32(types.Length);
                 cookie.cElems = Convert.ToUInt32(types.Length);
             }
