@@ -665,9 +665,9 @@ namespace Autodesk.Civil.Brirono
                 var toolType = type.ToToolType();
                 if (t.GetObject(obj, OpenMode.ForRead) is PropertySet ps)
                 {
-                    var obj1 = new GradingObject(toolType, ps.ObjectAttachedTo, ps.Id);
-                    e.CopyTo(obj1);
-                    return obj1;
+                    var gradingObject = new GradingObject(toolType, ps.ObjectAttachedTo, ps.Id);
+                    e.CopyTo(gradingObject);
+                    return gradingObject;
                 }
             }
             return null;
@@ -1020,9 +1020,9 @@ namespace Autodesk.Civil.Brirono
                     HandleSelectionChanged(doc);
                 }
             }
-            catch (System.Exception eX)
+            catch (System.Exception ex)
             {
-                Logger.Error(eX);
+                Logger.Error(ex);
             }
         }
 
@@ -1153,10 +1153,10 @@ namespace Autodesk.Civil.Brirono
                             // The priority before the edit is read now because the properties
                             // dictionary is cleared just below and only the changed values are
                             // written back.
-                            int srcMinPriority = 0;
+                            int srcPriority = 0;
                             if (obj.ElementInfo.properties.TryGetValue(PropNames.Priority, out object priority))
                             {
-                                srcMinPriority = (int)priority;
+                                srcPriority = (int)priority;
                             }
 
                             // After clearing, the dictionary holds only the edited values, so
@@ -1181,8 +1181,8 @@ namespace Autodesk.Civil.Brirono
                                         }
                                         else
                                         {
-                                            PropertyInfo fi = revealType.GetProperty(change.propertyName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase);
-                                            fi.SetValue(r, change.propertyValue);
+                                            PropertyInfo property = revealType.GetProperty(change.propertyName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.IgnoreCase);
+                                            property.SetValue(r, change.propertyValue);
                                         }
                                     }
                                 }
@@ -1245,7 +1245,7 @@ namespace Autodesk.Civil.Brirono
                                                     (bool)change.propertyValue);
                                                 // Lower the priority needed also, because the dest object will lose its priority.
                                                 destMinPriority -= 1;
-                                                if (srcMinPriority == destMinPriority)
+                                                if (srcPriority == destMinPriority)
                                                 {
                                                     // In this case, we will have the same value twice, and the sort order will have some problem.
                                                     destMinPriority -= 1;

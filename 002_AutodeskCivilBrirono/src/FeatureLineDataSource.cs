@@ -73,11 +73,11 @@ namespace Autodesk.Civil.Brirono
             // results follow the insertion order.
             SortedDictionary<int, GradingElementInfo> inputOutputs = new();
             int index = 0;
-            foreach (ToolType tlTyp in PriorityTypes)
+            foreach (ToolType toolType in PriorityTypes)
             {
-                string gName = tlTyp.GetGlobName();
+                string gName = toolType.GetGlobName();
                 GradingElementInfo[] gElements = space.getGradingElements(gName);
-                if (tlTyp == ToolType.Zone)
+                if (toolType == ToolType.Zone)
                 {
                     PriorityComparer comparer = new(false);
                     Array.Sort(gElements, comparer);

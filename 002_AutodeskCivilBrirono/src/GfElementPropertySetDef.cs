@@ -290,9 +290,9 @@ namespace Autodesk.Civil.Brirono
 
             // Iterate through the tool types and upgrade the
             // corresponding property set definitions:
-            foreach (var propertyAttrs in Types)
+            foreach (var toolType in Types)
             {
-                string propertyName = PropertySetDefinitionName(propertyAttrs);
+                string propertyName = PropertySetDefinitionName(toolType);
                 // A tool type with no definition in the dictionary is skipped. It is neither
                 // created nor counted toward res.
                 if (customDict.Has(propertyName, t))
@@ -309,12 +309,12 @@ namespace Autodesk.Civil.Brirono
                             // definition based on the current release version
                             GfElementPropertySetDef.FillPropertySetDefinition(
                                 newPropertyDef, lists, formats,
-                                propertyAttrs);
+                                toolType);
 
                             // Zone data is collected before UpgradePropertySetDefinition runs,
                             // because that call changes or removes the old definitions the values
                             // are read from.
-                            if (schemaVersion < ZONE_SLOPE_CONSTRAINTS && propertyAttrs == ToolType.Zone)
+                            if (schemaVersion < ZONE_SLOPE_CONSTRAINTS && toolType == ToolType.Zone)
                             {
                                 // We only upgrade properties for zone and there are 2 read-only properties changed for version 0.0.1.24.
                                 // Zone will still shows read-only properties but with value computed by Terrain Kernel.
@@ -326,7 +326,7 @@ namespace Autodesk.Civil.Brirono
                                 {
                                     propertyToUpgrade |= ZoneUpgradeItems.SkipObjectives;
                                 }
-                                propertiesUpgrader.CollectData(db, t, propertyAttrs, existingPropertyDef, (int)propertyToUpgrade);
+                                propertiesUpgrader.CollectData(db, t, toolType, existingPropertyDef, (int)propertyToUpgrade);
                             }
                             GfElementPropertySetDef.UpgradePropertySetDefinition(existingPropertyDef, newPropertyDef);
 
@@ -349,9 +349,9 @@ namespace Autodesk.Civil.Brirono
                         // dictionary under the same key. Remove returns the id, and SetAt re-homes
                         // that same object, so existing property sets keep pointing at it.
                         DBDictionary dict = t.GetObject(propertySetDefinitionsDictionary.DictionaryId, OpenMode.ForWrite) as DBDictionary;
-                        foreach (var propertyAttrs in Types)
+                        foreach (var toolType in Types)
                         {
-                            var key = PropertySetDefinitionName(propertyAttrs);
+                            var key = PropertySetDefinitionName(toolType);
                             DBDictionary builtinSetDef = t.GetObject(customDict.DictionaryId, OpenMode.ForWrite) as DBDictionary;
                             if (builtinSetDef != null && builtinSetDef.Contains(key))
                             {
@@ -812,14 +812,14 @@ namespace Autodesk.Civil.Brirono
             return id;
         }
 
-        public static ObjectId GetElementPropertySetId(DBObject db, Transaction t, ToolType toolType)
+        public static ObjectId GetElementPropertySetId(DBObject dbObject, Transaction t, ToolType toolType)
         {
             try
             {
                 ObjectId propertySetDefinitionId =
-                    GetPropertySetDefinition(db.Database, t, toolType);
+                    GetPropertySetDefinition(dbObject.Database, t, toolType);
                 return
-                    PropertyDataServices.GetPropertySet(db, propertySetDefinitionId);
+                    PropertyDataServices.GetPropertySet(dbObject, propertySetDefinitionId);
             }
             catch (System.Exception ex)
             {
@@ -1041,12 +1041,12 @@ namespace Autodesk.Civil.Brirono
                 if (!oldGlobalNameIndices.TryGetValue(pdef.GlobalName, out index))
                 {
                     // Add missing entries
-                    var displayName = oldDef.Definitions.IndexOf(pdef.Name);
-                    if (displayName >= 0)
+                    var sameNameIndex = oldDef.Definitions.IndexOf(pdef.Name);
+                    if (sameNameIndex >= 0)
                     {
                         // Append "-1" if there's another property with same display name.
-                        oldDef.Definitions[displayName].Name =
-                            oldDef.Definitions[displayName].Name + "-1";
+                        oldDef.Definitions[sameNameIndex].Name =
+                            oldDef.Definitions[sameNameIndex].Name + "-1";
                     }
 
                     // Then add the new property definition.
@@ -1059,20 +1059,20 @@ namespace Autodesk.Civil.Brirono
                     upgradedIndices.Add(index);
                     // Update the existing definition, preserving the name and
                     // therefore any assigned values
-                    PropertyDefinition propertyInfo = oldDef.Definitions[index];
+                    PropertyDefinition existingDef = oldDef.Definitions[index];
 
                     // Check if the data type of the property has changed
-                    if (propertyInfo.DataType != pdef.DataType)
+                    if (existingDef.DataType != pdef.DataType)
                     {
                         // Data type changed
                         Logger.Info("Change data type for {0} from {1} to {2}",
-                                propertyInfo.Name, propertyInfo.DataType, pdef.DataType);
+                                existingDef.Name, existingDef.DataType, pdef.DataType);
                         // Try to convert the old value to the data type of the new definition
                         // If conversion is not possible, because the values are out of limits, we'll
                         // have to use the default value from the new definition
-                        if (IsCompatibleType(propertyInfo.DataType, pdef.DataType))
+                        if (IsCompatibleType(existingDef.DataType, pdef.DataType))
                         {
-                            propertyInfo.DataType = pdef.DataType;
+                            existingDef.DataType = pdef.DataType;
                         }
                         else
                         {
@@ -1081,14 +1081,14 @@ namespace Autodesk.Civil.Brirono
                             throw new NotSupportedException("Data type change requires major upgrade");
                         }
                     }
-                    propertyInfo.DefaultData = pdef.DefaultData;
-                    propertyInfo.IsVisible = pdef.IsVisible;
-                    propertyInfo.IsLocked = pdef.IsLocked;
-                    propertyInfo.IsReadOnly = pdef.IsReadOnly;
+                    existingDef.DefaultData = pdef.DefaultData;
+                    existingDef.IsVisible = pdef.IsVisible;
+                    existingDef.IsLocked = pdef.IsLocked;
+                    existingDef.IsReadOnly = pdef.IsReadOnly;
                     // The order may have changed too
-                    oldDef.SetDisplayOrder(propertyInfo, pdef.DisplayOrder);
-                    propertyInfo.FormatId = pdef.FormatId;
-                    propertyInfo.ListDefinitionId = pdef.ListDefinitionId;
+                    oldDef.SetDisplayOrder(existingDef, pdef.DisplayOrder);
+                    existingDef.FormatId = pdef.FormatId;
+                    existingDef.ListDefinitionId = pdef.ListDefinitionId;
                 }
             } 
 
@@ -1143,7 +1143,7 @@ namespace Autodesk.Civil.Brirono
             int order = 1;
             string typeName = toolType.GetGlobName();
             PropertyDefinition pdef;
-            PropertyDefinition pdef2;
+            PropertyDefinition visibleDef;
 
             pdef = CreatePropertyDefinition("Type", DataType.List,
                 lists[PropertyListType.GradingType],
@@ -1165,10 +1165,10 @@ namespace Autodesk.Civil.Brirono
             propertySetDef.Definitions.Add(pdef);
             // purpose-specific and hidden
             
-            pdef2 = CreatePropertyDefinition("Visible", DataType.TrueFalse, ObjectId.Null,
+            visibleDef = CreatePropertyDefinition("Visible", DataType.TrueFalse, ObjectId.Null,
                 formats[PropertyFormatType.Toggle],
                 true, false, false, true);
-            propertySetDef.Definitions.Add(pdef2);
+            propertySetDef.Definitions.Add(visibleDef);
 
             System.Type type = GetToolType(toolType);
             TypeInfo ti = type.GetTypeInfo();
@@ -1237,17 +1237,17 @@ namespace Autodesk.Civil.Brirono
 
             // Internal properties that are not exposed through PropertyInfo.
             // Property "GUID"
-            var pdef4 = CreatePropertyDefinition("GUID", DataType.Text, ObjectId.Null,
+            var guidDef = CreatePropertyDefinition("GUID", DataType.Text, ObjectId.Null,
                 formats[PropertyFormatType.Standard],
                 "", false, true, true);
-            propertySetDef.Definitions.Add(pdef4);
+            propertySetDef.Definitions.Add(guidDef);
 
             // Property "Priority"
             if (toolType == ToolType.Zone)
             {
-                var pdef6 = CreatePropertyDefinition(PropNames.Priority, DataType.Integer, ObjectId.Null, formats[PropertyFormatType.Standard],
+                var priorityDef = CreatePropertyDefinition(PropNames.Priority, DataType.Integer, ObjectId.Null, formats[PropertyFormatType.Standard],
                     0, false, true, true);
-                propertySetDef.Definitions.Add(pdef6);
+                propertySetDef.Definitions.Add(priorityDef);
             }
 
             // Set Applies to all gf types as None, no applies to.

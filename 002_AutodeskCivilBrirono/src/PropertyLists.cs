@@ -37,14 +37,14 @@ namespace Autodesk.Civil.Brirono
 
         public static Dictionary<PropertyListType, ObjectId> GetAll(Database db)
         {
-            Dictionary<PropertyListType, ObjectId> formats = new Dictionary<PropertyListType, ObjectId>();
+            Dictionary<PropertyListType, ObjectId> lists = new Dictionary<PropertyListType, ObjectId>();
             foreach (var info in LIST_TYPES)
             {
                 // The list is stored under the enum member name of its list type, for example
                 // "GradingType".
-                formats[info.Key] = GetOrCreate(db, info.Key.GetGlobName(), info.Value);
+                lists[info.Key] = GetOrCreate(db, info.Key.GetGlobName(), info.Value);
             }
-            return formats;
+            return lists;
         }
 
         public static Type GetType(PropertyListType listType)

@@ -223,9 +223,9 @@ namespace Autodesk.Civil.Brirono.Command
         {
             var adpWaypoint = new Internal.AdpWaypoint("CIV3D.GFHelpLearning");
             DateTime t0 = new DateTime(2023, 1, 1);
-            // Reports whole seconds elapsed since a fixed reference moment, not since startup.
-            TimeSpan startupTime = new TimeSpan(DateTime.Now.Ticks - t0.Ticks);
-            adpWaypoint.addAttribute("SecondStarted", (int)startupTime.TotalSeconds);
+            // Reports whole seconds elapsed since a fixed reference moment.
+            TimeSpan elapsed = new TimeSpan(DateTime.Now.Ticks - t0.Ticks);
+            adpWaypoint.addAttribute("SecondStarted", (int)elapsed.TotalSeconds);
             adpWaypoint.addAttribute("Visible", visible);
             adpWaypoint.reached();
         }

@@ -331,7 +331,7 @@ public static class BrironoLispFunctions
 
         var doc = Application.DocumentManager.MdiActiveDocument;
         using (SafeDocLock.LockDocument(doc))
-        using (var passenger = SafeTransaction.GetTransaction(doc.Database, true))
+        using (var t = SafeTransaction.GetTransaction(doc.Database, true))
         {
             var anyWorkDone = false;
             foreach (var id in ids)
@@ -343,7 +343,7 @@ public static class BrironoLispFunctions
                     continue;
                 }
 
-                var propSet = passenger.GetObject(objectId, OpenMode.ForRead) as PropertySet;
+                var propSet = t.GetObject(objectId, OpenMode.ForRead) as PropertySet;
                 if (propSet == null)
                 {
                     continue;
@@ -359,15 +359,15 @@ public static class BrironoLispFunctions
                 else
                 {
                     // Grading item entity
-                    var entity = passenger.GetObject(entityId, OpenMode.ForRead);
-                    var defId = GfElementPropertySetDef.GetPropertySetDefinition(doc.Database, passenger.Trans, id.type.ToToolType());
+                    var entity = t.GetObject(entityId, OpenMode.ForRead);
+                    var defId = GfElementPropertySetDef.GetPropertySetDefinition(doc.Database, t.Trans, id.type.ToToolType());
                     PropertyDataServices.RemovePropertySet(entity, defId);
                 }
             }
 
             if (anyWorkDone)
             {
-                passenger.Commit();
+                t.Commit();
                 CommonUI.SyncStateChanges();
                 return true;
             }

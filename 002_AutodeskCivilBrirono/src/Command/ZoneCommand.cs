@@ -28,7 +28,7 @@ public static class ZoneCommand
             return;
         }
 
-        const string DEFAULT_FONT = "Standard";
+        const string DEFAULT_TEXT_STYLE = "Standard";
 
         var canSetIncDir = false;
         var extents = new Extents3d();
@@ -61,10 +61,10 @@ public static class ZoneCommand
             }
 
             var textStyleTable = trans.GetObject(doc.Database.TextStyleTableId, OpenMode.ForRead) as TextStyleTable;
-            if (textStyleTable != null && textStyleTable.Has(DEFAULT_FONT))
+            if (textStyleTable != null && textStyleTable.Has(DEFAULT_TEXT_STYLE))
             {
                 textStyle = new TextStyle();
-                textStyle.FromTextStyleTableRecord(DEFAULT_FONT);
+                textStyle.FromTextStyleTableRecord(DEFAULT_TEXT_STYLE);
             }
             else
             {

@@ -47,14 +47,13 @@ namespace Autodesk.Civil.Brirono.Data
             if (object.ReferenceEquals(x, y))
                 return 0;
 
-            // The flags are true when the priority was found, despite their names; a missing
-            // priority counts as 0.
-            bool xFailed = x.properties.TryGetValue(PropNames.Priority, out var xValue);
-            bool yFailed = y.properties.TryGetValue(PropNames.Priority, out var yValue);
+            // A missing priority counts as 0.
+            bool xFound = x.properties.TryGetValue(PropNames.Priority, out var xValue);
+            bool yFound = y.properties.TryGetValue(PropNames.Priority, out var yValue);
 
             // The stored value must be a boxed int, or the cast throws.
-            int xPriority = xFailed ? (int)xValue : 0;
-            int yPriority = yFailed ? (int)yValue : 0;
+            int xPriority = xFound ? (int)xValue : 0;
+            int yPriority = yFound ? (int)yValue : 0;
 
             if (!orderByIncrease)
                 return yPriority.CompareTo(xPriority);

@@ -134,18 +134,18 @@ namespace Autodesk.Civil.Brirono.UI
                 // gets an empty list.
                 if( type == ToolType.Curb || type == ToolType.RetainingWall )
                 {
-                    ShadeGripData l = getOneSideShadeGrip( entity, type, t );
-                    if( l != null )
+                    ShadeGripData shadeGrip = getOneSideShadeGrip( entity, type, t );
+                    if( shadeGrip != null )
                     {
-                        res.Add( l );
+                        res.Add( shadeGrip );
                     }
                 }
                 else if( type == ToolType.Pathway )
                 {
-                    ShadeGripData l = getTwoSideShadeGrip( entity, type, t );
-                    if( l != null )
+                    ShadeGripData shadeGrip = getTwoSideShadeGrip( entity, type, t );
+                    if( shadeGrip != null )
                     {
-                        res.Add( l );
+                        res.Add( shadeGrip );
                     }
                 }
 

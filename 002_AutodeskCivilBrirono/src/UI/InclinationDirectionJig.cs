@@ -51,8 +51,8 @@ namespace Autodesk.Civil.Brirono.UI
         /// </summary>
         private double RadiansToDegrees( double radians )
         {
-            double di = radians * 180.0 / Math.PI;
-            return ( ( long ) ( di / DegreeTol ) ) / 100.0;
+            double degrees = radians * 180.0 / Math.PI;
+            return ( ( long ) ( degrees / DegreeTol ) ) / 100.0;
         }
 
         protected override SamplerStatus Sampler( JigPrompts prompts )
@@ -103,10 +103,10 @@ namespace Autodesk.Civil.Brirono.UI
             draw.SubEntityTraits.TrueColor = LineColor;
 
             // Compute text size from TextHeightInPixels
-            Point2d textHeightPoint = draw.Viewport.GetNumPixelsInUnitSquare(BasePoint );
+            Point2d pixels = draw.Viewport.GetNumPixelsInUnitSquare(BasePoint );
             // Turns the pixel height into world units at BasePoint, using the larger axis density,
             // so the text size stays the same on screen.
-            TipTextStyle.TextSize = TextHeightInPixels / Math.Max(textHeightPoint.X, textHeightPoint.Y);
+            TipTextStyle.TextSize = TextHeightInPixels / Math.Max(pixels.X, pixels.Y);
 
             // Ray from the base point in the base direction
             Point3d rayPoint = BasePoint + BaseDirection;

@@ -96,11 +96,11 @@ namespace Autodesk.Civil.Brirono.UI
                 return;
             }
 
-            Point2d lineWidthUnits = draw.Viewport.GetNumPixelsInUnitSquare(points[0].Point);
+            Point2d pixels = draw.Viewport.GetNumPixelsInUnitSquare(points[0].Point);
             // Converts the pixel width to drawing units. For example, 5 pixels at 50 pixels per
             // unit gives a width of 0.1. The larger axis is used so the line is no wider than
             // requested.
-            double lineWidthInUnits = lineWidthInPixels / Math.Max(lineWidthUnits.X, lineWidthUnits.Y);
+            double lineWidthInUnits = lineWidthInPixels / Math.Max(pixels.X, pixels.Y);
 
             using (var polyline = new Polyline())
             {
@@ -117,8 +117,8 @@ namespace Autodesk.Civil.Brirono.UI
 
         protected void DrawPoint(ViewportDraw draw, Point3d pt)
         {
-            Point2d lineWidthUnits = draw.Viewport.GetNumPixelsInUnitSquare(pt);
-            double lineWidthInUnits = LineWidthInPixels / Math.Max(lineWidthUnits.X, lineWidthUnits.Y);
+            Point2d pixels = draw.Viewport.GetNumPixelsInUnitSquare(pt);
+            double lineWidthInUnits = LineWidthInPixels / Math.Max(pixels.X, pixels.Y);
 
             draw.Geometry.Circle(pt, lineWidthInUnits, Vector3d.ZAxis);
             // The X spans the full circle diameter on both axes. It is drawn at Z=0, which assumes

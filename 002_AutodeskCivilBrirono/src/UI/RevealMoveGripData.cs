@@ -74,19 +74,18 @@ namespace Autodesk.Civil.Brirono.UI
         private void DrawShape(ViewportDraw draw, double param, int gripSizeInPixels)
         {
             var pt = Curve.EvaluatePoint(param);
-            Point2d gripSizeInUnits = draw.Viewport.GetNumPixelsInUnitSquare(pt);
+            Point2d pixels = draw.Viewport.GetNumPixelsInUnitSquare(pt);
             // Uses the smaller pixel density so the grip is at least the requested size in pixels.
-            double gripSize = gripSizeInPixels / Math.Min(gripSizeInUnits.X, gripSizeInUnits.Y);
+            double gripSize = gripSizeInPixels / Math.Min(pixels.X, pixels.Y);
 
             // Draw an arrow for the end grip (pointing in the direction of the line)
             if (!IsStart)
             {
                 // Find the direction of the line
-                var curvePos = param;
-                var apparentPos = RevealData.StationToParameter(Curve, this.Reveal.StartStation);
+                var startParam = RevealData.StationToParameter(Curve, this.Reveal.StartStation);
                 // Samples from this end back toward the start against the reveal direction, so the
                 // first distinct sample gives the incoming direction.
-                var points = RevealData.GetSamplePoints(Curve, curvePos, apparentPos, !this.Reveal.StationIncrease);
+                var points = RevealData.GetSamplePoints(Curve, param, startParam, !this.Reveal.StationIncrease);
                 if (points.Length >= 2)
                 {
                     // Search for a previous point that has a different 2D coordinate
@@ -141,16 +140,16 @@ namespace Autodesk.Civil.Brirono.UI
                     var closestPoint = this.Curve.GetClosestPointTo(pt);
 
                     // Draw a line from the arbitrary location back to the closest point
-                    double fixedStation = RevealData.ParameterToStation(Curve, closestPoint.Parameter);
-                    double adjustableStation = this.IsStart ? this.Reveal.EndStation : this.Reveal.StartStation;
-                    double clippedStation = RevealData.ClipEndStation(adjustableStation,
-                        fixedStation,
+                    double adjustableStation = RevealData.ParameterToStation(Curve, closestPoint.Parameter);
+                    double fixedStation = this.IsStart ? this.Reveal.EndStation : this.Reveal.StartStation;
+                    double clippedStation = RevealData.ClipEndStation(fixedStation,
+                        adjustableStation,
                         this.IsStart ? !this.Reveal.StationIncrease : this.Reveal.StationIncrease,
                         this.OtherReveals);
 
                     // The leader back to the drag point is drawn only when clipping left the
                     // station unchanged.
-                    if (fixedStation == clippedStation)
+                    if (adjustableStation == clippedStation)
                     {
                         // Draw the line back to the unclipped drag point
                         draw.Geometry.WorldLine(imageGripPoint.Value, closestPoint.Point);
